@@ -1,0 +1,420 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Reflection;
+
+namespace Database.NET.Helpers
+{
+    internal static class ExpressionDismantler
+    {
+        public static List<OperationInfo> GetOperations<TSource>(Expression<Func<TSource, bool>> predicate)
+        {
+            var operations = new List<OperationInfo>();
+
+            GetExpressions(predicate.Body, operations);
+
+            var finalOperations = new List<OperationInfo>();
+            OrganizeOperations(finalOperations, operations);
+
+            if (finalOperations.Count == 1)
+            {
+                finalOperations = finalOperations[0].SubOperations;
+            }
+
+            return finalOperations;
+        }
+
+        private static void OrganizeOperations(List<OperationInfo> finalOperations, List<OperationInfo> operations)
+        {
+            var operationsToAdd = operations.Where(o => o.Type != OperationType.Or).ToList();
+            var hasOr = false;
+
+            foreach (var operation in operations)
+            {
+                if (operation.Type == OperationType.Or)
+                {
+                    hasOr = true;
+                    operation.SubOperations.AddRange(operationsToAdd);
+                    OrganizeOperations(finalOperations, operation.SubOperations);
+                }
+            }
+
+            if (!hasOr)
+            {
+                var orOpInfo = new OperationInfo
+                {
+                    Type = OperationType.Or,
+                    SubOperations = operationsToAdd
+                };
+
+                finalOperations.Add(orOpInfo);
+            }
+        }
+
+        private static bool GetBinaryOperation(Expression exp1, Expression exp2, out OperationInfo operation)
+        {
+            operation = new OperationInfo();
+
+            if (exp1 is MemberExpression me)
+            {
+                operation.FieldName = me.Member.Name;
+
+                if (exp2 is ConstantExpression ce)
+                {
+                    operation.Value = ce.Value;  
+                    return true;
+                }
+                else if (exp2 is MethodCallExpression ce2)
+                {
+                    // validate that the argument doesn't refer the the arugment of our where expression (i.e.: {e => e.Id== e.Id} we don't want this)
+                    foreach (var item in ce2.Arguments)
+                    {
+                        if (item.NodeType == ExpressionType.Parameter && ((ParameterExpression)item).Name == ((ParameterExpression)((MemberExpression)exp1).Expression).Name)
+                            return false;
+                    }
+
+                    try
+                    {
+                        var getterLambda = Expression.Lambda(ce2);
+
+                        var getter = getterLambda.Compile();
+
+                        // No need to check if the arguments refers to our input variable since we've already validated this above
+                        // (i.e.: {Where(..., .., GetValue(e.Id))} would not get to this point because we returned before doing so
+
+                        operation.Value = getter.DynamicInvoke();
+                        return true;
+                    }
+                    catch
+                    {
+                        return false;
+                    }
+                }
+            }
+
+            return false;
+        }
+
+        private static void CreateOrOperation(BinaryExpression expression, List<OperationInfo> operations)
+        {
+            var subOperations = new List<OperationInfo>();
+            var operation = new OperationInfo
+            {
+                Type = OperationType.Or,
+                SubOperations = subOperations
+            };
+
+            operations.Add(operation);
+
+            GetExpressions(expression, subOperations);
+        }
+
+        private static void GetExpressions(Expression expression, List<OperationInfo> operations)
+        {
+            if (expression is BinaryExpression be)
+            {
+                switch (be.NodeType)
+                {
+                    case ExpressionType.AndAlso:
+                    case ExpressionType.And:
+                        GetExpressions(be.Left, operations);
+                        GetExpressions(be.Right, operations);
+                        break;
+
+                    case ExpressionType.Equal:
+                    case ExpressionType.GreaterThan:
+                    case ExpressionType.GreaterThanOrEqual:
+                    case ExpressionType.LessThan:
+                    case ExpressionType.LessThanOrEqual:
+                    case ExpressionType.NotEqual:
+
+                        if (GetBinaryOperation(be.Left, be.Right, out var operation) || GetBinaryOperation(be.Right, be.Left, out operation))
+                        {
+                            operation.Type = (OperationType)be.NodeType;
+                            operations.Add(operation);
+                        }
+                        break;
+
+                    case ExpressionType.Or:
+                    case ExpressionType.OrElse:
+                        CreateOrOperation((BinaryExpression)be.Left, operations);
+                        CreateOrOperation((BinaryExpression)be.Right, operations);
+                        break;
+
+                    default:
+                        throw new Exception("Unknown operator");
+                }
+            }
+            else if (expression is MemberExpression memberExpression)
+            {
+                var propertyInfo = (PropertyInfo)memberExpression.Member;
+
+                operations.Add(new OperationInfo
+                {
+                    FieldName = propertyInfo.Name,
+                    Value = true,
+                    Type = OperationType.Equal
+                });
+            }
+            else
+            {
+                MethodCallExpression methodExpression = null;
+                bool negate = false;
+
+                if (expression is MethodCallExpression mce)
+                {
+                    methodExpression = mce;
+                }
+                else if (expression is UnaryExpression ue)
+                {
+                    if (expression.NodeType == ExpressionType.Not)
+                    {
+                        var memberInfo = ((MemberExpression)ue.Operand).Member;
+                        operations.Add(new OperationInfo
+                        {
+                            FieldName = memberInfo.Name,
+                            Type = OperationType.Equal,
+                            Value = false
+                        });
+                    }
+                    else
+                    {
+                        methodExpression = (MethodCallExpression)ue.Operand;
+                        negate = true;
+                    }
+                }
+                else
+                {
+                    throw new Exception("Unknown expression type");
+                }
+
+                if (methodExpression != null)
+                {
+                    if (methodExpression.Method.Name == "Contains" || methodExpression.Method.Name == "Any")
+                    {
+                        object value;
+
+                        if (methodExpression.NodeType == ExpressionType.Call)
+                        {
+                            var lambda = Expression.Lambda(methodExpression.Arguments[0]);
+                            value = lambda.Compile().DynamicInvoke();
+                        }
+                        else
+                        {
+                            ConstantExpression collectionExpression;
+                            MemberInfo valueMemberInfo;
+
+                            if (methodExpression.Method.IsStatic)
+                            {
+                                var argMemberExpression = (MemberExpression)methodExpression.Arguments[0];
+                                collectionExpression = (ConstantExpression)argMemberExpression.Expression;
+                                valueMemberInfo = argMemberExpression.Member;
+                            }
+                            else
+                            {
+                                var memberExpresion = (MemberExpression)methodExpression.Object;
+                                collectionExpression = (ConstantExpression)memberExpresion.Expression;
+                                valueMemberInfo = memberExpresion.Member;
+                            }
+
+                            value = ((FieldInfo)valueMemberInfo).GetValue(collectionExpression.Value);
+                        }
+
+                        var newOperation = new OperationInfo
+                        {
+                            Value = value,
+                            Type = negate ? OperationType.NotIn : OperationType.In,
+                            FieldName = ((MemberExpression)methodExpression.Arguments[1]).Member.Name
+                        };
+
+                        operations.Add(newOperation);
+                    }
+                }
+            }
+
+            #region Operations Post Processing
+
+            foreach (var lessThanOperation in operations.Where(o => o.Type == OperationType.LessThanOrEqual).ToList())
+            {
+                var greaterThanOperation = operations.FirstOrDefault(o => o.Type == OperationType.GreaterThanOrEqual && o.FieldName == lessThanOperation.FieldName);
+
+                if (greaterThanOperation.Type != OperationType.Unknown)
+                {
+                    operations.Remove(lessThanOperation);
+                    operations.Remove(greaterThanOperation);
+
+                    var operation = new OperationInfo
+                    {
+                        FieldName = lessThanOperation.FieldName
+                    };
+
+                    switch(((IComparable)lessThanOperation.Value).CompareTo(greaterThanOperation.Value))
+                    {
+                        case -1: // lessThan < greaterThan
+                            operation.Type = OperationType.Contradictory;
+                            operation.Value = null;
+                            break;
+                        case 0: // lessThan == greaterThan
+                            operation.Type = OperationType.Equal;
+                            operation.Value = lessThanOperation.Value;
+                            break;
+                        case 1: // lessThan > greaterThan
+                            operation.Type = OperationType.BetweenInclusive;
+                            operation.Value = new object[] { lessThanOperation.Value, greaterThanOperation.Value };
+                            break;
+                    }
+
+                    operations.Add(operation);
+                }
+            }
+
+            foreach (var lessThanOperation in operations.Where(o => o.Type == OperationType.LessThan).ToList())
+            {
+                var greaterThanOperation = operations.FirstOrDefault(o => o.Type == OperationType.GreaterThan && o.FieldName == lessThanOperation.FieldName);
+
+                if (greaterThanOperation.Type != OperationType.Unknown)
+                {
+                    operations.Remove(lessThanOperation);
+                    operations.Remove(greaterThanOperation);
+
+                    var operation = new OperationInfo
+                    {
+                        FieldName = lessThanOperation.FieldName
+                    };
+
+                    switch (((IComparable)lessThanOperation.Value).CompareTo(greaterThanOperation.Value))
+                    {
+                        case -1: // lessThan < greaterThan
+                            operation.Type = OperationType.Contradictory;
+                            operation.Value = null;
+                            break;
+                        case 0: // lessThan == greaterThan
+                            operation.Type = OperationType.Contradictory;
+                            operation.Value = null;
+                            break;
+                        case 1: // lessThan > greaterThan
+                            operation.Type = OperationType.BetweenExclusive;
+                            operation.Value = new object[] { lessThanOperation.Value, greaterThanOperation.Value };
+                            break;
+                    }
+
+                    operations.Add(operation);
+                }
+            }
+
+            
+            foreach (var lessThanOperation in operations.Where(o => o.Type == OperationType.LessThan).ToList())
+            {
+                var greaterThanOperation = operations.FirstOrDefault(o => o.Type == OperationType.GreaterThanOrEqual && o.FieldName == lessThanOperation.FieldName);
+
+                if (greaterThanOperation.Type != OperationType.Unknown)
+                {
+                    operations.Remove(lessThanOperation);
+                    operations.Remove(greaterThanOperation);
+
+                    var operation = new OperationInfo
+                    {
+                        FieldName = lessThanOperation.FieldName
+                    };
+
+                    switch (((IComparable)lessThanOperation.Value).CompareTo(greaterThanOperation.Value))
+                    {
+                        case -1: // lessThan < greaterThan
+                            operation.Type = OperationType.Contradictory;
+                            operation.Value = null;
+                            break;
+                        case 0: // lessThan == greaterThan
+                            operation.Type = OperationType.Contradictory;
+                            operation.Value = null;
+                            break;
+                        case 1: // lessThan > greaterThan
+                            operation.Type = OperationType.GreaterThanAndIncluding;
+                            operation.Value = new object[] { lessThanOperation.Value, greaterThanOperation.Value };
+                            break;
+                    }
+
+                    operations.Add(operation);
+                }
+            }
+
+            foreach (var lessThanOperation in operations.Where(o => o.Type == OperationType.LessThanOrEqual).ToList())
+            {
+                var greaterThanOperation = operations.FirstOrDefault(o => o.Type == OperationType.GreaterThan && o.FieldName == lessThanOperation.FieldName);
+
+                if (greaterThanOperation.Type != OperationType.Unknown)
+                {
+                    operations.Remove(lessThanOperation);
+                    operations.Remove(greaterThanOperation);
+
+                    var operation = new OperationInfo
+                    {
+                        FieldName = lessThanOperation.FieldName
+                    };
+
+                    switch (((IComparable)lessThanOperation.Value).CompareTo(greaterThanOperation.Value))
+                    {
+                        case -1: // lessThan < greaterThan
+                            operation.Type = OperationType.Contradictory;
+                            operation.Value = null;
+                            break;
+                        case 0: // lessThan == greaterThan
+                            operation.Type = OperationType.Contradictory;
+                            operation.Value = null;
+                            break;
+                        case 1: // lessThan > greaterThan
+                            operation.Type = OperationType.GreaterThanNotIncluding;
+                            operation.Value = new object[] { lessThanOperation.Value, greaterThanOperation.Value };
+                            break;
+                    }
+
+                    operations.Add(operation);
+                }
+            }
+
+            #endregion
+        }
+
+        public static Func<T, bool> CreatePredicate<T>(OperationInfo[] filters) where T: class, new()
+        {
+            var predicate = default(BinaryExpression);
+
+            var parameter = Expression.Parameter(typeof(T), "x");
+
+            for (var i = 0; i < filters.Length; i++)
+            {
+                var property = Expression.Property(parameter, filters[i].FieldName);
+
+                if (predicate == null)
+                {
+                    if (IsNullable(((PropertyInfo)property.Member).PropertyType))
+                    {
+                        predicate = Expression.Equal(property, Expression.Convert(Expression.Constant(filters[i].Value), ((PropertyInfo)property.Member).PropertyType));                        
+                    }
+                    else
+                    {
+                        predicate = Expression.Equal(property, Expression.Constant(filters[i].Value));
+                    }
+                }
+                else
+                {
+                    if (IsNullable(((PropertyInfo)property.Member).PropertyType))
+                    {
+                        predicate = Expression.AndAlso(predicate, Expression.Equal(property, Expression.Convert(Expression.Constant(filters[i].Value), ((PropertyInfo)property.Member).PropertyType)));
+                    }
+                    else
+                    {
+                        predicate = Expression.AndAlso(predicate, Expression.Equal(property, Expression.Constant(filters[i].Value)));
+                    }
+                }
+            }
+            
+            return Expression.Lambda<Func<T, bool>>(predicate, parameter).Compile();
+        }
+
+        private static bool IsNullable(Type type)
+        {
+            return type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Nullable<>);
+        }
+    }
+}

@@ -1,0 +1,20 @@
+using System;
+
+namespace Database.NET
+{
+    internal interface ITransaction : IDisposable
+    {
+        void Commit();
+        void RoleBack();
+    }
+
+    public enum TextEncodingType : byte
+    {
+        Default,
+        ASCII,
+        Unicode,
+        UTF32,
+        UTF7,
+        UTF8
+    }
+}

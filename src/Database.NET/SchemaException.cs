@@ -1,0 +1,11 @@
+using System;
+
+namespace Database.NET.Relational
+{
+	public class SchemaException : Exception
+	{
+		public SchemaException(string message) : base(message)
+		{
+		}
+	}
+}

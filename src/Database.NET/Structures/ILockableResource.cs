@@ -1,0 +1,5 @@
+namespace Database.NET.Structures
+{
+    // This is where we release any locks
+    internal interface ILockableResource { void ReleaseLock(); }
+}

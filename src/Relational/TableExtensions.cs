@@ -1,0 +1,20 @@
+using System;
+using System.Collections.Generic;
+
+namespace Database.NET.Relational
+{
+    internal static class TableExtensions
+    {
+        public static int GetIndex(this List<ColumnInfo> columns, string name)
+        {
+            for (int i = 0; i < columns.Count; i++)
+            {
+                if (columns[i].Name.ToUpper() == name.ToUpper())
+                {
+                    return i;
+                }
+            }
+            return -1;
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Database.NET.Helpers
+{
+        internal interface ICleanableCache
+    {
+        void CleanCache();
+    }
+
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace Database.NET
+{
+    public interface IField
+    {
+        string Name { get; }
+
+        Type FieldType { get; }
+    }
+
+}

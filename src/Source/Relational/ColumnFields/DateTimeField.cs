@@ -1,0 +1,8 @@
+namespace Database.NET.Relational
+{
+    public enum DateTimeType : byte
+    {
+        UTC,
+        Local
+    }
+}

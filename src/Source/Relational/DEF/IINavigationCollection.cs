@@ -1,0 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.Collections;
+
+namespace Database.NET.Relational
+{
+    internal interface IINavigationCollection
+    {
+        IList<IIProxy> NewItems { get; }
+        void ClearNewItems();
+        Type CollectionType { get; }
+        void UpdateNavigationCollectionFilters();
+    }
+}

@@ -1,0 +1,13 @@
+using System.Collections.Concurrent;
+using Database.NET.Helpers;
+
+namespace Database.NET.Relational
+{
+    public interface IIProxy
+    {
+        object[] TrackingFields { get; }
+        int DbHash { get; set; }
+        bool IsNew { get; set; }
+        bool IsDeleted { get; set; }
+    }
+}
