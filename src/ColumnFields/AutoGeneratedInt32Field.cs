@@ -1,5 +1,4 @@
 using Database.NET.Engine.Core.Transactions;
-using Database.NET.Interfaces;
 using System;
 using System.Text;
 

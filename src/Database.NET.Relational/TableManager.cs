@@ -6,7 +6,6 @@ using Database.NET.Engine.Core;
 using Database.NET.Engine.Core.Transactions;
 using Database.NET.Engine.Structures;
 using Database.NET.Relational.ColumnFields;
-using Database.NET.Utilities;
 
 namespace Database.NET.Relational
 {

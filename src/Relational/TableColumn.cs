@@ -1,7 +1,6 @@
 using Database.NET.Engine.Core;
 using Database.NET.Engine.Core.Transactions;
 using Database.NET.Relational.ColumnFields;
-using Database.NET.Still;
 using System;
 using System.Text;
 
@@ -156,9 +155,9 @@ namespace Database.NET.Relational
         public bool PrimaryKey { get; set; }
         public IIDatabase Database { get; private set; }
 
-        private DynamicTextField _textField;
+        private IIField _textField;
         
-        private DynamicBinaryField _binaryField;
+        private IIField _binaryField;
 
 
         private byte[] _nameBytes;

@@ -2,7 +2,6 @@ using Database.NET.Engine.Core;
 using Database.NET.Engine.Core.Transactions;
 using Database.NET.Engine.Structures;
 using Database.NET.Relational.ColumnFields;
-using Database.NET.Still;
 using System;
 using System.Text;
 using static Database.NET.Engine.Structures.Heap<Database.NET.Relational.TableDetail>;
@@ -123,7 +122,7 @@ namespace Database.NET.Relational
 
         private IIDatabase _database;
 
-        private DynamicTextField _textField;
+        private IIField _textField;
         private byte[] _nameBytes;
         private bool _nameChanged;
         private string _name;

@@ -1,6 +1,5 @@
 using Database.NET.Engine.Core;
 using Database.NET.Engine.Core.Transactions;
-using Database.NET.Still;
 using System;
 using System.Text;
 

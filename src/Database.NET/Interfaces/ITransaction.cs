@@ -11,6 +11,8 @@ namespace Database.NET
     public enum TextEncodingType : byte
     {
         Default,
+        Unknown = Default,
+        NotUsed = Default,
         ASCII,
         Unicode,
         UTF32,

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Text;
-using Database.NET.Engine.Helpers;
 using Database.NET.Helpers;
 
 namespace Database.NET.Relational

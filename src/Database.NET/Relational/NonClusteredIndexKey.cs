@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Text;
 using Database.NET.Engine.Core;
 using Database.NET.Engine.Core.Transactions;
-using Database.NET.Engine.Helpers;
 using Database.NET.Engine.Structures;
 using Database.NET.Relational.ColumnFields;
 

@@ -9,4 +9,8 @@ namespace Database.NET
         Type FieldType { get; }
     }
 
+    public interface IDatabase
+    {
+    }
+
 }

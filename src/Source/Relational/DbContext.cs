@@ -10,4 +10,8 @@ namespace Database.NET.Relational
         bool IsNew { get; set; }
         bool IsDeleted { get; set; }
     }
+
+    public interface IDbContext
+    {
+    }
 }

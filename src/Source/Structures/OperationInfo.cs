@@ -3,6 +3,8 @@ namespace Database.NET.Helpers
     internal enum OperationType
     {
         Default,
+        Unknown = Default,
+        None = Default,
         Equal = 13,
         NotEqual = 35,
         GreaterThan = 15,

@@ -5,12 +5,9 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using Database.NET.Extensions;
 using Database.NET.Helpers;
 using Database.NET.Relational.Compatability;
-using Database.NET.Relational.Compatability.Version2.Versions;
 using Database.NET.Relational.ColumnFields;
-using Database.NET.Relational.Migrations;
 using Database.NET.Relational.Attributes;
 
 namespace Database.NET.Relational
@@ -351,7 +348,7 @@ namespace Database.NET.Relational
                         if (field == null)
                             throw new SchemaException ($"Object {tableProperty.Name} is missing property {column.Name}. Please add property or fix table {tableProperty.Name} in migration.");
 
-                        var result = TableBuilder.GetFieldType(field, RelationalDatabase).Compare(column.Field);
+                        var result = TableBuilder.GetFieldType(field, RelationalDatabase).Compare((IIField)column.Field);
                         if (result != null)
                             throw new SchemaException ($"Object {tableProperty.Name} has a field mismatch on {column.Name}. Error: {result}. Please change property or fix table {tableProperty.Name} in migration.");
 

@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using Database.NET.Engine.Core.Exceptions;
 using Database.NET.Engine.Core.Transactions;
 using Database.NET.Structures;
 

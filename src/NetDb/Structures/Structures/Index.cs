@@ -7,6 +7,12 @@ using System.IO;
 
 namespace Database.NET.Engine.Structures
 {
+    ///<summary>What <see cref="Index{TKey, TValue}.Add"/> returns: 0 when added, -1 for a duplicate key.</summary>
+    internal static class AddResult
+    {
+        public const int Ok = 0;
+    }
+
     class Index<TKey, TValue> : LockableResource, Index<TKey, TValue>.INodeParent, IIndex 
         where TKey : IIndexKey<TKey>, new()
         where TValue : IFixedStorageObject, new()
@@ -207,7 +213,7 @@ namespace Database.NET.Engine.Structures
             });
         }
 
-        public IEnumerable<IndexEntry<TKey, TValue>> GetEntries(Stream stream, int? resultLimit)
+        public IEnumerable<IndexEntry<TKey, TValue>> GetEntries(Stream stream, int? resultLimit = null)
         {
             return ReadLock(() =>
             {
@@ -1502,9 +1508,9 @@ namespace Database.NET.Engine.Structures
 
                 if(_nodeState == null)
                 {
-                    NodeType = ReadByte(NODE_TYPE_POSITION) == (byte)NodeType.Leaf ? NodeType.Leaf : NodeType.Nonleaf;
+                    NodeType = this.ReadByte(NODE_TYPE_POSITION) == (byte)NodeType.Leaf ? NodeType.Leaf : NodeType.Nonleaf;
                     _nodeState = NodeType == NodeType.Leaf ? index._leafNodeState : (INodeStateBase)index._nonLeafNodeState;
-                    Count = ReadInt(NODE_ENTRY_COUNT_POSITION);
+                    Count = this.ReadInt(NODE_ENTRY_COUNT_POSITION);
                     Keys = new List<KeyPointer>();
 
                     _nodeState.LoadKeysFromPage(this);

@@ -17,7 +17,7 @@ namespace Database.NET.Relational
         void UpdateProcessedObjects(List<UpdatingObject> updatingObjects);
         void ScanObject(IIProxy obj);
         IIDbSet<T> CopyDataSet(DbContext dbContext);
-        IEnumerable<T> Where(OperationInfo[] filters, int? resultLimit);
+        IEnumerable<T> Where(OperationInfo[] filters, int? resultLimit = null);
         System.Reflection.PropertyInfo[] Properties { get; }
 
         void Lock();

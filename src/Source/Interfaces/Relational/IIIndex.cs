@@ -42,7 +42,7 @@ namespace Database.NET.Relational
         void Drop(IndexInfo indexInfo, Stream stream, IITransaction transaction);
     }
 
-    internal interface IRelationalDatabase : IIDatabase
+    internal interface IRelationalDatabase : IIDatabase, IDisposable
     {
         Table this[string name] { get; }
         bool Disposed { get; }

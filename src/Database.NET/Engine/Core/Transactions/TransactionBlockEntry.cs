@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Text;
-using Database.NET.Engine.Core.Exceptions;
 using Database.NET.Structures;
 
 namespace Database.NET.Engine.Core.Transactions
