@@ -191,6 +191,8 @@ public class DbSet<T> : IIDbSet<T>, IEnumerable<T> where T : class, new()
         try
         {
             ((IIProxy)item).IsDeleted = true;
+            if (((IIProxy)item).IsNew)
+                _objectCache.TryRemove(((IIProxy)item).DbHash, out _);
         }
         finally
         {
@@ -209,6 +211,8 @@ public class DbSet<T> : IIDbSet<T>, IEnumerable<T> where T : class, new()
                     throw new Exception("Item must be a generated proxy. Please use the appropriate DBSet to call CreateProxy.");
 
                 ((IIProxy)item).IsDeleted = true;
+                if (((IIProxy)item).IsNew)
+                    _objectCache.TryRemove(((IIProxy)item).DbHash, out _);
             }
         }
         finally
@@ -432,6 +436,9 @@ public class DbSet<T> : IIDbSet<T>, IEnumerable<T> where T : class, new()
     {
         foreach (var updatingObject in updatingObjects.ToList())
         {
+            for (int i = 0; i < _properties.Length; ++i)
+                updatingObject.ProxyObject.TrackingFields[i] = _getters[i](updatingObject.ProxyObject);
+
             if (updatingObject.ProxyObject.IsNew)
             {
                 _objectCache.TryRemove(updatingObject.ProxyObject.DbHash, out _);
@@ -465,7 +472,6 @@ public class DbSet<T> : IIDbSet<T>, IEnumerable<T> where T : class, new()
             }
 
             object v = _properties[i].GetValue(obj)!;
-            trackingFields[i] = v;
             row[_properties[i].Name] = v;
         }
 

@@ -498,6 +498,12 @@ namespace Database.NET.Relational
 			return rows;
 		}
 
+		internal void ClearRowCache()
+		{
+			lock (_rowCache)
+				_rowCache.Clear();
+		}
+
 		void ICleanableCache.CleanCache()
 		{
 			if (Monitor.TryEnter(_rowCache))

@@ -156,6 +156,12 @@ namespace Database.NET.Engine.Structures
             _openEntries = new Index<OpenEntryKey, OpenEntry>(_database);
         }
 
+        public override void RoleBack(Stream stream)
+        {
+            _blobDetails.Retrieve(stream);
+            _previousPage = null;
+        }
+
         private void AllocateInitialEntryPage(
             Stream stream,
             IITransaction transaction)

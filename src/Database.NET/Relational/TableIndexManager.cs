@@ -40,7 +40,6 @@ namespace Database.NET.Relational
             var result = ((IIndexInfo<T>)indexInfo).Index.Add(stream, transaction, key, row.TableKey);
             if (result != AddResult.Ok)
             {
-                transaction.RoleBack();
                 throw new Exception("Cannot add duplicate key to index " + indexInfo.Name);
             }
         }

@@ -699,6 +699,11 @@ namespace Database.NET.Relational
                 catch (Exception ex)
                 {
                     t.RoleBack();
+                    for (var i = 0; i < sets.Length; i ++)
+                    {
+                        sets[i].Value.Table.ClearRowCache();
+                        sets[i].Value.Unlock();
+                    }
                     throw ex;
                 }
 

@@ -190,10 +190,12 @@ namespace Database.NET
             foreach (var page in _pages)
             {
                 page.Retrieve(_stream);
+                ((Page)page).RolledBack = true;
             }
 
             foreach (var lockableResource in _lockableResources)
             {
+                lockableResource.RoleBack(_stream);
                 lockableResource.ReleaseLock();
             }
         }

@@ -22,6 +22,7 @@ namespace Database.NET.Engine.Core
         public bool Locked { get; private set; }
         public long Position { get; private set; }
         public PageChange PageChanges { get; private set; }
+        public bool RolledBack { get; set; }
 
         
         #region helpers

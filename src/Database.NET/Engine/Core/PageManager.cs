@@ -90,7 +90,7 @@ namespace Database.NET.Engine.Core
 
                 ((IIPage)page).Retrieve(stream);
 
-                _pageCache.Add(position, new WeakReference<Page>(page));
+                _pageCache[position] = new WeakReference<Page>(page);
 
                 if (initialize != null)
                 {
@@ -109,7 +109,7 @@ namespace Database.NET.Engine.Core
                 T page;
                 if (_pageCache.TryGetValue(position, out var reference))
                 {
-                    if (!reference.TryGetTarget(out var p))
+                    if (!reference.TryGetTarget(out var p) || p.RolledBack || p is not T)
                     {
                         _pageCache.Remove(position);
 

@@ -6,7 +6,7 @@ using Database.NET.Structures;
 
 namespace Database.NET.Engine.Core
 {
-    class PageQueue : IQueue
+    class PageQueue : IQueue, ILockableResource
     {
         internal const int READING_PAGE_POSITION = 0;
         internal const int WRITING_PAGE_POSITION = 8;
@@ -72,8 +72,19 @@ namespace Database.NET.Engine.Core
             }
         }
 
+        void ILockableResource.ReleaseLock()
+        {
+        }
+
+        void ILockableResource.RoleBack(Stream stream)
+        {
+            stream.Position = _queueHeaderPosition;
+            Initialize(stream, _pageManager);
+        }
+
         public void Enqueue(Stream stream, IITransaction transaction, long pagePosition)
         {
+            transaction.LockResource(this);
             if (_writingPagePosition == 0)
             {
                 // this is the first time the queue is started
@@ -126,6 +137,7 @@ namespace Database.NET.Engine.Core
                 return -1;
             }
 
+            transaction.LockResource(this);
             if (_readingPage.Dequeue(transaction, out long pagePosition))
             {
                 if (_readingPage.NextPagePosition != 0)

@@ -63,5 +63,9 @@ namespace Database.NET.Engine.Structures
         {
             _accessLock.ExitWriteLock();
         }
+
+        public virtual void RoleBack(System.IO.Stream stream)
+        {
+        }
     }
 }

@@ -118,6 +118,13 @@ namespace Database.NET.Engine.Structures
             return _rootNode;
         }
 
+        public override void RoleBack(Stream stream)
+        {
+            _indexDetails.Retrieve(stream);
+            _rootPagePosition = _indexDetails.InitialPagePosition;
+            _rootNode = null;
+        }
+
         public int Add(Stream stream, IITransaction transaction, TKey key, TValue value)
         {
             WriteLock(transaction);
