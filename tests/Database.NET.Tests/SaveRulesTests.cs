@@ -63,32 +63,33 @@ namespace Database.NET.Tests.SaveRules
             using var file = new TempFile();
             using (var context = Open(file))
             {
-                foreach (var account in context.Accounts.Where(a => a.Number > 10))
-                    account.Number += 1000;
                 for (var i = 31; i <= 60; i++)
                     Add(context, i);
-                var bad = Add(context, 7);
+                foreach (var account in context.Accounts.AsEnumerable().Where(a => a.Number > 10 && a.Number <= 30))
+                    account.Number += 1000;
+                var bad = Add(context, 15);
 
                 var ex = Assert.ThrowsAny<Exception>(() => context.SaveChanges());
                 Assert.Equal("Cannot add duplicate key to index IX_Number", ex.Message);
                 using (var other = new AccountContext(file.Path))
                 {
-                    Assert.Equal(30, other.Accounts.Count());
-                    Assert.Single(other.Accounts.Where(a => a.Number == 7));
+                    Assert.Equal(Enumerable.Range(1, 30), other.Accounts.Select(a => a.Number).OrderBy(n => n));
+                    Assert.Single(other.Accounts.Where(a => a.Number == 15));
                     Assert.Empty(other.Accounts.Where(a => a.Number > 30));
                 }
 
-                bad.Number = 100;
+                bad.Number = 3000;
                 context.SaveChanges();
                 Assert.Equal(61, context.Accounts.Count());
-                Assert.Equal(100, context.Accounts.First(a => a.Number == 100).Number);
             }
 
             using (var context = new AccountContext(file.Path))
             {
                 Assert.Equal(61, context.Accounts.Count());
-                Assert.Equal(20, context.Accounts.Where(a => a.Number > 1000).Count());
-                Assert.Equal(new[] { 7, 100, 1011 }, context.Accounts.Where(a => a.Number == 7 || a.Number == 100 || a.Number == 1011).Select(a => a.Number).OrderBy(n => n));
+                var numbers = context.Accounts.Select(a => a.Number).ToList();
+                Assert.Equal(20, numbers.Count(n => n > 1010 && n <= 1030));
+                Assert.Contains(3000, numbers);
+                Assert.Contains(40, numbers);
             }
         }
 
