@@ -322,7 +322,7 @@ namespace Database.NET.Relational
                 }
                 else
                 {
-                    return (IIField)Fields.DynamicTextField(TextEncodingType.ASCII);
+                    return (IIField)Fields.DynamicTextField(database.DefaultTextEncodingType);
                 }
             }
 
