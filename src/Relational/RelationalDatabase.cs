@@ -70,7 +70,6 @@ namespace Database.NET.Relational
             {
                 throw new Exception("The stream is already open in a database");
             }
-            _openStreams.Add(stream.GetHashCode());
 
             this._stream = stream;
             stream.Position = 0;
@@ -193,6 +192,7 @@ namespace Database.NET.Relational
             }
 
             LoadTables();
+            _openStreams.Add(stream.GetHashCode());
         }
         bool IRelationalDatabase.IsNew => _isNew;
 

@@ -17,7 +17,7 @@ namespace Database.NET.Relational
         private static ConcurrentDictionary<Stream, Connection> _openConnections = new ConcurrentDictionary<Stream, Connection> ();
         private static ConcurrentDictionary<string, Stream> _openFileConnections;
 
-        private static PropertyInfo[] _properties;
+        private PropertyInfo[] _properties;
 
         internal IRelationalDatabase RelationalDatabase { get; private set; }
 
@@ -80,7 +80,28 @@ namespace Database.NET.Relational
         {
             _stream = stream;
 
-            Init (_stream, migrations, createDatabaseDelegate);
+            try
+            {
+                Init (_stream, migrations, createDatabaseDelegate);
+            }
+            catch
+            {
+                if (!_openConnections.ContainsKey (_stream))
+                {
+                    if (RelationalDatabase != null && !RelationalDatabase.Disposed)
+                    {
+                        RelationalDatabase.Dispose ();
+                    }
+
+                    if (_path != null)
+                    {
+                        _stream.Dispose ();
+                        _openFileConnections.TryRemove (_path, out _);
+                    }
+                }
+
+                throw;
+            }
         }
 
         #region SetupHelpers
@@ -104,7 +125,7 @@ namespace Database.NET.Relational
                 _openFileConnections.TryAdd (path, _stream);
             }
 
-            Init (_stream, migrations, createDatabaseDelegate);
+            StreamSetup (_stream, migrations, createDatabaseDelegate);
         }
 
         #endregion
@@ -172,16 +193,15 @@ namespace Database.NET.Relational
 
             lock (_openConnections)
             {
+                _properties = GetType ()
+                    .GetProperties()
+                    .Where (p => p.PropertyType.IsGenericType && p.PropertyType.GetGenericTypeDefinition () == typeof (DbSet<>))
+                    .OrderBy (p => p.Name)
+                    .ToArray ();
 
                 if (!_openConnections.ContainsKey (stream))
                 {
                     RelationalDatabase = createDatabaseDelegate(stream);
-
-                    _properties = GetType ()
-                        .GetProperties()
-                        .Where (p => p.PropertyType.IsGenericType && p.PropertyType.GetGenericTypeDefinition () == typeof (DbSet<>))
-                        .OrderBy (p => p.Name)
-                        .ToArray ();
 
                     foreach (var table in this.RelationalDatabase.GetTableSchemas().Where(t => t.Temporary).ToArray())
                     {
@@ -564,6 +584,11 @@ namespace Database.NET.Relational
         {
             lock (_openConnections)
             {
+                if (Disposed)
+                {
+                    return;
+                }
+
                  _openConnections[_stream].Connections--;
 
                 if ( _openConnections[_stream].Connections == 0)
