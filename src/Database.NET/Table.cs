@@ -154,8 +154,8 @@ namespace Database.NET.Relational
 				TableColumnDetail columnDetail = TableColumnDetails[c];
 				if (field.SetMetaData(columnDetail))
 				{
-					RelationalDatabase database = (RelationalDatabase)TableColumnDetails[c].Database;
-					database.ColumnDetails.Update(_stream, transaction, columnDetail.Page.Position, Convert.ToInt16(columnDetail.Position), TableColumnDetails[c]);
+					Heap<TableColumnDetail> columnDetails = TableColumnDetails[c].Database is RelationalDatabase database ? database.ColumnDetails : ((Compatability.Version1.RelationalDatabase)TableColumnDetails[c].Database).ColumnDetails;
+					columnDetails.Update(_stream, transaction, columnDetail.Page.Position, Convert.ToInt16(columnDetail.Position), TableColumnDetails[c]);
 				}
 			}
 		}

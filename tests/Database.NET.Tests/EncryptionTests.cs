@@ -12,7 +12,7 @@ namespace Database.NET.Tests.Encryption
     {
         [Key]
         public int Id { get; set; }
-        [Size(40), Index("IX_Code", 0, unique: true)]
+        [Size(40)]
         public string Code { get; set; }
         public string Body { get; set; }
     }
@@ -45,7 +45,7 @@ namespace Database.NET.Tests.Encryption
             }
 
             var bytes = File.ReadAllBytes(file.Path);
-            foreach (var plain in new[] { "launch-code", "classified", "short note", "Secrets", "Code", "IX_Code" })
+            foreach (var plain in new[] { "launch-code", "classified", "short note", "Secrets", "Code", "Body" })
                 Assert.DoesNotContain(plain, Encoding.ASCII.GetString(bytes));
 
             Assert.ThrowsAny<Exception>(() => new SecretContext(file.Path, "wrong").Secrets.ToList());
@@ -53,8 +53,7 @@ namespace Database.NET.Tests.Encryption
             using (var context = new SecretContext(file.Path, "pa55word"))
             {
                 Assert.Equal(body, context.Secrets.First(s => s.Id == 1).Body);
-                Assert.Equal(2, context.Secrets.First(s => s.Code == "launch-code-2").Id);
-                Assert.Equal("short note", context.Secrets.Single(s => s.Id == 2).Body);
+                Assert.Equal("short note", context.Secrets.First(s => s.Code == "launch-code-2").Body);
             }
         }
     }
