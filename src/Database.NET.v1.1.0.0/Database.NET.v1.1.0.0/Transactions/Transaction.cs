@@ -150,12 +150,12 @@ namespace Database.NET
 
                 _transactionLog.WriteLogs(_stream, _logs);
 
-                _transactionLog.CommitLogChanges(_stream);
-
                 foreach (var page in _pages)
                 {
                     page.Commit(_stream);
                 }
+
+                _transactionLog.CommitLogChanges(_stream);
 
                 foreach (var lockableResource in _lockableResources)
                 {

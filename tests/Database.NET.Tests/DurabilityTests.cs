@@ -1,0 +1,89 @@
+using System;
+using System.IO;
+using System.Linq;
+using Database.NET.Relational;
+using Database.NET.Relational.Attributes;
+using Xunit;
+
+namespace Database.NET.Tests.Durability
+{
+    public class Entry
+    {
+        [Key]
+        public int Id { get; set; }
+        public string Text { get; set; }
+        public byte[] Data { get; set; }
+    }
+
+    public class EntryContext : DbContext
+    {
+        public EntryContext(string path) : base(path) { }
+        public EntryContext(Stream stream) : base(stream) { }
+
+        public DbSet<Entry> Entries { get; set; }
+    }
+
+    /// <summary>A stream that stops the process (throws) at the first page write after a flush once armed.</summary>
+    public class StoppingStream : MemoryStream
+    {
+        public bool Armed { get; set; }
+        private bool _flushed;
+
+        public StoppingStream(byte[] data = null)
+        {
+            if (data != null)
+                Write(data, 0, data.Length);
+        }
+
+        public override void Flush()
+        {
+            _flushed = Armed;
+            base.Flush();
+        }
+
+        public override void Write(byte[] buffer, int offset, int count)
+        {
+            if (_flushed && count == 8192)
+                throw new IOException("stopped");
+            base.Write(buffer, offset, count);
+        }
+    }
+
+    public class DurabilityTests
+    {
+        private static void Add(EntryContext context, int from, int to, byte[] data = null)
+        {
+            for (var i = from; i <= to; i++)
+            {
+                var entry = context.Entries.CreateProxy();
+                entry.Id = i;
+                entry.Text = "entry " + i;
+                entry.Data = data;
+                context.Entries.Add(entry);
+            }
+            context.SaveChanges();
+        }
+
+        [Fact]
+        public void CommittedLogIsReplayedAtOpenWhenThePagesWereNotWritten()
+        {
+            byte[] stopped;
+            var stream = new StoppingStream();
+            using (var context = new EntryContext(stream))
+            {
+                Add(context, 1, 5);
+                stream.Armed = true;
+                Assert.Throws<IOException>(() => Add(context, 6, 6));
+                stopped = stream.ToArray();
+            }
+
+            using (var context = new EntryContext(new StoppingStream(stopped)))
+            {
+                Assert.Equal(Enumerable.Range(1, 6), context.Entries.Select(e => e.Id).OrderBy(i => i));
+                Add(context, 7, 7);
+                Assert.Equal("entry 6", context.Entries.First(e => e.Id == 6).Text);
+                Assert.Equal(7, context.Entries.Count());
+            }
+        }
+    }
+}
