@@ -85,5 +85,36 @@ namespace Database.NET.Tests.Durability
                 Assert.Equal(7, context.Entries.Count());
             }
         }
+
+        [Fact]
+        public void FreedPagesAreReusedAfterReopen()
+        {
+            using var file = new TempFile();
+            const int count = 100;
+            var data = new byte[100000];
+            new Random(1).NextBytes(data);
+            using (var context = new EntryContext(file.Path))
+                Add(context, 1, count, data);
+            var length = new FileInfo(file.Path).Length;
+            for (var round = 0; round < 2; round++)
+            {
+                using (var context = new EntryContext(file.Path))
+                {
+                    context.Entries.RemoveRange(context.Entries.ToList());
+                    context.SaveChanges();
+                }
+                using (var context = new EntryContext(file.Path))
+                    Add(context, 1, count, data);
+                Assert.InRange(new FileInfo(file.Path).Length, length, length + 8192); // + the free-list page
+            }
+
+            using (var context = new EntryContext(file.Path))
+            {
+                var entries = context.Entries.ToList();
+                Assert.Equal(count, entries.Count);
+                Assert.All(entries, e => Assert.Equal(data, e.Data));
+                Assert.All(entries, e => Assert.Equal("entry " + e.Id, e.Text));
+            }
+        }
     }
 }

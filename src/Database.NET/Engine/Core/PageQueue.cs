@@ -156,6 +156,8 @@ namespace Database.NET.Engine.Core
                     _pageManager.ReleasePage(stream, transaction, _readingPage);
 
                     _readingPage = page;
+                    _readingPagePosition = page.Position;
+                    transaction.AddChange(_queueHeaderPosition + READING_PAGE_POSITION, BitConverter.GetBytes(_readingPagePosition));
                 }
                 else
                 {
