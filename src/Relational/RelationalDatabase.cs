@@ -661,6 +661,8 @@ namespace Database.NET.Relational
             table.Entry.Temporary = false;
             _tableDetails.Update(_stream, transaction, table.PagePosition, table.EntryPosition, table.Entry);
             _tableSchemas.First(t => t.Name == oldName).Name = newName;
+            _tables.Add(newName.ToUpper(), _tables[oldName.ToUpper()]);
+            _tables.Remove(oldName.ToUpper());
         }
 
         private void LoadTables()

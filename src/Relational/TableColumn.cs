@@ -100,7 +100,7 @@ namespace Database.NET.Relational
 
             var nameBytes = Page.Read(Position + 10, this._textField.StorageSize);
             _textField.Clear(Database, nameBytes, transaction);
-            var metaBytes = Page.Read(Position + 10 + 12, this._binaryField.StorageSize);
+            var metaBytes = Page.Read(Position + 10 + this._textField.StorageSize, this._binaryField.StorageSize);
             _binaryField.Clear(Database, metaBytes, transaction);
 
 

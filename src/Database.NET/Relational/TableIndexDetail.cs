@@ -113,7 +113,7 @@ namespace Database.NET.Relational
         {
             var page = GetPage(_database.Stream, PageEntryPointer.PagePosition);
             var field = new DynamicTextField(_database.DefaultTextEncodingType);
-            var data = page.Read(PageEntryPointer.EntryPosition + base.StorageSize + 5, ((IIField)field).StorageSize);
+            var data = page.Read(PageEntryPointer.EntryPosition + base.StorageSize + 9, ((IIField)field).StorageSize);
             ((IIField)field).Clear(_database, data, transaction);
         }
 

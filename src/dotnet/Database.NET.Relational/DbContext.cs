@@ -131,6 +131,9 @@ namespace Database.NET.Relational
             using (var dbContext = (DbContext)Activator.CreateInstance (this.GetType (), outPath))
             {
                 var db = dbContext.RelationalDatabase;
+                var mt = db.CreateMigrationTransaction ();
+                db.UpdateCurrentMigration (rdb.CurrentMigration, mt);
+                mt.MigrationCommit ();
 
                 foreach (var table in tables)
                 {
