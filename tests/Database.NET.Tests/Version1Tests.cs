@@ -13,6 +13,7 @@ namespace Database.NET.Tests.Version1
         public ulong Id { get; set; }
         [Size(30), Index("IX_Title", 0, unique: true)]
         public string Title { get; set; }
+        [Index("IX_Year", 0)]
         public int Year { get; set; }
         public string Notes { get; set; }
     }
@@ -48,6 +49,7 @@ namespace Database.NET.Tests.Version1
                     .AddColumn("Title", Fields.FixedText(30))
                     .AddColumn("Year", Fields.Int32())
                     .AddIndex("IX_Title", true, new[] { new IndexColumnInfo("Title", Sorting.Ascending) })
+                    .AddIndex("IX_Year", false, new[] { new IndexColumnInfo("Year", Sorting.Ascending) })
                     .Save();
                 foreach (var (title, year) in new[] { ("Dune", 1965), ("Emma", 1815) })
                 {
@@ -86,6 +88,7 @@ namespace Database.NET.Tests.Version1
                 Assert.Null(context.Books.FirstOrDefault(b => b.Title == "Dune"));
                 Assert.Equal(1969, context.Books.First(b => b.Title == "Dune Messiah").Year);
                 Assert.Equal(FirstId + 2, context.Books.First(b => b.Title == "Ulysses").Id);
+                Assert.Equal("Ulysses", context.Books.First(b => b.Year == 1922).Title);
                 Assert.Equal(3, context.Books.Count());
             }
         }

@@ -831,6 +831,7 @@ namespace Database.NET.Relational.Compatability.Version1
                         {
                             Field = (columnInfo.Field as IIField).BaseField,
                             ColumnDetailId = columnInfo.ColumnDetailId,
+                            Oridinal = columnInfo.Ordinal,
                             TableIndexColumnDetail = indexColumnEntry.Entry,
                             Sort = indexColumnEntry.Entry.Sort
                         };
