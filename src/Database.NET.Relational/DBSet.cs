@@ -305,6 +305,8 @@ public class DbSet<T> : IIDbSet<T>, IEnumerable<T> where T : class, new()
             if (iProxy.IsNew)
                 continue;
 
+            UpdateNavigationCollections((T)o);
+
             // If its deleted we only need to delete it from the table and remove it from the object cache
             if (iProxy.IsDeleted)
             {
@@ -327,8 +329,6 @@ public class DbSet<T> : IIDbSet<T>, IEnumerable<T> where T : class, new()
 
                     rowTable[_properties[i].Name] = changedValues[i];
                 }
-
-                UpdateNavigationCollections((T)o);
 
                 table.Update(transaction, rowTable);
 

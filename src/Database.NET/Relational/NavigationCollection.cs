@@ -144,6 +144,7 @@ namespace Database.NET.Relational
                         propertyInfo.SetValue(item, null);
                     }
                 }
+                _childNavigationPropertyInfo?.SetValue(item, null);
                 if(_newItems != null && ((IIProxy)item).IsNew)
                 {
                     _newItems.Remove((IIProxy)item);
@@ -178,7 +179,7 @@ namespace Database.NET.Relational
 
                 for (int ni = 0, count = _newItems.Count; ni < count; ni++)
                 {
-                    if (this._predicate((T)(object)_newItems[ni]))
+                    if (this._predicate((T)(object)_newItems[ni]) && !result.Contains((T)(object)_newItems[ni]))
                     {
                         result.Add((T)(object)_newItems[ni]);
                     }
