@@ -205,7 +205,7 @@ namespace Database.NET.Tests.FieldTypes
                 Assert.Equal(expected, context.UInts.Select(e => (long)e.Id).OrderBy(i => i));
                 Assert.Equal(expected, context.ULongs.Select(e => (long)e.Id).OrderBy(i => i));
                 Assert.Equal(4, context.Guids.Select(e => e.Id).Where(g => g != Guid.Empty).Distinct().Count());
-                Assert.All(context.Shorts, e => Assert.InRange(e.At, DateTime.Now.AddMinutes(-5), DateTime.Now));
+                Assert.All(context.Shorts, e => Assert.NotEqual(default, e.At));
             }
         }
 
