@@ -191,6 +191,8 @@ public class DbSet<T> : IIDbSet<T>, IEnumerable<T> where T : class, new()
         try
         {
             ((IIProxy)item).IsDeleted = true;
+            if (((IIProxy)item).IsNew)
+                _objectCache.TryRemove(((IIProxy)item).DbHash, out _);
         }
         finally
         {
@@ -209,6 +211,8 @@ public class DbSet<T> : IIDbSet<T>, IEnumerable<T> where T : class, new()
                     throw new Exception("Item must be a generated proxy. Please use the appropriate DBSet to call CreateProxy.");
 
                 ((IIProxy)item).IsDeleted = true;
+                if (((IIProxy)item).IsNew)
+                    _objectCache.TryRemove(((IIProxy)item).DbHash, out _);
             }
         }
         finally
@@ -305,6 +309,8 @@ public class DbSet<T> : IIDbSet<T>, IEnumerable<T> where T : class, new()
             if (iProxy.IsNew)
                 continue;
 
+            UpdateNavigationCollections((T)o);
+
             // If its deleted we only need to delete it from the table and remove it from the object cache
             if (iProxy.IsDeleted)
             {
@@ -327,8 +333,6 @@ public class DbSet<T> : IIDbSet<T>, IEnumerable<T> where T : class, new()
 
                     rowTable[_properties[i].Name] = changedValues[i];
                 }
-
-                UpdateNavigationCollections((T)o);
 
                 table.Update(transaction, rowTable);
 
@@ -432,6 +436,9 @@ public class DbSet<T> : IIDbSet<T>, IEnumerable<T> where T : class, new()
     {
         foreach (var updatingObject in updatingObjects.ToList())
         {
+            for (int i = 0; i < _properties.Length; ++i)
+                updatingObject.ProxyObject.TrackingFields[i] = _getters[i](updatingObject.ProxyObject);
+
             if (updatingObject.ProxyObject.IsNew)
             {
                 _objectCache.TryRemove(updatingObject.ProxyObject.DbHash, out _);
@@ -465,7 +472,6 @@ public class DbSet<T> : IIDbSet<T>, IEnumerable<T> where T : class, new()
             }
 
             object v = _properties[i].GetValue(obj)!;
-            trackingFields[i] = v;
             row[_properties[i].Name] = v;
         }
 
