@@ -63,10 +63,10 @@ namespace Database.NET.Tests.SaveRules
             using var file = new TempFile();
             using (var context = Open(file))
             {
-                for (var i = 31; i <= 60; i++)
+                for (var i = 31; i <= 3000; i++)
                     Add(context, i);
                 foreach (var account in context.Accounts.AsEnumerable().Where(a => a.Number > 10 && a.Number <= 30))
-                    account.Number += 1000;
+                    account.Number += 10000;
                 var bad = Add(context, 15);
 
                 var ex = Assert.ThrowsAny<Exception>(() => context.SaveChanges());
@@ -78,40 +78,59 @@ namespace Database.NET.Tests.SaveRules
                     Assert.Empty(other.Accounts.Where(a => a.Number > 30));
                 }
 
-                bad.Number = 3000;
+                bad.Number = 50000;
                 context.SaveChanges();
-                Assert.Equal(61, context.Accounts.Count());
+                Assert.Equal(3001, context.Accounts.Count());
             }
 
             using (var context = new AccountContext(file.Path))
             {
-                Assert.Equal(61, context.Accounts.Count());
+                Assert.Equal(3001, context.Accounts.Count());
                 var numbers = context.Accounts.Select(a => a.Number).ToList();
-                Assert.Equal(20, numbers.Count(n => n > 1010 && n <= 1030));
-                Assert.Contains(3000, numbers);
-                Assert.Contains(40, numbers);
+                Assert.Equal(20, numbers.Count(n => n > 10010 && n <= 10030));
+                Assert.Contains(50000, numbers);
+                Assert.Contains(2999, numbers);
             }
         }
 
+        private static Item AddItems(ItemContext context, bool named)
+        {
+            Item item = null;
+            for (var i = 1; i <= 3000; i++)
+            {
+                item = context.Items.CreateProxy();
+                item.Id = i;
+                item.Name = named ? new string((char)('a' + i % 26), 40) : null;
+                context.Items.Add(item);
+            }
+            return item;
+        }
+
         [Fact]
-        public void DuplicatePrimaryKeyRollsBack()
+        public void DuplicatePrimaryKeyRollsBackAfterRowsWereDeleted()
         {
             using var file = new TempFile();
-            using var context = new ItemContext(file.Path);
-            Item bad = null;
-            for (var i = 1; i <= 21; i++)
+            using (var context = new ItemContext(file.Path))
             {
-                bad = context.Items.CreateProxy();
-                bad.Id = i == 21 ? 5 : i;
-                context.Items.Add(bad);
-                if (i == 20)
-                    context.SaveChanges();
+                AddItems(context, false);
+                context.SaveChanges();
+                context.Items.RemoveRange(context.Items.ToList());
+                context.SaveChanges();
+
+                var last = AddItems(context, true);
+                last.Id = 5;
+                var ex = Assert.ThrowsAny<Exception>(() => context.SaveChanges());
+                Assert.Equal("Cannot insert duplicate primary key value", ex.Message);
+                last.Id = 3000;
+                context.SaveChanges();
             }
-            var ex = Assert.ThrowsAny<Exception>(() => context.SaveChanges());
-            Assert.Equal("Cannot insert duplicate primary key value", ex.Message);
-            bad.Id = 21;
-            context.SaveChanges();
-            Assert.Equal(Enumerable.Range(1, 21), context.Items.Select(i => i.Id).OrderBy(i => i));
+
+            using (var context = new ItemContext(file.Path))
+            {
+                var items = context.Items.ToList();
+                Assert.Equal(Enumerable.Range(1, 3000), items.Select(i => i.Id).OrderBy(i => i));
+                Assert.All(items, i => Assert.Equal(new string((char)('a' + i.Id % 26), 40), i.Name));
+            }
         }
 
         [Fact]
