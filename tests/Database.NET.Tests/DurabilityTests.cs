@@ -43,7 +43,7 @@ namespace Database.NET.Tests.Durability
 
         public override void Write(byte[] buffer, int offset, int count)
         {
-            if (_flushed && count == 8192)
+            if (Armed && _flushed && count == 8192)
                 throw new IOException("stopped");
             base.Write(buffer, offset, count);
         }
@@ -84,6 +84,23 @@ namespace Database.NET.Tests.Durability
                 Assert.Equal("entry 6", context.Entries.First(e => e.Id == 6).Text);
                 Assert.Equal(7, context.Entries.Count());
             }
+        }
+
+        [Fact]
+        public void ChangesOfAStoppedCommitAreSavedByTheNextSaveChanges()
+        {
+            var stream = new StoppingStream();
+            using var context = new EntryContext(stream);
+            Add(context, 1, 5);
+            foreach (var entry in context.Entries)
+                entry.Text = "changed " + entry.Id;
+            stream.Armed = true;
+            Assert.Throws<IOException>(() => context.SaveChanges());
+            stream.Armed = false;
+            context.SaveChanges();
+
+            using (var reopened = new EntryContext(new StoppingStream(stream.ToArray())))
+                Assert.All(reopened.Entries, e => Assert.Equal("changed " + e.Id, e.Text));
         }
 
         [Fact]
