@@ -89,6 +89,15 @@ namespace Database.NET.Relational
             _tableManager.ClearValues(_page, _position, transaction);
         }
 
+        public void MarkAllChanged()
+        {
+            for (int i = 0; i < _columnChanged.Length; i++)
+            {
+                _columnChanged[i] = true;
+                _releaseRequired[i] = false;
+            }
+        }
+
         private void SetValue(int index, IIField field, object value)
         {
             if (!StructuralComparisons.StructuralEqualityComparer.Equals(_values[index], value))

@@ -103,7 +103,10 @@ namespace Database.NET.Relational
 					row.UpdateOriginalValues();
 					_rowCache.Add(row.TableKey, new WeakReference<Row>(row));
 
-					_tableIndex.Add(_stream, transaction, row.TableKey, row.TableValues);
+					// the row moves to a new entry, so every value is written there
+					row.TableValues.MarkAllChanged();
+					if (_tableIndex.Add(_stream, transaction, row.TableKey, row.TableValues) == -1)
+						throw new Exception("Cannot insert duplicate primary key value");
 
 					for (int c = 0; c < TableInfo.IndexList.Count; c++)
 						RelationalDatabase.GetTableIndexManager(TableInfo.IndexList[c].Type).Insert(TableInfo.IndexList[c], _stream, transaction, row);
@@ -164,7 +167,7 @@ namespace Database.NET.Relational
 		{
 			if (row.KeyUpdated)
 				throw new Exception("The row key has been changed. The row must be saved first.");
-			row.Clear(transaction);
+			_tableIndex.Get(_stream, row.TableKey).Clear(transaction);
 
 			// prevent cache manipulation
 			Monitor.Enter(_rowCache);
@@ -330,8 +333,8 @@ namespace Database.NET.Relational
 							rows.Add(row);
 						}
 					}
+					return;
 				}
-				return;
 			}
 
 			if (TableInfo.IndexList.Count > 0)
@@ -383,6 +386,23 @@ namespace Database.NET.Relational
 		private IEnumerable<T> GetOperationResults<T>(IndexLookup indexLookup, IIndexManager<T> indexManager, int? resultLimit)
 		{
 			IEnumerable<T> tableValues = null;
+
+			if (indexLookup.IndexInfo.Columns[indexLookup.MatchedValues - 1] is IndexColumnInfo { Sort: Sorting.Descending })
+			{
+				// a descending index holds the highest values first, so a range is read from the other end
+				if (indexLookup.Values[indexLookup.MatchedValues - 1] is object[] range && indexLookup.Type != OperationType.In)
+					indexLookup.Values[indexLookup.MatchedValues - 1] = new object[] { range[1], range[0] };
+				indexLookup.Type = indexLookup.Type switch
+				{
+					OperationType.LessThan => OperationType.GreaterThan,
+					OperationType.LessThanOrEqual => OperationType.GreaterThanOrEqual,
+					OperationType.GreaterThan => OperationType.LessThan,
+					OperationType.GreaterThanOrEqual => OperationType.LessThanOrEqual,
+					OperationType.GreaterThanAndIncluding => OperationType.GreaterThanNotIncluding,
+					OperationType.GreaterThanNotIncluding => OperationType.GreaterThanAndIncluding,
+					_ => indexLookup.Type
+				};
+			}
 
 			switch (indexLookup.Type)
 			{
@@ -440,7 +460,7 @@ namespace Database.NET.Relational
 					lookup.Type = operation.Type;
 					lookup.IndexInfo = indexInfo;
 					// loop through columns one at a time
-					for(int c = 1;c<indexInfo.Columns.Count;c++)
+					for(int c = 1;c<indexInfo.Columns.Count && lookup.Type == OperationType.Equal;c++)
 					{
 						// get the operation related to this column
 						OperationInfo opInfo = operations.FirstOrDefault(o => o.FieldName == indexInfo.Columns[c].Name);

@@ -489,6 +489,9 @@ namespace Database.NET.Relational
                 
             }
 
+            foreach (Row row in this[tableInfo.Name])
+                tableIndexManager.Insert(indexInfo, _stream, transaction, row);
+
             return null;
         }
 
@@ -751,6 +754,7 @@ namespace Database.NET.Relational
                             {
                                 Field = ((IIField)columnInfo.Field).BaseField,
                                 ColumnDetailId = columnInfo.ColumnDetailId,
+                                Oridinal = columnInfo.Ordinal,
                                 TableIndexColumnDetail = tableDetailsIndexColumnDetail.Entry,
                                 Sort = tableDetailsIndexColumnDetail.Entry.Sort
                             };

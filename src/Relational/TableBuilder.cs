@@ -107,6 +107,10 @@ namespace Database.NET.Relational
                 CreateColumn(this, tableColumn);
             }
 
+            foreach (var tableIndex in GetIndexInfos(type.GenericTypeArguments[0], _relationalDatabase))
+            {
+                AddIndex(tableIndex.Name, tableIndex.Type == IndexType.Unique, tableIndex.Columns.Select(c => new IndexColumnInfo(c.Name, c.Sort) { Oridinal = c.Oridinal }).ToArray());
+            }
         }
 
         internal class TableColumn

@@ -249,7 +249,7 @@ namespace Database.NET.Helpers
                         FieldName = lessThanOperation.FieldName
                     };
 
-                    switch(((IComparable)lessThanOperation.Value).CompareTo(greaterThanOperation.Value))
+                    switch(Math.Sign(((IComparable)lessThanOperation.Value).CompareTo(greaterThanOperation.Value)))
                     {
                         case -1: // lessThan < greaterThan
                             operation.Type = OperationType.Contradictory;
@@ -261,7 +261,7 @@ namespace Database.NET.Helpers
                             break;
                         case 1: // lessThan > greaterThan
                             operation.Type = OperationType.BetweenInclusive;
-                            operation.Value = new object[] { lessThanOperation.Value, greaterThanOperation.Value };
+                            operation.Value = new object[] { greaterThanOperation.Value, lessThanOperation.Value };
                             break;
                     }
 
@@ -283,7 +283,7 @@ namespace Database.NET.Helpers
                         FieldName = lessThanOperation.FieldName
                     };
 
-                    switch (((IComparable)lessThanOperation.Value).CompareTo(greaterThanOperation.Value))
+                    switch (Math.Sign(((IComparable)lessThanOperation.Value).CompareTo(greaterThanOperation.Value)))
                     {
                         case -1: // lessThan < greaterThan
                             operation.Type = OperationType.Contradictory;
@@ -295,7 +295,7 @@ namespace Database.NET.Helpers
                             break;
                         case 1: // lessThan > greaterThan
                             operation.Type = OperationType.BetweenExclusive;
-                            operation.Value = new object[] { lessThanOperation.Value, greaterThanOperation.Value };
+                            operation.Value = new object[] { greaterThanOperation.Value, lessThanOperation.Value };
                             break;
                     }
 
@@ -318,7 +318,7 @@ namespace Database.NET.Helpers
                         FieldName = lessThanOperation.FieldName
                     };
 
-                    switch (((IComparable)lessThanOperation.Value).CompareTo(greaterThanOperation.Value))
+                    switch (Math.Sign(((IComparable)lessThanOperation.Value).CompareTo(greaterThanOperation.Value)))
                     {
                         case -1: // lessThan < greaterThan
                             operation.Type = OperationType.Contradictory;
@@ -329,8 +329,8 @@ namespace Database.NET.Helpers
                             operation.Value = null;
                             break;
                         case 1: // lessThan > greaterThan
-                            operation.Type = OperationType.GreaterThanAndIncluding;
-                            operation.Value = new object[] { lessThanOperation.Value, greaterThanOperation.Value };
+                            operation.Type = OperationType.GreaterThanNotIncluding;
+                            operation.Value = new object[] { greaterThanOperation.Value, lessThanOperation.Value };
                             break;
                     }
 
@@ -352,7 +352,7 @@ namespace Database.NET.Helpers
                         FieldName = lessThanOperation.FieldName
                     };
 
-                    switch (((IComparable)lessThanOperation.Value).CompareTo(greaterThanOperation.Value))
+                    switch (Math.Sign(((IComparable)lessThanOperation.Value).CompareTo(greaterThanOperation.Value)))
                     {
                         case -1: // lessThan < greaterThan
                             operation.Type = OperationType.Contradictory;
@@ -363,8 +363,8 @@ namespace Database.NET.Helpers
                             operation.Value = null;
                             break;
                         case 1: // lessThan > greaterThan
-                            operation.Type = OperationType.GreaterThanNotIncluding;
-                            operation.Value = new object[] { lessThanOperation.Value, greaterThanOperation.Value };
+                            operation.Type = OperationType.GreaterThanAndIncluding;
+                            operation.Value = new object[] { greaterThanOperation.Value, lessThanOperation.Value };
                             break;
                     }
 

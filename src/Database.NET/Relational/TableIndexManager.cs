@@ -48,7 +48,9 @@ namespace Database.NET.Relational
         public void Remove(IndexInfo indexInfo, Stream stream, IITransaction transaction, Row row)
         {
             var key = (T)Activator.CreateInstance(typeof(T), new object[] { indexInfo.Columns, row });
-            ((IIndexInfo<T>)indexInfo).Index.Remove(stream, transaction, key);
+            key.MatchValues = indexInfo.Columns.Length;
+            var index = ((IIndexInfo<T>)indexInfo).Index;
+            index.Remove(stream, transaction, index.Matching(stream, key, null).First(e => e.Value.CompareTo(row.TableKey) == 0).Key);
         }
 
         public void Drop(IndexInfo indexInfo, Stream stream, IITransaction transaction)

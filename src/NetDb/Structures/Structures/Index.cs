@@ -217,7 +217,7 @@ namespace Database.NET.Engine.Structures
         {
             return ReadLock(() =>
             {
-                var results = new IndexEntry<TKey, TValue>[resultLimit == null ? Count : resultLimit.Value];
+                var results = new IndexEntry<TKey, TValue>[resultLimit == null || resultLimit > Count ? Count : resultLimit.Value];
                 var entryIndex = 0;
 
                 GetNode(stream).GetEntries(stream, results, true, ref entryIndex, resultLimit);
@@ -1160,9 +1160,6 @@ namespace Database.NET.Engine.Structures
                             value.Retrieve(node, current.Position);
 
                             list.Add(new IndexEntry<TKey, TValue>() { Key = current.Key, Value = value });
-
-                            if (result == 0)
-                                return;
                         }
                         else
                             return;
