@@ -70,7 +70,6 @@ namespace Database.NET.Relational
             {
                 throw new Exception("The stream is already open in a database");
             }
-            _openStreams.Add(stream.GetHashCode());
 
             this._stream = stream;
             stream.Position = 0;
@@ -193,6 +192,7 @@ namespace Database.NET.Relational
             }
 
             LoadTables();
+            _openStreams.Add(stream.GetHashCode());
         }
         bool IRelationalDatabase.IsNew => _isNew;
 
@@ -664,6 +664,8 @@ namespace Database.NET.Relational
             table.Entry.Temporary = false;
             _tableDetails.Update(_stream, transaction, table.PagePosition, table.EntryPosition, table.Entry);
             _tableSchemas.First(t => t.Name == oldName).Name = newName;
+            _tables.Add(newName.ToUpper(), _tables[oldName.ToUpper()]);
+            _tables.Remove(oldName.ToUpper());
         }
 
         private void LoadTables()

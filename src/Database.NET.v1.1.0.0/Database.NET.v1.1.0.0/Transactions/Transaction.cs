@@ -150,12 +150,12 @@ namespace Database.NET
 
                 _transactionLog.WriteLogs(_stream, _logs);
 
-                _transactionLog.CommitLogChanges(_stream);
-
                 foreach (var page in _pages)
                 {
                     page.Commit(_stream);
                 }
+
+                _transactionLog.CommitLogChanges(_stream);
 
                 foreach (var lockableResource in _lockableResources)
                 {
@@ -190,10 +190,12 @@ namespace Database.NET
             foreach (var page in _pages)
             {
                 page.Retrieve(_stream);
+                ((Page)page).RolledBack = true;
             }
 
             foreach (var lockableResource in _lockableResources)
             {
+                lockableResource.RoleBack(_stream);
                 lockableResource.ReleaseLock();
             }
         }
