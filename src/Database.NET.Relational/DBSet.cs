@@ -323,11 +323,10 @@ public class DbSet<T> : IIDbSet<T>, IEnumerable<T> where T : class, new()
             }
             else if (ItemHasChanged((T)o, out var changed, out var changedValues))
             {
-                var trackedValues = (object[])iProxy.TrackingFields.Clone();
                 Row row = CreateRowFromNewObject((T)o);
                 for (int i = 0; i < _properties.Length; ++i)
                     if (changed[i])
-                        row[_properties[i].Name] = trackedValues[i];
+                        row[_properties[i].Name] = iProxy.TrackingFields[i];
                 row.TableKey.CommitValues();
                 row.TableKey.CalculateHashCode();
                 var rowTable = table.Get(row.TableKey);
