@@ -319,7 +319,6 @@ public class DbSet<T> : IIDbSet<T>, IEnumerable<T> where T : class, new()
                 var rowTable = table.Get(row.TableKey);
 
                 table.Remove(transaction, rowTable);
-                _objectCache.TryRemove(iProxy.DbHash, out _);
             }
             else if (ItemHasChanged((T)o, out var changed, out var changedValues))
             {
@@ -438,6 +437,9 @@ public class DbSet<T> : IIDbSet<T>, IEnumerable<T> where T : class, new()
 
     void IIDbSet<T>.UpdateProcessedObjects(List<UpdatingObject> updatingObjects)
     {
+        foreach (var o in _objectCache.Values.Where(o => ((IIProxy)o).IsDeleted).ToList())
+            _objectCache.TryRemove(((IIProxy)o).DbHash, out _);
+
         foreach (var updatingObject in updatingObjects.ToList())
         {
             for (int i = 0; i < _properties.Length; ++i)

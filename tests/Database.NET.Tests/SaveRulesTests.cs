@@ -36,6 +36,14 @@ namespace Database.NET.Tests.SaveRules
         public DbSet<Item> Items { get; set; }
     }
 
+    public class LedgerContext : DbContext
+    {
+        public LedgerContext(string path) : base(path) { }
+
+        public DbSet<Account> Accounts { get; set; }
+        public DbSet<Item> Items { get; set; }
+    }
+
     public class SaveRulesTests
     {
         private static Account Add(AccountContext context, int number)
@@ -48,8 +56,6 @@ namespace Database.NET.Tests.SaveRules
 
         private static AccountContext Open(TempFile file)
         {
-            // the unique index is made on reopen (issue 4 owns creating it in a new file)
-            new AccountContext(file.Path).Dispose();
             var context = new AccountContext(file.Path);
             for (var i = 1; i <= 30; i++)
                 Add(context, i);
@@ -130,6 +136,48 @@ namespace Database.NET.Tests.SaveRules
                 var items = context.Items.ToList();
                 Assert.Equal(Enumerable.Range(1, 3000), items.Select(i => i.Id).OrderBy(i => i));
                 Assert.All(items, i => Assert.Equal(new string((char)('a' + i.Id % 26), 40), i.Name));
+            }
+        }
+
+        private static void AddAccounts(LedgerContext context)
+        {
+            for (var i = 1; i <= 3000; i++)
+            {
+                var account = context.Accounts.CreateProxy();
+                account.Number = i;
+                context.Accounts.Add(account);
+            }
+            context.SaveChanges();
+        }
+
+        [Fact]
+        public void FailedSaveThatFreedPagesLeavesTheFreeListAsItWas()
+        {
+            using var file = new TempFile();
+            using (var context = new LedgerContext(file.Path))
+            {
+                AddAccounts(context);
+                for (var i = 1; i <= 2; i++)
+                {
+                    var item = context.Items.CreateProxy();
+                    item.Id = i;
+                    context.Items.Add(item);
+                }
+                context.SaveChanges();
+
+                context.Accounts.RemoveRange(context.Accounts.ToList());
+                var moved = context.Items.First(i => i.Id == 2);
+                moved.Id = 1;
+                Assert.ThrowsAny<Exception>(() => context.SaveChanges());
+                moved.Id = 3;
+                context.SaveChanges();
+                AddAccounts(context);
+            }
+
+            using (var context = new LedgerContext(file.Path))
+            {
+                Assert.Equal(Enumerable.Range(1, 3000), context.Accounts.Select(a => a.Number).OrderBy(n => n));
+                Assert.Equal(new[] { 1, 3 }, context.Items.Select(i => i.Id).OrderBy(i => i));
             }
         }
 
