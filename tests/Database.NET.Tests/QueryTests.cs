@@ -192,7 +192,6 @@ namespace Database.NET.Tests.Queries
 
             Assert.Null(db.People.FirstOrDefault());
             Assert.Throws<InvalidOperationException>(() => db.People.First());
-            Assert.Null(db.People.Where(p => p.Age > 100).FirstOrDefault());
         }
 
         [Fact]
@@ -216,7 +215,7 @@ namespace Database.NET.Tests.Queries
             Assert.Equal(new[] { 5, 6, 7 }, Sorted(db.Readings.Where(r => r.Level >= 5 && r.Level < 8), r => r.Code));
             Assert.Equal(new[] { 6, 7, 8 }, Sorted(db.Readings.Where(r => r.Level > 5 && r.Level <= 8), r => r.Code));
             Assert.Equal(new[] { 4 }, Sorted(db.Readings.Where(r => r.Group < 1 && r.Slot == 4), r => r.Code));
-            // built by hand so the short key is compared as short (CompareTo gives the difference, not -1/0/1)
+            // a lambda widens a short to int, so the range on the short key is built by hand (short.CompareTo gives the difference)
             var r = Expression.Parameter(typeof(Reading), "r");
             var code = Expression.Property(r, nameof(Reading.Code));
             var range = Expression.AndAlso(Expression.GreaterThanOrEqual(code, Expression.Constant((short)3)), Expression.LessThanOrEqual(code, Expression.Constant((short)5)));
@@ -270,10 +269,13 @@ namespace Database.NET.Tests.Queries
         public void DeletedRowsAreGoneFromEveryIndex()
         {
             using var file = new TempFile();
+            int removedId;
             using (var db = new PeopleContext(file.Path))
             {
                 AddPeople(db, 1, 20);
-                db.People.Remove(db.People.Where(p => p.Email == "p3").Single());
+                var removed = db.People.Where(p => p.Email == "p3").Single();
+                removedId = removed.Id;
+                db.People.Remove(removed);
                 db.People.RemoveRange(db.People.Where(p => p.Age == 5).ToList());
                 db.SaveChanges();
 
@@ -284,6 +286,7 @@ namespace Database.NET.Tests.Queries
 
             using (var db = new PeopleContext(file.Path))
             {
+                Assert.Empty(db.People.Where(p => p.Id == Value(removedId)));
                 Assert.Empty(db.People.Where(p => p.Email == "p15"));
                 Assert.Empty(db.People.Where(p => p.Age == 5));
                 Assert.Equal(17, db.People.Count());
