@@ -666,7 +666,8 @@ public class DbSet<T> : IIDbSet<T>, IEnumerable<T> where T : class, new()
             }
 
             var dismantledFilters = ExpressionDismantler.GetOperations<T>(predicate);
-            var response = _table.GetRows(dismantledFilters.ToArray(), resultLimit);
+            // the limit applies after the predicate, which the index look-ups may not cover whole
+            var response = _table.GetRows(dismantledFilters.ToArray(), null);
 
             if (_objectCache.Count > 0 || response.Count() > 0)
             {

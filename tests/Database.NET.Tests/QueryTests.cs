@@ -164,6 +164,7 @@ namespace Database.NET.Tests.Queries
             Check(db, p => p.Id >= 3 && p.Id < 12);
             Check(db, p => p.Id >= 12 && p.Id <= 3);
             Check(db, p => p.Id == 3 || p.Id == Value(10));
+            Check(db, p => 12 >= p.Id);
             // unique index
             Check(db, p => p.Email == local);
             Check(db, p => p.Email == "none");
@@ -178,6 +179,8 @@ namespace Database.NET.Tests.Queries
             Check(db, p => p.Age > 2 && p.Age <= 5);
             Check(db, p => p.Age >= 2 && p.Age < 5);
             Check(db, p => p.Age == 4 && p.Score > 20);
+            Check(db, p => 5 < p.Age);
+            Assert.Equal(24, db.People.First(p => p.Age == 4 && p.Score > 20).Score);
             Check(db, p => p.Age == 1 || p.Email == "p2");
             // plain column
             Check(db, p => p.Score > Value(10) && p.Score <= 14);

@@ -129,9 +129,22 @@ namespace Database.NET.Helpers
                     case ExpressionType.LessThanOrEqual:
                     case ExpressionType.NotEqual:
 
-                        if (GetBinaryOperation(be.Left, be.Right, out var operation) || GetBinaryOperation(be.Right, be.Left, out operation))
+                        if (GetBinaryOperation(be.Left, be.Right, out var operation))
                         {
                             operation.Type = (OperationType)be.NodeType;
+                            operations.Add(operation);
+                        }
+                        else if (GetBinaryOperation(be.Right, be.Left, out operation))
+                        {
+                            // the value stands on the left (5 < e.Age): the operator turns round with the operands
+                            operation.Type = be.NodeType switch
+                            {
+                                ExpressionType.GreaterThan => OperationType.LessThan,
+                                ExpressionType.GreaterThanOrEqual => OperationType.LessThanOrEqual,
+                                ExpressionType.LessThan => OperationType.GreaterThan,
+                                ExpressionType.LessThanOrEqual => OperationType.GreaterThanOrEqual,
+                                _ => (OperationType)be.NodeType
+                            };
                             operations.Add(operation);
                         }
                         break;
