@@ -99,14 +99,14 @@ namespace Database.NET.Tests.SaveRules
             }
         }
 
-        private static Item AddItems(ItemContext context, bool named)
+        private static Item AddItems(ItemContext context)
         {
             Item item = null;
             for (var i = 1; i <= 3000; i++)
             {
                 item = context.Items.CreateProxy();
                 item.Id = i;
-                item.Name = named ? new string((char)('a' + i % 26), 40) : null;
+                item.Name = new string((char)('a' + i % 26), 40);
                 context.Items.Add(item);
             }
             return item;
@@ -118,12 +118,12 @@ namespace Database.NET.Tests.SaveRules
             using var file = new TempFile();
             using (var context = new ItemContext(file.Path))
             {
-                AddItems(context, false);
+                AddItems(context);
                 context.SaveChanges();
                 context.Items.RemoveRange(context.Items.ToList());
                 context.SaveChanges();
 
-                var last = AddItems(context, true);
+                var last = AddItems(context);
                 last.Id = 5;
                 var ex = Assert.ThrowsAny<Exception>(() => context.SaveChanges());
                 Assert.Equal("Cannot insert duplicate primary key value", ex.Message);

@@ -96,12 +96,6 @@ namespace Database.NET.Engine.Structures
             _heapDetails.Retrieve(stream); // sets InitialPagePosition, LastPagePosition and Count based on the details stored in the details stream
         }
 
-        public override void RoleBack(Stream stream)
-        {
-            _heapDetails.Retrieve(stream);
-            _openPages.Clear();
-        }
-
         public void Create(Stream stream,IPageManager pageManager,Transaction transaction,HeapDetails heapDetails)
         {
             Initialize(stream,pageManager,heapDetails);

@@ -159,7 +159,6 @@ namespace Database.NET.Engine.Structures
         public override void RoleBack(Stream stream)
         {
             _blobDetails.Retrieve(stream);
-            _previousPage = null;
         }
 
         private void AllocateInitialEntryPage(
