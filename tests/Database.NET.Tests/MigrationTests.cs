@@ -106,14 +106,13 @@ namespace Database.NET.Tests.Migrations
             }),
         };
 
-        private static void CreateV1(string path, int members, int customers, int pad = 200)
+        private static void CreateV1(string path, int members, int customers)
         {
-            using (new ClubV1(path)) { }
             using var context = new ClubV1(path);
             for (int i = 0; i < members; i++)
             {
                 var member = context.Members.CreateProxy();
-                member.Name = "member" + i + new string('m', pad);
+                member.Name = "member" + i + new string('m', 200);
                 context.Members.Add(member);
             }
             for (int i = 0; i < customers; i++)
@@ -216,7 +215,7 @@ namespace Database.NET.Tests.Migrations
         {
             using var file = new TempFile();
             using var copy = new TempFile();
-            CreateV1(file.Path, 300, 0, 0);
+            CreateV1(file.Path, 300, 0);
 
             var log = new List<int>();
             var migrations = Migrations(log);
