@@ -100,7 +100,7 @@ namespace Database.NET.Tests.Durability
             context.SaveChanges();
 
             using (var reopened = new EntryContext(new StoppingStream(stream.ToArray())))
-                Assert.All(reopened.Entries, e => Assert.Equal("changed " + e.Id, e.Text));
+                Assert.Equal(5, reopened.Entries.Count(e => e.Text == "changed " + e.Id));
         }
 
         [Fact]

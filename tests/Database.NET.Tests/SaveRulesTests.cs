@@ -54,7 +54,7 @@ namespace Database.NET.Tests.SaveRules
             return account;
         }
 
-        private static AccountContext Open(TempFile file)
+        private static AccountContext CreateWith30Accounts(TempFile file)
         {
             var context = new AccountContext(file.Path);
             for (var i = 1; i <= 30; i++)
@@ -67,7 +67,7 @@ namespace Database.NET.Tests.SaveRules
         public void DuplicateUniqueKeyRollsBackAndTheContextSavesTheCorrectedObjects()
         {
             using var file = new TempFile();
-            using (var context = Open(file))
+            using (var context = CreateWith30Accounts(file))
             {
                 for (var i = 31; i <= 3000; i++)
                     Add(context, i);
@@ -168,7 +168,7 @@ namespace Database.NET.Tests.SaveRules
                 context.Accounts.RemoveRange(context.Accounts.ToList());
                 var moved = context.Items.First(i => i.Id == 2);
                 moved.Id = 1;
-                Assert.ThrowsAny<Exception>(() => context.SaveChanges());
+                Assert.Equal("Cannot insert duplicate primary key value", Assert.ThrowsAny<Exception>(() => context.SaveChanges()).Message);
                 moved.Id = 3;
                 context.SaveChanges();
                 AddAccounts(context);
@@ -185,7 +185,7 @@ namespace Database.NET.Tests.SaveRules
         public void RemovingAnUnsavedObjectDoesNotInsertIt()
         {
             using var file = new TempFile();
-            using (var context = Open(file))
+            using (var context = CreateWith30Accounts(file))
             {
                 var gone = Add(context, 40);
                 var goneToo = Add(context, 41);
