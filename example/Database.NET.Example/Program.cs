@@ -40,12 +40,14 @@ namespace Database.NET.Example
 
             using (var db = new ShopContext(path))
             {
+                // the emails are unique, so each run on the same file numbers its own
+                var run = db.Customers.Count() / 2 + 1;
                 var ada = db.Customers.CreateProxy();
-                ada.Email = "ada@example.com";
+                ada.Email = $"ada{run}@example.com";
                 ada.Name = "Ada";
                 db.Customers.Add(ada);
                 var alan = db.Customers.CreateProxy();
-                alan.Email = "alan@example.com";
+                alan.Email = $"alan{run}@example.com";
                 alan.Name = "Alan";
                 db.Customers.Add(alan);
 
@@ -67,15 +69,16 @@ namespace Database.NET.Example
                 Console.WriteLine($"Saved orders: {Show(first)}; {Show(second)}; {Show(third)}");
 
                 Console.WriteLine($"First by key Id == {alan.Id}: {Show(db.Customers.First(c => c.Id == alan.Id))}");
-                Console.WriteLine($"First by unique index Email: {Show(db.Customers.First(c => c.Email == "ada@example.com"))}");
+                Console.WriteLine($"First by unique index Email: {Show(db.Customers.First(c => c.Email == ada.Email))}");
                 Console.WriteLine($"Where by index CustomerId == {ada.Id}: {string.Join("; ", db.Orders.Where(o => o.CustomerId == ada.Id).Select(Show))}");
                 Console.WriteLine($"Where by plain column Total > 10: {string.Join("; ", db.Orders.Where(o => o.Total > 10m).Select(Show))}");
                 Console.WriteLine($"Navigation: order {third.Id} belongs to {db.Orders.First(o => o.Id == third.Id).Customer?.Name}");
 
-                var update = db.Customers.First(c => c.Email == "alan@example.com");
-                update.Email = "turing@example.com";
+                var oldEmail = alan.Email;
+                var update = db.Customers.First(c => c.Email == oldEmail);
+                update.Email = $"turing{run}@example.com";
                 db.SaveChanges();
-                Console.WriteLine($"Updated Email: by new value {Show(db.Customers.FirstOrDefault(c => c.Email == "turing@example.com"))}, by old value {Show(db.Customers.FirstOrDefault(c => c.Email == "alan@example.com"))}");
+                Console.WriteLine($"Updated Email: by new value {Show(db.Customers.FirstOrDefault(c => c.Email == update.Email))}, by old value {Show(db.Customers.FirstOrDefault(c => c.Email == oldEmail))}");
 
                 db.Orders.Remove(db.Orders.First(o => o.Id == first.Id));
                 db.SaveChanges();
