@@ -513,7 +513,8 @@ public class DbSet<T> : IIDbSet<T>, IEnumerable<T> where T : class, new()
                     continue;
 
                 _properties[i].SetValue(iObj, row[_properties[i].Name]);
-                trackingFields[i] = value!;
+                // tracked as the property reads it (an enum, not its stored number), as ItemHasChanged compares it
+                trackingFields[i] = _getters[i](iObj);
             }
 
             _objectCache.TryAdd(hash, iObj);

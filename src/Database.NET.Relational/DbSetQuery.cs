@@ -10,7 +10,6 @@ public class DbSetQuery<T> : IEnumerable<T> where T : class, new()
 {
     private DbSet<T> _dbSet;
     private Expression<Func<T, bool>> _predicate = null!;
-    private int? _resultLimit;
 
     internal DbSetQuery(DbSet<T> dbSet)
     {
@@ -23,38 +22,34 @@ public class DbSetQuery<T> : IEnumerable<T> where T : class, new()
         _predicate = predicate;
     }
 
-    private IEnumerable<T> GetObjects()
+    // the limit is handed to each call, so a First() leaves the query whole for the next enumeration
+    private IEnumerable<T> GetObjects(int? resultLimit = null)
     {
         if (_predicate == null)
-            return _dbSet.All(_resultLimit);
+            return _dbSet.All(resultLimit);
         else
-            return _dbSet.Where(_predicate, null, _resultLimit);
+            return _dbSet.Where(_predicate, null, resultLimit);
     }
 
     public T First()
     {
-        _resultLimit = 1;
-        return GetObjects().First();
+        return GetObjects(1).First();
     }
 
+    // the predicate applies on top of the query's own
     public T First(Expression<Func<T, bool>> predicate)
     {
-        _predicate = predicate;
-        _resultLimit = 1;
-        return GetObjects().First();
+        return GetObjects().First(predicate.Compile());
     }
 
     public T FirstOrDefault()
     {
-        _resultLimit = 1;
-        return GetObjects().FirstOrDefault()!;
+        return GetObjects(1).FirstOrDefault()!;
     }
 
     public T FirstOrDefault(Expression<Func<T, bool>> predicate)
     {
-        _predicate = predicate;
-        _resultLimit = 1;
-        return GetObjects().FirstOrDefault()!;
+        return GetObjects().FirstOrDefault(predicate.Compile())!;
     }
 
     public IEnumerator<T> GetEnumerator()

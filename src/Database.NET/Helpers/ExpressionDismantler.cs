@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
@@ -181,7 +182,7 @@ namespace Database.NET.Helpers
                 }
                 else if (expression is UnaryExpression ue)
                 {
-                    if (expression.NodeType == ExpressionType.Not)
+                    if (expression.NodeType == ExpressionType.Not && ue.Operand is MemberExpression)
                     {
                         var memberInfo = ((MemberExpression)ue.Operand).Member;
                         operations.Add(new OperationInfo
@@ -207,38 +208,33 @@ namespace Database.NET.Helpers
                     if (methodExpression.Method.Name == "Contains" || methodExpression.Method.Name == "Any")
                     {
                         object value;
+                        // a static Contains (Enumerable, MemoryExtensions) takes the collection first, an instance one (List<T>) is called on it
+                        var collection = methodExpression.Method.IsStatic ? methodExpression.Arguments[0] : methodExpression.Object;
 
-                        if (methodExpression.NodeType == ExpressionType.Call)
+                        // C# 14 hands an array to MemoryExtensions.Contains through an implicit conversion to a span
+                        if (collection is MethodCallExpression { Method.Name: "op_Implicit" } conversion)
+                            collection = conversion.Arguments[0];
+
+                        if (collection is not MemberExpression { Expression: ConstantExpression, Member: FieldInfo })
                         {
-                            var lambda = Expression.Lambda(methodExpression.Arguments[0]);
+                            var lambda = Expression.Lambda(collection);
                             value = lambda.Compile().DynamicInvoke();
                         }
                         else
                         {
-                            ConstantExpression collectionExpression;
-                            MemberInfo valueMemberInfo;
-
-                            if (methodExpression.Method.IsStatic)
-                            {
-                                var argMemberExpression = (MemberExpression)methodExpression.Arguments[0];
-                                collectionExpression = (ConstantExpression)argMemberExpression.Expression;
-                                valueMemberInfo = argMemberExpression.Member;
-                            }
-                            else
-                            {
-                                var memberExpresion = (MemberExpression)methodExpression.Object;
-                                collectionExpression = (ConstantExpression)memberExpresion.Expression;
-                                valueMemberInfo = memberExpresion.Member;
-                            }
+                            var memberExpresion = (MemberExpression)collection;
+                            var collectionExpression = (ConstantExpression)memberExpresion.Expression;
+                            MemberInfo valueMemberInfo = memberExpresion.Member;
 
                             value = ((FieldInfo)valueMemberInfo).GetValue(collectionExpression.Value);
                         }
 
                         var newOperation = new OperationInfo
                         {
-                            Value = value,
+                            // the look-ups take the values as object[], whatever the collection's element type
+                            Value = ((IEnumerable)value).Cast<object>().ToArray(),
                             Type = negate ? OperationType.NotIn : OperationType.In,
-                            FieldName = ((MemberExpression)methodExpression.Arguments[1]).Member.Name
+                            FieldName = ((MemberExpression)methodExpression.Arguments[methodExpression.Method.IsStatic ? 1 : 0]).Member.Name
                         };
 
                         operations.Add(newOperation);
