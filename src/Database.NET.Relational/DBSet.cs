@@ -512,7 +512,7 @@ public class DbSet<T> : IIDbSet<T>, IEnumerable<T> where T : class, new()
                 if (!row.TryGet(_properties[i].Name, out var value))
                     continue;
 
-                _properties[i].SetValue(iObj, row[_properties[i].Name]);
+                _properties[i].SetValue(iObj, value);
                 // tracked as the property reads it (an enum, not its stored number), as ItemHasChanged compares it
                 trackingFields[i] = _getters[i](iObj);
             }

@@ -215,18 +215,15 @@ namespace Database.NET.Helpers
                         if (collection is MethodCallExpression { Method.Name: "op_Implicit" } conversion)
                             collection = conversion.Arguments[0];
 
-                        if (collection is not MemberExpression { Expression: ConstantExpression, Member: FieldInfo })
+                        // a captured local is read from its closure's field; any other collection is evaluated
+                        if (collection is MemberExpression { Expression: ConstantExpression collectionExpression, Member: FieldInfo valueMemberInfo })
                         {
-                            var lambda = Expression.Lambda(collection);
-                            value = lambda.Compile().DynamicInvoke();
+                            value = valueMemberInfo.GetValue(collectionExpression.Value);
                         }
                         else
                         {
-                            var memberExpresion = (MemberExpression)collection;
-                            var collectionExpression = (ConstantExpression)memberExpresion.Expression;
-                            MemberInfo valueMemberInfo = memberExpresion.Member;
-
-                            value = ((FieldInfo)valueMemberInfo).GetValue(collectionExpression.Value);
+                            var lambda = Expression.Lambda(collection);
+                            value = lambda.Compile().DynamicInvoke();
                         }
 
                         var newOperation = new OperationInfo
