@@ -420,7 +420,11 @@ namespace Database.NET.Tests.Queries
                     Assert.Equal(person.Id, db.People.Where(p => p.Email == "p" + person.Score).Single().Id);
                 }
                 Assert.Equal(count / 10, db.People.Where(p => p.Age == 7).Count());
-                Assert.Equal(Enumerable.Range(1000, 1001), Sorted(db.People.Where(p => p.Id >= 1000 && p.Id <= 2000), p => p.Id));
+                // ranges over several leaves come back in key order, so First is the lowest key
+                Assert.Equal(Enumerable.Range(1000, 1001), db.People.Where(p => p.Id >= 1000 && p.Id <= 2000).Select(p => p.Id));
+                Assert.Equal(Enumerable.Range(1001, 999), db.People.Where(p => p.Id > 1000 && p.Id < 2000).Select(p => p.Id));
+                Assert.Equal(1001, db.People.First(p => p.Id > 1000 && p.Id <= 2000).Id);
+                Assert.Equal(1000, db.People.First(p => p.Id >= 1000 && p.Id < 2000).Id);
                 AddPeople(db, count + 1, count + 1);
             }
 

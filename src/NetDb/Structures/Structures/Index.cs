@@ -745,10 +745,7 @@ namespace Database.NET.Engine.Structures
 
                     value.Retrieve(node, current.Position);
 
-                    if (initialNode)
-                        list.Add(new IndexEntry<TKey, TValue>() { Key = current.Key, Value = value });
-                    else
-                        list.Insert(i, new IndexEntry<TKey, TValue>() { Key = current.Key, Value = value });
+                    list.Add(new IndexEntry<TKey, TValue>() { Key = current.Key, Value = value });
                 }
 
                 if (initialNode)
@@ -789,10 +786,7 @@ namespace Database.NET.Engine.Structures
 
                     value.Retrieve(node, current.Position);
 
-                    if (initialNode)
-                        list.Add(new IndexEntry<TKey, TValue>() { Key = current.Key, Value = value });
-                    else
-                        list.Insert(i, new IndexEntry<TKey, TValue>() { Key = current.Key, Value = value });
+                    list.Add(new IndexEntry<TKey, TValue>() { Key = current.Key, Value = value });
                 }
 
                 if (initialNode)
