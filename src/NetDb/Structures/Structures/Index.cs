@@ -692,7 +692,7 @@ namespace Database.NET.Engine.Structures
                             n.Initialize(Index, null);
                         });
 
-                        GetAllEntries(stream, nextNode, list, false);
+                        GetEntriesGreaterThan(stream, nextNode, list, keyPointer, false, resultLimit);
 
                         nextNodePosition = nextNode.ReadLong(NEXT_NODE_POSITION);
                     }
@@ -725,7 +725,7 @@ namespace Database.NET.Engine.Structures
                             n.Initialize(Index, null);
                         });
 
-                        GetAllEntries(stream, nextNode, list, false);
+                        GetEntriesGreaterThanOrEqualTo(stream, nextNode, list, keyPointer, false, resultLimit);
 
                         nextNodePosition = nextNode.ReadLong(NEXT_NODE_POSITION);
                     }
@@ -1104,7 +1104,7 @@ namespace Database.NET.Engine.Structures
                 {
                     if (!resultLimit.HasValue || list.Count < resultLimit.Value)
                     {
-                        for (var i = initialPos; i < node.Keys.Count; i++)
+                        for (var i = initialPos; i < node.Keys.Count && (!resultLimit.HasValue || list.Count < resultLimit.Value); i++)
                         {
                             var current = node.Keys[i];
                             if (current.CompareTo(keyPointer2) < 0)
