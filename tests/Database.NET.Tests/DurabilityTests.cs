@@ -23,6 +23,39 @@ namespace Database.NET.Tests.Durability
         public DbSet<Entry> Entries { get; set; }
     }
 
+    /// <summary>A table of 41 columns; its subclasses are tables of the same columns.</summary>
+    public class Wide
+    {
+        [Key]
+        public int Id { get; set; }
+        public int C0 { get; set; } public int C1 { get; set; } public int C2 { get; set; } public int C3 { get; set; } public int C4 { get; set; }
+        public int C5 { get; set; } public int C6 { get; set; } public int C7 { get; set; } public int C8 { get; set; } public int C9 { get; set; }
+        public int C10 { get; set; } public int C11 { get; set; } public int C12 { get; set; } public int C13 { get; set; } public int C14 { get; set; }
+        public int C15 { get; set; } public int C16 { get; set; } public int C17 { get; set; } public int C18 { get; set; } public int C19 { get; set; }
+        public int C20 { get; set; } public int C21 { get; set; } public int C22 { get; set; } public int C23 { get; set; } public int C24 { get; set; }
+        public int C25 { get; set; } public int C26 { get; set; } public int C27 { get; set; } public int C28 { get; set; } public int C29 { get; set; }
+        public int C30 { get; set; } public int C31 { get; set; } public int C32 { get; set; } public int C33 { get; set; } public int C34 { get; set; }
+        public int C35 { get; set; } public int C36 { get; set; } public int C37 { get; set; } public int C38 { get; set; } public int C39 { get; set; }
+    }
+
+    public class Wide1 : Wide { }
+    public class Wide2 : Wide { }
+    public class Wide3 : Wide { }
+    public class Wide4 : Wide { }
+
+    /// <summary>The entries and five tables of 41 columns, more column details than one page holds.</summary>
+    public class WideEntryContext : DbContext
+    {
+        public WideEntryContext(string path) : base(path) { }
+
+        public DbSet<Entry> Entries { get; set; }
+        public DbSet<Wide> Wide { get; set; }
+        public DbSet<Wide1> Wide1 { get; set; }
+        public DbSet<Wide2> Wide2 { get; set; }
+        public DbSet<Wide3> Wide3 { get; set; }
+        public DbSet<Wide4> Wide4 { get; set; }
+    }
+
     /// <summary>A stream that stops the process (throws) at the first page write after a flush once armed.</summary>
     public class StoppingStream : MemoryStream
     {
@@ -131,7 +164,21 @@ namespace Database.NET.Tests.Durability
                 Assert.Equal(count, entries.Count);
                 Assert.All(entries, e => Assert.Equal(data, e.Data));
                 Assert.All(entries, e => Assert.Equal("entry " + e.Id, e.Text));
+                context.Entries.RemoveRange(entries);
+                context.SaveChanges();
             }
+
+            // the new tables' column details need a second page, which a freed page serves
+            using (var context = new WideEntryContext(file.Path))
+            {
+                var wide = context.Wide4.CreateProxy();
+                wide.Id = 1;
+                wide.C39 = 39;
+                context.Wide4.Add(wide);
+                context.SaveChanges();
+            }
+            using (var context = new WideEntryContext(file.Path))
+                Assert.Equal(39, context.Wide4.Single().C39);
         }
     }
 }
