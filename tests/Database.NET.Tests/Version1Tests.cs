@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using Database.NET.Relational;
 using Database.NET.Relational.Attributes;
+using Database.NET.Tests.Durability;
 using Xunit;
 using Version1Database = Database.NET.Relational.Compatability.Version1.RelationalDatabase;
 
@@ -25,6 +26,19 @@ namespace Database.NET.Tests.Version1
         public DbSet<Book> Books { get; set; }
     }
 
+    /// <summary>The books and five tables of 41 columns, more column details than one page holds.</summary>
+    public class WideLibraryContext : DbContext
+    {
+        public WideLibraryContext(string path) : base(path) { }
+
+        public DbSet<Book> Books { get; set; }
+        public DbSet<Wide> Wide { get; set; }
+        public DbSet<Wide1> Wide1 { get; set; }
+        public DbSet<Wide2> Wide2 { get; set; }
+        public DbSet<Wide3> Wide3 { get; set; }
+        public DbSet<Wide4> Wide4 { get; set; }
+    }
+
     public class Version1Tests
     {
         const ulong FirstId = 5_000_000_000;
@@ -40,6 +54,9 @@ namespace Database.NET.Tests.Version1
         public void Version1FileOpensThroughAContextAndStaysVersion1()
         {
             using var file = new TempFile();
+            // a current file (other page size) open in the same process
+            using var current = new TempFile();
+            using var currentContext = new LibraryContext(current.Path);
             using (var stream = new FileStream(file.Path, FileMode.CreateNew))
             {
                 var database = new Version1Database(stream);
@@ -91,6 +108,22 @@ namespace Database.NET.Tests.Version1
                 Assert.Equal("Ulysses", context.Books.First(b => b.Year == 1922).Title);
                 Assert.Equal(3, context.Books.Count());
             }
+
+            // new tables' column details fill the version-1 page and go on to a second one
+            using (var context = new WideLibraryContext(file.Path))
+            {
+                var wide = context.Wide4.CreateProxy();
+                wide.Id = 1;
+                wide.C39 = 39;
+                context.Wide4.Add(wide);
+                context.SaveChanges();
+            }
+            using (var context = new WideLibraryContext(file.Path))
+            {
+                Assert.Equal(39, context.Wide4.Single().C39);
+                Assert.Equal(3, context.Books.Count());
+            }
+            Assert.Equal(1, FormatVersion(file.Path));
         }
     }
 }

@@ -38,10 +38,10 @@ namespace Database.NET.Engine.Structures
         // used to manage memory and disk paging operations
         private IPageManager _pageManager;
 
-        private static int _entryStorageSize =-1;
+        private int _entryStorageSize =-1;
 
-        private static int _maxEntriesPerPage;
-        private static int _indexArraySize;
+        private int _maxEntriesPerPage;
+        private int _indexArraySize;
 
         // contains high level information about the structure stored in the .details file along with the data portion of the .db file
         private HeapDetails _heapDetails;
@@ -314,17 +314,17 @@ namespace Database.NET.Engine.Structures
                 Count = this.ReadShort(HEAP_ENTRY_COUNT_POSITION);
                 PreviousEntryPagePosition = this.ReadLong(HEAP_PREVIOUS_ENTRY_PAGE_POSITION);
                 NextEntryPagePosition = this.ReadLong(HEAP_NEXT_ENTRY_PAGE_POSITION);
-                _entryIndexArray = new byte[_indexArraySize];
-                for(int i = 0;i < _indexArraySize;i++)
+                _entryIndexArray = new byte[_heap._indexArraySize];
+                for(int i = 0;i < _heap._indexArraySize;i++)
                 {
-                    _entryIndexArray[i] = this.ReadByte(((IIPage)this).Size - (_indexArraySize - i));
+                    _entryIndexArray[i] = this.ReadByte(((IIPage)this).Size - (_heap._indexArraySize - i));
                 }
                 this.UpdateOpenPageStatus();
             }
 
             private void UpdateOpenPageStatus()
             {
-                if(_maxEntriesPerPage > Count)
+                if(_heap._maxEntriesPerPage > Count)
                 {
                     _heap.AddOpenPage(this);
                 }
@@ -340,14 +340,14 @@ namespace Database.NET.Engine.Structures
                 int i = 0;
                 int j = 0;
                 byte updateByte = 0;
-                for(i = 0;i < _indexArraySize;i++)
+                for(i = 0;i < _heap._indexArraySize;i++)
                 {
                     for(j = 0;j < 8;j++)
                     {
                         if(((_entryIndexArray[i] >> j) & 1) == 0)
                         {
                             updateByte = _entryIndexArray[i];
-                            entrySlotPosition = Heap<TEntry>.HEAP_PAGE_HEADER_SIZE + (((i * 8) + j) * _entryStorageSize);
+                            entrySlotPosition = Heap<TEntry>.HEAP_PAGE_HEADER_SIZE + (((i * 8) + j) * _heap._entryStorageSize);
                             break;
                         }
                     }
@@ -360,7 +360,7 @@ namespace Database.NET.Engine.Structures
                 entry.Store(this,entrySlotPosition,transaction);
                 updateByte |= Convert.ToByte(1 << j); // flip bit within index array to enabled
                 _entryIndexArray[i] = updateByte;
-                this.Write(((IIPage)this).Size - (_indexArraySize - i),updateByte,transaction);
+                this.Write(((IIPage)this).Size - (_heap._indexArraySize - i),updateByte,transaction);
 
                 Count++;
                 this.Write(Heap<TEntry>.HEAP_ENTRY_COUNT_POSITION,Count,transaction);
@@ -372,7 +372,7 @@ namespace Database.NET.Engine.Structures
 
             public bool DeleteEntry(Stream stream,Transaction transaction,short entryPosition)
             {
-                int slotIndex = (entryPosition - Heap<TEntry>.HEAP_PAGE_HEADER_SIZE) / _entryStorageSize; // calculate slot index (from entry position)
+                int slotIndex = (entryPosition - Heap<TEntry>.HEAP_PAGE_HEADER_SIZE) / _heap._entryStorageSize; // calculate slot index (from entry position)
                 int indexArrayPosition = slotIndex / 8; // calculate which byte of the index array contains the slot index bit (divide by 8 since a byte contains 8 bits)
                 var updateByte = _entryIndexArray[indexArrayPosition];
                 int index = slotIndex % 8; // find the bit within the index array
@@ -381,7 +381,7 @@ namespace Database.NET.Engine.Structures
                 {
                     updateByte ^= Convert.ToByte(1 << index); // xor operation against 1 bit will flip that bit
                     _entryIndexArray[indexArrayPosition] = updateByte;
-                    this.Write(((IIPage)this).Size - (_indexArraySize - indexArrayPosition),updateByte,transaction);
+                    this.Write(((IIPage)this).Size - (_heap._indexArraySize - indexArrayPosition),updateByte,transaction);
                     Count--; // subtract from entry count
                     this.Write(Heap<TEntry>.HEAP_ENTRY_COUNT_POSITION,Count,transaction);
                     this.UpdateOpenPageStatus();
@@ -405,7 +405,7 @@ namespace Database.NET.Engine.Structures
                     {
                         var entry = new TEntry();
                         _heap._entryInit?.Invoke(entry);
-                        var position = Heap<TEntry>.HEAP_PAGE_HEADER_SIZE + (slotIndex * _entryStorageSize);
+                        var position = Heap<TEntry>.HEAP_PAGE_HEADER_SIZE + (slotIndex * _heap._entryStorageSize);
                         entry.Retrieve(this,position);
                         if(predicate(entry))
                         {
@@ -427,7 +427,7 @@ namespace Database.NET.Engine.Structures
                     {
                         var entry = new TEntry();
                         _heap._entryInit?.Invoke(entry);
-                        var position = Heap<TEntry>.HEAP_PAGE_HEADER_SIZE + (slotIndex * _entryStorageSize);
+                        var position = Heap<TEntry>.HEAP_PAGE_HEADER_SIZE + (slotIndex * _heap._entryStorageSize);
                         entry.Retrieve(this,position);
                         entries.Add(new EntryInfo<TEntry>(Position,Convert.ToInt16(position),entry));
                         matchCount++;
@@ -446,7 +446,7 @@ namespace Database.NET.Engine.Structures
                     {
                         var entry = new TEntry();
                         _heap._entryInit?.Invoke(entry);
-                        var position = Heap<TEntry>.HEAP_PAGE_HEADER_SIZE + (slotIndex * _entryStorageSize);
+                        var position = Heap<TEntry>.HEAP_PAGE_HEADER_SIZE + (slotIndex * _heap._entryStorageSize);
                         entry.Retrieve(this,position);
                         if(predicate(entry))
                         {
@@ -466,14 +466,14 @@ namespace Database.NET.Engine.Structures
             public bool GetEntriesWhileFromBottom(IList<EntryInfo<TEntry>> entries,Func<TEntry,bool> predicate)
             {
                 int matchCount = 0;
-                short slotIndex = Convert.ToInt16(_maxEntriesPerPage - 1);
+                short slotIndex = Convert.ToInt16(_heap._maxEntriesPerPage - 1);
                 while(matchCount < Count)
                 {
                     if(((_entryIndexArray[slotIndex / 8] >> (slotIndex % 8)) & 1) != 0)
                     {
                         var entry = new TEntry();
                         _heap._entryInit?.Invoke(entry);
-                        var position = Heap<TEntry>.HEAP_PAGE_HEADER_SIZE + (slotIndex * _entryStorageSize);
+                        var position = Heap<TEntry>.HEAP_PAGE_HEADER_SIZE + (slotIndex * _heap._entryStorageSize);
                         entry.Retrieve(this,position);
                         if(predicate(entry))
                         {
