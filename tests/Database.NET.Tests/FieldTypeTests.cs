@@ -235,5 +235,24 @@ namespace Database.NET.Tests.FieldTypes
                 Assert.Equal(new[] { expected, expectedShort, expected }, new[] { greeting.Fixed, greeting.Short, greeting.Dynamic });
             }
         }
+
+        [Theory]
+        [InlineData(TextEncodingType.UTF8, "abcd\ud834\udd1e", "abcd")]
+        [InlineData(TextEncodingType.UTF7, "h\u00e9\u00e9\u00e9\u00e9", "h\u00e9")]
+        public void FixedTextIsCutToItsSizeOnWholeCharacters(TextEncodingType encoding, string text, string expected)
+        {
+            using var file = new TempFile();
+            using (var context = new EncodingContext(file.Path, encoding))
+            {
+                var greeting = context.Greetings.CreateProxy();
+                greeting.Id = 1;
+                greeting.Short = text;
+                context.Greetings.Add(greeting);
+                context.SaveChanges();
+            }
+
+            using (var context = new EncodingContext(file.Path, encoding))
+                Assert.Equal(expected, context.Greetings.Single().Short);
+        }
     }
 }

@@ -70,8 +70,8 @@ namespace Database.NET.Relational.ColumnFields
             while (maxStrSize >= 0
                 && strByteSize > maxArraySize)
             {
-                strByteSize -= encoding.GetByteCount(text.Substring(maxStrSize - 1, 1));
-                maxStrSize--;
+                maxStrSize -= maxStrSize > 1 && char.IsSurrogatePair(text[maxStrSize - 2], text[maxStrSize - 1]) ? 2 : 1;
+                strByteSize = encoding.GetByteCount(text.Substring(0, maxStrSize));
             }
 
             return encoding.GetBytes(text.Substring(0, maxStrSize));
