@@ -443,9 +443,9 @@ namespace Database.NET.Relational
             }
 
             List<Row> rows = new List<Row>();
-            for (int i = 0; i < inValues.Length; i++)
+            for (int i = 0; i < inValues.Length && (resultLimit == null || rows.Count < resultLimit); i++)
             {
-                foreach (var value in ((TableInfo)indexInfo).Index.Matching(stream, keys[i], resultLimit))
+                foreach (var value in ((TableInfo)indexInfo).Index.Matching(stream, keys[i], resultLimit - rows.Count))
                 {
                     rows.Add(new Row(value.Key, value.Value, false));
                 }

@@ -9,7 +9,7 @@ namespace Database.NET.Relational
         {
             for (int i = 0; i < columns.Count; i++)
             {
-                if (columns[i].Name.ToUpper() == name.ToUpper())
+                if (columns[i].Name.ToUpperInvariant() == name.ToUpperInvariant())
                 {
                     return i;
                 }

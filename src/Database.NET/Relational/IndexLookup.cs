@@ -14,7 +14,7 @@ namespace Database.NET.Relational
         {
             if (Type == other.Type)
             {
-                if (Values.Length - MatchedValues < other.MatchedValues - other.Values.Length)
+                if (Values.Length - MatchedValues < other.Values.Length - other.MatchedValues)
                 {
                     return -1;
                 }

@@ -85,7 +85,7 @@ namespace Database.NET.Relational
         {
             var key = (T)Activator.CreateInstance(typeof(T), new object[] { indexInfo.Columns, indexLookup.Values, indexLookup.MatchedValues });
             key.MatchValues = indexLookup.MatchedValues;
-            return ((IIndexInfo<T>)indexInfo).Index.GetEntriesGreaterThan(stream, key, null).Select(d => d.Value);
+            return ((IIndexInfo<T>)indexInfo).Index.GetEntriesGreaterThan(stream, key, resultLimit).Select(d => d.Value);
         }
 
 
@@ -150,9 +150,9 @@ namespace Database.NET.Relational
                 keys[i] = (T)Activator.CreateInstance(typeof(T), new object[] { indexInfo.Columns, values, indexLookup.MatchedValues });
             }
             var list = new List<TableKey>();
-            for (var i = 0; i < inValues.Length; i++)
+            for (var i = 0; i < inValues.Length && (resultLimit == null || list.Count < resultLimit); i++)
             {
-                foreach (var entry in ((IIndexInfo<T>)indexInfo).Index.Matching(stream, keys[i], resultLimit))
+                foreach (var entry in ((IIndexInfo<T>)indexInfo).Index.Matching(stream, keys[i], resultLimit - list.Count))
                     list.Add(entry.Value);
             }
             return list;
