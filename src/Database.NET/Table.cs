@@ -67,11 +67,11 @@ namespace Database.NET.Relational
 					throw new Exception("This row is already added to the table");
 
 				row.UpdateOriginalValues();
-				foreach (IndexInfo indexInfo in TableInfo.Indexes)
-					RelationalDatabase.GetTableIndexManager(indexInfo.Type).Insert(indexInfo, _stream, transaction, row);
-
 				if (_tableIndex.Add(_stream, transaction, row.TableKey, row.TableValues) == -1)
 					throw new Exception("Cannot insert duplicate primary key value");
+
+				foreach (IndexInfo indexInfo in TableInfo.Indexes)
+					RelationalDatabase.GetTableIndexManager(indexInfo.Type).Insert(indexInfo, _stream, transaction, row);
 
 				_rowCache.Add(row.TableKey, new WeakReference<Row>(row));
 
