@@ -345,6 +345,8 @@ namespace Database.NET.Relational
                 if (error != null)
                 {
                     transaction.RoleBack();
+                    CacheCleaner.UnregisterCleanableCache(table);
+                    _tables.Remove(tableInfo.Name.ToUpper());
                     throw new Exception("Error creating table \"" + tableInfo.Name + "\": " + error);
                 }
             }
@@ -578,6 +580,10 @@ namespace Database.NET.Relational
                     DropIndex(indexToDrop, transaction);
                 }
             }
+            else
+            {
+                throw new Exception("Could not find table named " + tableName);
+            }
 
             tableSchema.IndexList.Remove(indexInfo);
         }
@@ -709,14 +715,15 @@ namespace Database.NET.Relational
                         ColumnDetailId = tableDetailsColumnDetail.Entry.TableColumnDetailId,
                         Name = tableDetailsColumnDetail.Entry.Name,
                         PrimaryKey = tableDetailsColumnDetail.Entry.PrimaryKey,
+                        Sort = tableDetailsColumnDetail.Entry.Sort,
                         Field = Fields.GetFieldType(tableDetailsColumnDetail.Entry)
                     };
 
                     ((IIField)tableInfo.ColumnList[columnInfoIndex].Field).LoadMetaData(tableDetailsColumnDetail.Entry);
 
-                    if (tableDetailsColumnDetail.Entry.TableDetailId > _nextSchemaId)
+                    if (tableDetailsColumnDetail.Entry.TableColumnDetailId > _nextSchemaId)
                     {
-                        _nextSchemaId = tableDetailsColumnDetail.Entry.TableDetailId;
+                        _nextSchemaId = tableDetailsColumnDetail.Entry.TableColumnDetailId;
                     }
 
                     tableColumnDetails[columnInfoIndex] = tableDetailsColumnDetail.Entry;
@@ -790,6 +797,10 @@ namespace Database.NET.Relational
         }
         public void Dispose()
         {
+            if (Disposed)
+            {
+                return;
+            }
             Disposed = true;
 
             CacheCleaner.UnregisterCleanableCache(_pageManager);
