@@ -387,9 +387,9 @@ namespace Database.NET.Relational
 		{
 			IEnumerable<T> tableValues = null;
 
-			if (indexLookup.IndexInfo.Columns[indexLookup.MatchedValues - 1] is IndexColumnInfo { Sort: Sorting.Descending })
+			if (indexLookup.IndexInfo.Columns[indexLookup.MatchedValues - 1] is IndexColumnInfo { Sort: Sorting.Descending } or ColumnInfo { Sort: Sorting.Descending })
 			{
-				// a descending index holds the highest values first, so a range is read from the other end
+				// a descending index or key holds the highest values first, so a range is read from the other end
 				if (indexLookup.Values[indexLookup.MatchedValues - 1] is object[] range && indexLookup.Type != OperationType.In)
 					indexLookup.Values[indexLookup.MatchedValues - 1] = new object[] { range[1], range[0] };
 				indexLookup.Type = indexLookup.Type switch

@@ -103,8 +103,6 @@ namespace Database.NET.Relational.Compatability.Version1
                 throw new Exception("The stream is already open in a database");
             }
 
-            _openStreams.Add(stream.GetHashCode());
-
             _stream = stream;
 
             stream.Position = 0;
@@ -252,6 +250,8 @@ namespace Database.NET.Relational.Compatability.Version1
             }
 
             LoadTables();
+
+            _openStreams.Add(stream.GetHashCode());
         }
 
         TextEncodingType IIDatabase.DefaultTextEncodingType
@@ -281,7 +281,7 @@ namespace Database.NET.Relational.Compatability.Version1
                     _defaultTextEncoding = defaultTextEncoding;
                 }
 
-                _stream.Write((byte)defaultTextEncoding);
+                _stream.Write((byte)_defaultTextEncoding);
 
                 _createdTime = DateTime.UtcNow;
 
@@ -410,6 +410,10 @@ namespace Database.NET.Relational.Compatability.Version1
                 if (errorMessage != null)
                 {
                     transaction.RoleBack();
+
+                    CacheCleaner.UnregisterCleanableCache(table);
+
+                    _tables.Remove(tableInfo.Name.ToUpper());
 
                     throw new Exception($"Error creating table \"{tableInfo.Name}\": {errorMessage}");
                 }
@@ -643,6 +647,10 @@ namespace Database.NET.Relational.Compatability.Version1
                     DropIndex(realIndexInfo, transaction);
                 }
             }
+            else
+            {
+                throw new Exception($"Could not find table named {tableName}");
+            }
 
             realTable.IndexList.Remove(indexInfo);
         }
@@ -743,6 +751,10 @@ namespace Database.NET.Relational.Compatability.Version1
             var schemaInfo = _tableSchemas.First(t => t.Name == oldName);
 
             schemaInfo.Name = newName;
+
+            _tables.Add(newName.ToUpper(), _tables[oldName.ToUpper()]);
+
+            _tables.Remove(oldName.ToUpper());
         }
 
         private void LoadTables()
@@ -783,6 +795,7 @@ namespace Database.NET.Relational.Compatability.Version1
                         ColumnDetailId = columnDetailEntry.Entry.TableColumnDetailId,
                         Name = columnDetailEntry.Entry.Name,
                         PrimaryKey = columnDetailEntry.Entry.PrimaryKey,
+                        Sort = columnDetailEntry.Entry.Sort,
                         Field = Fields.GetFieldType(columnDetailEntry.Entry)
                     };
 
@@ -863,6 +876,11 @@ namespace Database.NET.Relational.Compatability.Version1
 
         public void Dispose()
         {
+            if (Disposed)
+            {
+                return;
+            }
+
             Disposed = true;
 
             CacheCleaner.UnregisterCleanableCache(_pageManager);
