@@ -140,6 +140,29 @@ namespace Database.NET.Tests.Version1
         }
 
         [Fact]
+        public void IndexAddedToVersion1TableHoldsItsRows()
+        {
+            using var file = new TempFile();
+            using (var stream = new FileStream(file.Path, FileMode.CreateNew))
+            {
+                var database = new Version1Database(stream);
+                BooksTable(database).Save();
+                var row = database["Books"].CreateRow();
+                row["Title"] = "Dune";
+                row["Year"] = 1965;
+                var transaction = database.CreateTransaction();
+                database["Books"].Insert(transaction, row);
+                transaction.Commit();
+                database.Dispose();
+            }
+
+            using (var context = new LibraryContext(file.Path))
+                Assert.Equal("Dune", context.Books.First(b => b.Year == 1965).Title);
+            using (var context = new LibraryContext(file.Path))
+                Assert.Equal("Dune", context.Books.First(b => b.Year == 1965).Title);
+        }
+
+        [Fact]
         public void Version1DescendingKeyIsFoundByValueAndRange()
         {
             using var file = new TempFile();

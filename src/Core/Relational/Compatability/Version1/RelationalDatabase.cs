@@ -550,6 +550,11 @@ namespace Database.NET.Relational.Compatability.Version1
                 _tableIndexColumnDetails.Add(_stream, transaction, tableIndexColumnDetail);
             }
 
+            foreach (Row row in this[tableInfo.Name])
+            {
+                indexManager.Insert(indexInfo, _stream, transaction, row);
+            }
+
             return null;
         }
 
