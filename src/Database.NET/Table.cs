@@ -67,11 +67,11 @@ namespace Database.NET.Relational
 					throw new Exception("This row is already added to the table");
 
 				row.UpdateOriginalValues();
-				foreach (IndexInfo indexInfo in TableInfo.Indexes)
-					RelationalDatabase.GetTableIndexManager(indexInfo.Type).Insert(indexInfo, _stream, transaction, row);
-
 				if (_tableIndex.Add(_stream, transaction, row.TableKey, row.TableValues) == -1)
 					throw new Exception("Cannot insert duplicate primary key value");
+
+				foreach (IndexInfo indexInfo in TableInfo.Indexes)
+					RelationalDatabase.GetTableIndexManager(indexInfo.Type).Insert(indexInfo, _stream, transaction, row);
 
 				_rowCache.Add(row.TableKey, new WeakReference<Row>(row));
 
@@ -387,9 +387,9 @@ namespace Database.NET.Relational
 		{
 			IEnumerable<T> tableValues = null;
 
-			if (indexLookup.IndexInfo.Columns[indexLookup.MatchedValues - 1] is IndexColumnInfo { Sort: Sorting.Descending })
+			if (indexLookup.IndexInfo.Columns[indexLookup.MatchedValues - 1] is IndexColumnInfo { Sort: Sorting.Descending } or ColumnInfo { Sort: Sorting.Descending })
 			{
-				// a descending index holds the highest values first, so a range is read from the other end
+				// a descending index or key holds the highest values first, so a range is read from the other end
 				if (indexLookup.Values[indexLookup.MatchedValues - 1] is object[] range && indexLookup.Type != OperationType.In)
 					indexLookup.Values[indexLookup.MatchedValues - 1] = new object[] { range[1], range[0] };
 				indexLookup.Type = indexLookup.Type switch
