@@ -23,11 +23,13 @@ namespace Database.NET.Tests.Durability
         public DbSet<Entry> Entries { get; set; }
     }
 
-    /// <summary>A stream that stops the process (throws) at the first page write after a flush once armed.</summary>
+    /// <summary>A stream that stops the process (throws) at the first page write after the transaction log's flush
+    /// (one that follows no page write) once armed.</summary>
     public class StoppingStream : MemoryStream
     {
         public bool Armed { get; set; }
         private bool _flushed;
+        private int _lastCount;
 
         public StoppingStream(byte[] data = null)
         {
@@ -37,7 +39,7 @@ namespace Database.NET.Tests.Durability
 
         public override void Flush()
         {
-            _flushed = Armed;
+            _flushed = Armed && _lastCount != 8192;
             base.Flush();
         }
 
@@ -45,6 +47,7 @@ namespace Database.NET.Tests.Durability
         {
             if (Armed && _flushed && count == 8192)
                 throw new IOException("stopped");
+            _lastCount = count;
             base.Write(buffer, offset, count);
         }
     }
@@ -83,6 +86,29 @@ namespace Database.NET.Tests.Durability
                 Add(context, 7, 7);
                 Assert.Equal("entry 6", context.Entries.First(e => e.Id == 6).Text);
                 Assert.Equal(7, context.Entries.Count());
+            }
+        }
+
+        [Fact]
+        public void CommittedLogOfALargeValueIsReplayedAtOpen()
+        {
+            // ~2000 pages: the second log wraps to the first log page, and the log has a page's change starting in each of a log page's last bytes
+            var data = new byte[17000000];
+            new Random(1).NextBytes(data);
+            byte[] stopped;
+            var stream = new StoppingStream();
+            using (var context = new EntryContext(stream))
+            {
+                Add(context, 1, 1, data);
+                stream.Armed = true;
+                Assert.Throws<IOException>(() => Add(context, 2, 2, data));
+                stopped = stream.ToArray();
+            }
+
+            using (var context = new EntryContext(new StoppingStream(stopped)))
+            {
+                Assert.Equal(2, context.Entries.Count());
+                Assert.Equal(data, context.Entries.First(e => e.Id == 2).Data);
             }
         }
 

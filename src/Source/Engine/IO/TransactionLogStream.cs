@@ -61,11 +61,18 @@ namespace Database.NET.Engine.Core.Transactions
             }
 
             data = new byte[length];
-            
-            Buffer.BlockCopy(_currentPage.Data, Convert.ToInt32(_pageWritePosition), data, 0, availableBuffer);
-            MoveToNextPage(stream, false);
-            Buffer.BlockCopy(_currentPage.Data, Convert.ToInt32(_pageWritePosition), data, availableBuffer, length - availableBuffer);
-            _pageWritePosition += length - availableBuffer;
+            var read = 0;
+
+            while (availableBuffer <= length - read)
+            {
+                Buffer.BlockCopy(_currentPage.Data, Convert.ToInt32(_pageWritePosition), data, read, availableBuffer);
+                read += availableBuffer;
+                MoveToNextPage(stream, false);
+                availableBuffer = GetAvailablePageSpace();
+            }
+
+            Buffer.BlockCopy(_currentPage.Data, Convert.ToInt32(_pageWritePosition), data, read, length - read);
+            _pageWritePosition += length - read;
 
             return data;
         }
@@ -114,13 +121,13 @@ namespace Database.NET.Engine.Core.Transactions
         {
             var nextPagePosition = BitConverter.ToInt64(_currentPage.Data, TransactionLog.NEXT_PAGE_POSITION);
 
+            if (writing)
+            {
+                _currentPage.Commit(stream);
+            }
+
             if (nextPagePosition != 0)
             {
-                if (writing)
-                {
-                    _currentPage.Commit(stream);
-                }
-
                 _pageWritePosition = TransactionLog.PAGE_HEADER_SIZE;
                 _pagePosition = nextPagePosition;
                 _currentPage = _pageManager.GetPage(stream, _pagePosition);
@@ -188,7 +195,7 @@ namespace Database.NET.Engine.Core.Transactions
                 {
                     var length = availableBuffer <= (data.Length - inserted) ? availableBuffer : data.Length;
 
-                    _currentPage.WriteLogData(_pageWritePosition, data, length);
+                    _currentPage.WriteLogData(_pageWritePosition, data, inserted, length);
                     _pageWritePosition += length;
                     inserted += length;
 
