@@ -89,7 +89,7 @@ namespace Database.NET
         {
             byte[] bytes = new byte[length];
 
-            stream.Read(bytes, 0, length);
+            stream.ReadAtLeast(bytes, length, throwOnEndOfStream: false);
 
             return bytes;
         }

@@ -73,7 +73,7 @@ namespace Database.NET.Engine.Structures
                 long tmpPos = stream.Position;
                 byte[] bytes = new byte[StorageSize];
                 stream.Position = _streamPosition;
-                stream.Read(bytes, 0, StorageSize);
+                stream.ReadAtLeast(bytes, StorageSize, throwOnEndOfStream: false);
                 stream.Position = tmpPos;
                 ReadBytes(bytes);
             }
