@@ -103,33 +103,36 @@ namespace Database.NET.Engine.Core
 
         public T GetPage<T>(Stream stream, long position, Action<T> initialize) where T : Page, new()
         {
-            Monitor.Enter(_pageCache);
-            try
+            lock (stream)
             {
-                T page;
-                if (_pageCache.TryGetValue(position, out var reference))
+                Monitor.Enter(_pageCache);
+                try
                 {
-                    if (!reference.TryGetTarget(out var p) || p.RolledBack || p is not T)
+                    T page;
+                    if (_pageCache.TryGetValue(position, out var reference))
                     {
-                        _pageCache.Remove(position);
+                        if (!reference.TryGetTarget(out var p) || p.RolledBack || p is not T)
+                        {
+                            _pageCache.Remove(position);
 
-                        page = LoadPage(stream, position, initialize);
+                            page = LoadPage(stream, position, initialize);
+                        }
+                        else
+                        {
+                            page = (T)p;
+                        }
                     }
                     else
                     {
-                        page = (T)p;
+                        page = LoadPage(stream, position, initialize);
                     }
-                }
-                else
-                {
-                    page = LoadPage(stream, position, initialize);
-                }
 
-                return page;
-            }
-            finally
-            {
-                Monitor.Exit(_pageCache);
+                    return page;
+                }
+                finally
+                {
+                    Monitor.Exit(_pageCache);
+                }
             }
         }
 
