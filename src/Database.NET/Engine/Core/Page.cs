@@ -264,9 +264,12 @@ namespace Database.NET.Engine.Core
             LockPage();
             try
             {
-                stream.Position = Position;
+                lock (stream)
+                {
+                    stream.Position = Position;
 
-                _data = _pageIo.Read(stream, ((IIPage)this).Size);
+                    _data = _pageIo.Read(stream, ((IIPage)this).Size);
+                }
             }
             finally
             {
