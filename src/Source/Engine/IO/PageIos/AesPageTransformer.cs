@@ -63,12 +63,18 @@ namespace Database.NET.Engine.Core.PageIos
 
         public byte[] EncryptData(byte[] data, long position)
         {
-            return _algorithm.CreateEncryptor(_key, AugmentVector(position)).TransformFinalBlock(data, 0, data.Length);
+            using (var encryptor = _algorithm.CreateEncryptor(_key, AugmentVector(position)))
+            {
+                return encryptor.TransformFinalBlock(data, 0, data.Length);
+            }
         }
 
         public byte[] DecryptData(byte[] cryptoData, long position)
         {
-            return _algorithm.CreateDecryptor(_key, AugmentVector(position)).TransformFinalBlock(cryptoData, 0, cryptoData.Length);
+            using (var decryptor = _algorithm.CreateDecryptor(_key, AugmentVector(position)))
+            {
+                return decryptor.TransformFinalBlock(cryptoData, 0, cryptoData.Length);
+            }
         }
 
         private class RandomMatrixCipher
