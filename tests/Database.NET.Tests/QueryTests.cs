@@ -244,6 +244,8 @@ namespace Database.NET.Tests.Queries
             Assert.Equal(new[] { 2, 5, 8 }, Sorted(db.Members.Where(m => seq.Contains(m.Group)), m => m.Id));
             Assert.Equal(new[] { 1, 8 }, Sorted(db.Members.Where(m => new[] { "m1", "m8" }.Contains(m.Name)), m => m.Id));
             Assert.Equal(new[] { 2, 4, 6, 8 }, Sorted(db.Members.Where(m => !new[] { Rank.High }.Contains(m.Rank)), m => m.Id));
+            // either side of || is a Contains or its negation
+            Assert.Equal(new[] { 1, 2, 3, 4, 5, 6, 8 }, Sorted(db.Members.Where(m => !seq.Contains(m.Id) || arr.Contains(m.Group)), m => m.Id));
 
             var query = db.Members.Where(m => m.Group == 2);
             Assert.Equal(5, query.First(m => m.Id > 2).Id);

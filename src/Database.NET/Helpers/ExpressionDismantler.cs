@@ -97,7 +97,7 @@ namespace Database.NET.Helpers
             return false;
         }
 
-        private static void CreateOrOperation(BinaryExpression expression, List<OperationInfo> operations)
+        private static void CreateOrOperation(Expression expression, List<OperationInfo> operations)
         {
             var subOperations = new List<OperationInfo>();
             var operation = new OperationInfo
@@ -152,8 +152,8 @@ namespace Database.NET.Helpers
 
                     case ExpressionType.Or:
                     case ExpressionType.OrElse:
-                        CreateOrOperation((BinaryExpression)be.Left, operations);
-                        CreateOrOperation((BinaryExpression)be.Right, operations);
+                        CreateOrOperation(be.Left, operations);
+                        CreateOrOperation(be.Right, operations);
                         break;
 
                     default:
