@@ -154,6 +154,8 @@ namespace Database.NET.Tests.Navigation
                 Assert.Equal(new[] { 2m, 4m }, Totals(ada));
                 Assert.All(ada.Orders, o => Assert.Same(ada, o.Customer));
                 Assert.Same(alan, Assert.Single(alan.Orders).Customer);
+                // a predicate on the related entity's key is not read as the order's own key
+                Assert.Same(alan, db.Orders.Where(o => o.CustomerId != 0 && o.Customer.Id == 2).Single().Customer);
                 Assert.Equal(0, db.Orders.First(o => o.Total == 1m).CustomerId);
             }
         }

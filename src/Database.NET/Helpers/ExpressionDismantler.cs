@@ -57,7 +57,8 @@ namespace Database.NET.Helpers
         {
             operation = new OperationInfo();
 
-            if (exp1 is MemberExpression me)
+            // only a member of the row itself names a field (e.Customer.Id is the related entity's, not e.Id)
+            if (exp1 is MemberExpression { Expression: ParameterExpression } me)
             {
                 operation.FieldName = me.Member.Name;
 
