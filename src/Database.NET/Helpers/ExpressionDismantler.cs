@@ -206,7 +206,9 @@ namespace Database.NET.Helpers
 
                 if (methodExpression != null)
                 {
-                    if (methodExpression.Method.Name == "Contains" || methodExpression.Method.Name == "Any")
+                    // a look-up only when a field of the row is sought in a collection (e.Name.Contains("x") tests the row's own value)
+                    if ((methodExpression.Method.Name == "Contains" || methodExpression.Method.Name == "Any")
+                        && methodExpression.Arguments.ElementAtOrDefault(methodExpression.Method.IsStatic ? 1 : 0) is MemberExpression { Expression: ParameterExpression })
                     {
                         object value;
                         // a static Contains (Enumerable, MemoryExtensions) takes the collection first, an instance one (List<T>) is called on it
