@@ -205,6 +205,7 @@ namespace Database.NET.Tests.Queries
             Check(db, p => 5 < p.Age);
             Assert.Equal(24, db.People.First(p => p.Age == 4 && p.Score > 20).Score);
             Check(db, p => p.Age == 1 || p.Email == "p2");
+            Check(db, p => !(p.Age == 3));
             // plain column
             Check(db, p => p.Score > Value(10) && p.Score <= 14);
             Check(db, p => p.Score == 99);

@@ -195,7 +195,8 @@ namespace Database.NET.Helpers
                     }
                     else
                     {
-                        methodExpression = (MethodCallExpression)ue.Operand;
+                        // a negated comparison (!(e.Age == 3)) is left to the predicate
+                        methodExpression = ue.Operand as MethodCallExpression;
                         negate = true;
                     }
                 }
