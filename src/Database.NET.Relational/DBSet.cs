@@ -636,12 +636,18 @@ public class DbSet<T> : IIDbSet<T>, IEnumerable<T> where T : class, new()
         _readWriterLockSlim.EnterReadLock();
         try
         {
-            var records = _table.AllEntries(resultLimit);
+            // the limit applies after removed rows are skipped and added objects are joined
+            var records = _table.AllEntries(null);
 
-            if (records.Count() == 0)
+            if (_objectCache.Count == 0 && records.Count() == 0)
                 return Array.Empty<T>();
 
-            return GetObjects(null, records);
+            var objects = GetObjects(null, records);
+
+            if (resultLimit is not null)
+                return objects.Take(resultLimit.Value);
+
+            return objects;
         }
         finally
         {

@@ -282,6 +282,16 @@ namespace Database.NET.Tests.Queries
 
             Assert.Null(db.People.FirstOrDefault());
             Assert.Throws<InvalidOperationException>(() => db.People.First());
+
+            // an added, unsaved person is the first; a removed one is skipped
+            var added = db.People.CreateProxy();
+            added.Email = "added";
+            db.People.Add(added);
+            Assert.Same(added, db.People.First());
+            db.SaveChanges();
+            AddPeople(db, 1, 1);
+            db.People.Remove(added);
+            Assert.Equal("p1", db.People.First().Email);
         }
 
         [Fact]
