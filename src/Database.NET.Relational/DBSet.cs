@@ -616,13 +616,19 @@ public class DbSet<T> : IIDbSet<T>, IEnumerable<T> where T : class, new()
             _readWriterLockSlim.EnterReadLock();
         try
         {
-            var records = _table.GetRows(filters.ToArray(), resultLimit);
-            if (records.Count() == 0)
+            // the limit applies after the predicate; added objects are joined as the other Where does,
+            // but not on a default value (the key of an unsaved parent or of an unsaved related object)
+            var records = _table.GetRows(filters.ToArray(), null);
+            if (records.Count() == 0 && (_objectCache.Count == 0 || filters.Any(f => f.Value == null || f.Value.Equals(DbContext.GetDefaultValue(f.Value.GetType())))))
                 return Array.Empty<T>();
 
             var predicate = ExpressionDismantler.CreatePredicate<T>(filters);
+            var objects = GetObjects(predicate, records);
 
-            return GetObjects(predicate, records);
+            if (resultLimit is not null)
+                return objects.Take(resultLimit.Value);
+
+            return objects;
         }
         finally
         {

@@ -134,6 +134,14 @@ namespace Database.NET.Tests.Navigation
                 db.SaveChanges();
                 Assert.Equal(new[] { 1m, 2m, 4m }, Totals(ada));
 
+                // a child added to its DbSet alone is listed under its saved parent, which has no saved children
+                var cid = NewCustomer(db, "Cid");
+                db.SaveChanges();
+                var sixth = NewOrder(db, 6m);
+                sixth.CustomerId = cid.Id;
+                db.Orders.Add(sixth);
+                Assert.Equal(new[] { 6m }, Totals(cid));
+
                 // removing a child whose Customer was read keeps it removed
                 var first = ada.Orders.First(o => o.Total == 1m);
                 Assert.Same(ada, first.Customer);
