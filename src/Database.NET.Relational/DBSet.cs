@@ -449,7 +449,9 @@ public class DbSet<T> : IIDbSet<T>, IEnumerable<T> where T : class, new()
             {
                 _objectCache.TryRemove(updatingObject.ProxyObject.DbHash, out _);
                 updatingObject.ProxyObject.DbHash = updatingObject.Row.TableKey.GetHashCode();
-                _objectCache.TryAdd(updatingObject.ProxyObject.DbHash, updatingObject.ProxyObject);
+                // as CreateProxy(row) looks it up: past the hashes other objects hold
+                while (!_objectCache.TryAdd(updatingObject.ProxyObject.DbHash, updatingObject.ProxyObject))
+                    updatingObject.ProxyObject.DbHash++;
                 updatingObject.ProxyObject.IsNew = false;
             }
         }
@@ -500,7 +502,12 @@ public class DbSet<T> : IIDbSet<T>, IEnumerable<T> where T : class, new()
     {
         int hash = row.TableKey.GetHashCode();
 
-        if (!_objectCache.TryGetValue(hash, out var obj))
+        // another row's object (or an added object's number) can hold the same hash: the next one free or this row's is taken
+        object obj;
+        while (_objectCache.TryGetValue(hash, out obj) && !IsObjectOf(obj, row))
+            hash++;
+
+        if (obj == null)
         {
             T iObj = ProxyGenerator.EntityProxy<T>(_dbContext!);
             ((IIProxy)iObj).DbHash = hash;
@@ -523,6 +530,25 @@ public class DbSet<T> : IIDbSet<T>, IEnumerable<T> where T : class, new()
         }
 
         return (T)obj;
+    }
+
+    private bool IsObjectOf(object obj, Row row)
+    {
+        if (((IIProxy)obj).IsNew)
+            return false;
+
+        // the tracked key is the row's key as loaded or last saved
+        for (int i = 0; i < _properties.Length; i++)
+        {
+            if (!_keyColumns.Any(c => c.Name == _properties[i].Name) || !row.TryGet(_properties[i].Name, out var value))
+                continue;
+            if (_properties[i].PropertyType.IsEnum)
+                value = Enum.ToObject(_properties[i].PropertyType, value);
+            if (!StructuralComparisons.StructuralEqualityComparer.Equals(((IIProxy)obj).TrackingFields[i], value))
+                return false;
+        }
+
+        return true;
     }
 
     public DbSetQuery<T> Where(Expression<Func<T, bool>> predicate)
