@@ -69,7 +69,7 @@ public class DbSet<T> : IIDbSet<T>, IEnumerable<T> where T : class, new()
             }
             else if (property.CanRead && property.GetGetMethod()!.IsVirtual 
                 && property.PropertyType.IsClass
-                && !property.PropertyType.IsAssignableFrom(typeof(IEnumerable))
+                && !typeof(IEnumerable).IsAssignableFrom(property.PropertyType)
                 && property.PropertyType.IsClass
                 && property.GetCustomAttribute<RelationshipAttribute>() != null)
                 {

@@ -89,7 +89,7 @@ namespace Database.NET.Relational
 				CreateIIProxyProperties(typeBuilder, $"IsDeleted", typeof(bool));
 
 				foreach (var property in type.GetProperties()) {
-					if (property.CanRead && property.GetGetMethod().IsVirtual && property.PropertyType.IsClass && !property.PropertyType.IsAssignableFrom(typeof(IEnumerable)) &&
+					if (property.CanRead && property.GetGetMethod().IsVirtual && property.PropertyType.IsClass && !typeof(IEnumerable).IsAssignableFrom(property.PropertyType) &&
 						!FieldTypes.Contains(property.PropertyType) &&
 						property.GetCustomAttribute<RelationshipAttribute>() != null) {
 						var backingField = typeBuilder.DefineField("_" + property.Name, property.PropertyType, FieldAttributes.Private);
