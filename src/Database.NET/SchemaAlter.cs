@@ -87,7 +87,9 @@ namespace Database.NET.Relational
 			else if (source.GetType() == type)
 				return source;
 
-			return Convert.ChangeType(source, type);
+			// a nullable property takes its underlying type's value, an enum is made from its stored number
+			type = Nullable.GetUnderlyingType(type) ?? type;
+			return type.IsEnum ? Enum.ToObject(type, source) : Convert.ChangeType(source, type);
 		}
 	}
 }

@@ -72,6 +72,23 @@ namespace Database.NET.Tests.Migrations
         public DbSet<ScoreV2> Scores { get; set; }
     }
 
+    public enum Grade { Low, High }
+
+    public class Badge
+    {
+        [Key]
+        public int Id { get; set; }
+        public Grade Grade { get; set; }
+        public int? Bonus { get; set; }
+    }
+
+    public class BadgeContext : DbContext
+    {
+        public BadgeContext(string path, IMigration[] migrations = null) : base(path, migrations: migrations) { }
+
+        public DbSet<Badge> Badges { get; set; }
+    }
+
     public class Migration : IMigration
     {
         private readonly Action<SchemaAlter, MigrationTransaction> _run;
@@ -164,6 +181,28 @@ namespace Database.NET.Tests.Migrations
                 Assert.Equal(4, player.Id);
             }
             Assert.Equal(new[] { 1, 2 }, log);
+        }
+
+        [Fact]
+        public void AlterTableKeepsEnumAndNullableValues()
+        {
+            using var file = new TempFile();
+            using (var context = new BadgeContext(file.Path))
+            {
+                var badge = context.Badges.CreateProxy();
+                badge.Id = 1;
+                badge.Grade = Grade.High;
+                badge.Bonus = 5;
+                context.Badges.Add(badge);
+                context.SaveChanges();
+            }
+
+            var migrations = new[] { new Migration(1, (alter, t) => alter.AlterTable<Badge>("Badges", t)) };
+            using (var context = new BadgeContext(file.Path, migrations))
+            {
+                var badge = context.Badges.Single();
+                Assert.Equal((Grade.High, (int?)5), (badge.Grade, badge.Bonus));
+            }
         }
 
         [Fact]
