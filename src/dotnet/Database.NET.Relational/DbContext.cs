@@ -113,19 +113,23 @@ namespace Database.NET.Relational
         /// <param name="migrations">List of migrations to run</param>
         private void StreamSetup (string path, IMigration[] migrations, Func<Stream, IRelationalDatabase> createDatabaseDelegate)
         {
-            if (_openFileConnections == null)
+            // under the lock Init and Dispose take, so contexts on one path open its file once
+            lock (_openConnections)
             {
-                _openFileConnections = new ConcurrentDictionary<string, Stream> ();
-            }
+                if (_openFileConnections == null)
+                {
+                    _openFileConnections = new ConcurrentDictionary<string, Stream> ();
+                }
 
-            _path = path;
-            if (!_openFileConnections.TryGetValue (path, out _stream))
-            {
-                _stream = new FileStream (path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None, 4096, FileOptions.RandomAccess);
-                _openFileConnections.TryAdd (path, _stream);
-            }
+                _path = path;
+                if (!_openFileConnections.TryGetValue (path, out _stream))
+                {
+                    _stream = new FileStream (path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None, 4096, FileOptions.RandomAccess);
+                    _openFileConnections.TryAdd (path, _stream);
+                }
 
-            StreamSetup (_stream, migrations, createDatabaseDelegate);
+                StreamSetup (_stream, migrations, createDatabaseDelegate);
+            }
         }
 
         #endregion
