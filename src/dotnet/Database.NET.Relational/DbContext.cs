@@ -605,7 +605,8 @@ namespace Database.NET.Relational
 
                     if (_stream != null)
                     {
-                        if (_stream is FileStream)
+                        // only a stream opened here on a path is closed; a caller's stream stays the caller's
+                        if (_path != null)
                         {
                             _stream.Dispose ();
                             Stream tStream;
