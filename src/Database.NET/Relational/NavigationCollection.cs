@@ -33,17 +33,22 @@ namespace Database.NET.Relational
                 key.Append(filter[filterCount].FieldName);
             }
             var keyS = key.ToString();
-            if (!_sharedParameters.TryGetValue(keyS, out SharedNavigationParameters navigationParameters))
+            // collections of one type built at once on two threads fill the shared map once
+            SharedNavigationParameters navigationParameters;
+            lock (_sharedParameters)
             {
-
-                navigationParameters = new SharedNavigationParameters();
-                navigationParameters.PropertyInfos = new PropertyInfo[filter.Length];
-                PropertyInfo[] propertyInfos = typeof(T).GetProperties();
-                for (int filterCount = 0; filterCount < filter.Length; filterCount++)
+                if (!_sharedParameters.TryGetValue(keyS, out navigationParameters))
                 {
-                    navigationParameters.PropertyInfos[filterCount] = propertyInfos.First(f => f.Name == filter[filterCount].FieldName);
+
+                    navigationParameters = new SharedNavigationParameters();
+                    navigationParameters.PropertyInfos = new PropertyInfo[filter.Length];
+                    PropertyInfo[] propertyInfos = typeof(T).GetProperties();
+                    for (int filterCount = 0; filterCount < filter.Length; filterCount++)
+                    {
+                        navigationParameters.PropertyInfos[filterCount] = propertyInfos.First(f => f.Name == filter[filterCount].FieldName);
+                    }
+                    _sharedParameters.Add(keyS, navigationParameters);
                 }
-                _sharedParameters.Add(keyS, navigationParameters);
             }
             this._propertyInfos = navigationParameters.PropertyInfos;
             ((IINavigationCollection)this).UpdateNavigationCollectionFilters();
