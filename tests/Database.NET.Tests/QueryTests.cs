@@ -90,6 +90,8 @@ namespace Database.NET.Tests.Queries
         public int Group { get; set; }
 
         public Rank Rank { get; set; }
+
+        public bool Active { get; set; }
     }
 
     public class MembersContext : DbContext
@@ -211,7 +213,7 @@ namespace Database.NET.Tests.Queries
             Check(db, p => p.Score == 99);
         }
 
-        /// <summary>Saves members m1..m8 in a new file; member i has Group i % 3 and Rank i % 2 (keys 1 to 8).</summary>
+        /// <summary>Saves members m1..m8 in a new file; member i has Group i % 3, Rank i % 2 and is Active from 5 on (keys 1 to 8).</summary>
         static void SaveMembers(string path)
         {
             using var db = new MembersContext(path);
@@ -221,6 +223,7 @@ namespace Database.NET.Tests.Queries
                 member.Name = "m" + i;
                 member.Group = i % 3;
                 member.Rank = (Rank)(i % 2);
+                member.Active = i > 4;
                 db.Members.Add(member);
             }
             db.SaveChanges();
@@ -247,6 +250,13 @@ namespace Database.NET.Tests.Queries
             Assert.Equal(new[] { 2, 4, 6, 8 }, Sorted(db.Members.Where(m => !new[] { Rank.High }.Contains(m.Rank)), m => m.Id));
             // either side of || is a Contains or its negation
             Assert.Equal(new[] { 1, 2, 3, 4, 5, 6, 8 }, Sorted(db.Members.Where(m => !seq.Contains(m.Id) || arr.Contains(m.Group)), m => m.Id));
+
+            // bool members, their negation and a captured bool
+            var all = true;
+            Assert.Equal(new[] { 5, 6, 7, 8 }, Sorted(db.Members.Where(m => m.Active), m => m.Id));
+            Assert.Equal(new[] { 1, 2, 4 }, Sorted(db.Members.Where(m => !m.Active && m.Id != 3), m => m.Id));
+            Assert.Equal(new[] { 5, 6, 7, 8 }, Sorted(db.Members.Where(m => !all || m.Active), m => m.Id));
+            Assert.Equal(new[] { 3, 4 }, Sorted(db.Members.Where(m => all && !m.Active && m.Id > 2), m => m.Id));
 
             var query = db.Members.Where(m => m.Group == 2);
             Assert.Equal(5, query.First(m => m.Id > 2).Id);

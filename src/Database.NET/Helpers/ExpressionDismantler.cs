@@ -161,6 +161,10 @@ namespace Database.NET.Helpers
                         throw new Exception("Unknown operator");
                 }
             }
+            else if (expression is MemberExpression { Expression: not ParameterExpression })
+            {
+                // a captured bool or a related entity's bool is left to the predicate
+            }
             else if (expression is MemberExpression memberExpression)
             {
                 var propertyInfo = (PropertyInfo)memberExpression.Member;
@@ -183,7 +187,7 @@ namespace Database.NET.Helpers
                 }
                 else if (expression is UnaryExpression ue)
                 {
-                    if (expression.NodeType == ExpressionType.Not && ue.Operand is MemberExpression)
+                    if (expression.NodeType == ExpressionType.Not && ue.Operand is MemberExpression { Expression: ParameterExpression })
                     {
                         var memberInfo = ((MemberExpression)ue.Operand).Member;
                         operations.Add(new OperationInfo

@@ -24,7 +24,7 @@ namespace Database.NET.Relational
 
         public override int GetHashCode() => _hashCode;
 
-        public override bool Equals(object obj) => (this.GetType() == obj.GetType() && this.GetHashCode() == obj.GetHashCode());
+        public override bool Equals(object obj) => (this.GetType() == obj.GetType() && this.GetHashCode() == obj.GetHashCode() && CompareTo((TableKey)obj) == 0);
 
         internal TableKey(IList<IColumnInfo> columnInfos, IList<object> values, int matchedColumns)
         {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -46,88 +47,85 @@ namespace Database.NET.Relational
 			typeof(bool?)
 		};
 
-		static Dictionary<Type, ProxyTypeInfo> _cachedProxyTypes = new Dictionary<Type, ProxyTypeInfo>();
+		static ConcurrentDictionary<Type, ProxyTypeInfo> _cachedProxyTypes = new ConcurrentDictionary<Type, ProxyTypeInfo>();
 
 		public static T EntityProxy<T>(IProxyManager proxyManager) where T : class, new()
 		{
 			var type = typeof(T);
 
-			// two threads asking for the same new type build it once
-			ProxyTypeInfo proxyTypeInfo;
-			lock (_cachedProxyTypes) {
-				if (!_cachedProxyTypes.TryGetValue(type, out proxyTypeInfo)) {
-					var assemblyName = type.FullName + "_Proxy";
-					var assemblyBuilder = AssemblyBuilder.DefineDynamicAssembly(new AssemblyName(assemblyName), AssemblyBuilderAccess.Run);
-					var moduleBuilder = assemblyBuilder.DefineDynamicModule(assemblyName);
-					var typeBuilder = moduleBuilder.DefineType(type.Name + "_Proxy", TypeAttributes.Public, type, new[] { typeof(IIProxy) });
+			if (!_cachedProxyTypes.TryGetValue(type, out var proxyTypeInfo)) {
+				var assemblyName = type.FullName + "_Proxy";
+				var assemblyBuilder = AssemblyBuilder.DefineDynamicAssembly(new AssemblyName(assemblyName), AssemblyBuilderAccess.Run);
+				var moduleBuilder = assemblyBuilder.DefineDynamicModule(assemblyName);
+				var typeBuilder = moduleBuilder.DefineType(type.Name + "_Proxy", TypeAttributes.Public, type, new[] { typeof(IIProxy) });
 
-					var proxyManagerField = typeBuilder.DefineField("<ProxyManager>k__BackingField", typeof(IProxyManager), FieldAttributes.Private);
-					var trackingFieldsField = typeBuilder.DefineField("_trackingFields", typeof(object[]), FieldAttributes.Private);
+				var proxyManagerField = typeBuilder.DefineField("<ProxyManager>k__BackingField", typeof(IProxyManager), FieldAttributes.Private);
+				var trackingFieldsField = typeBuilder.DefineField("_trackingFields", typeof(object[]), FieldAttributes.Private);
 
-					var constructor = typeBuilder.DefineConstructor(MethodAttributes.HideBySig | MethodAttributes.SpecialName | MethodAttributes.RTSpecialName, CallingConventions.Standard, new[] { typeof(IProxyManager), typeof(object[]) });
-					var con_ilGenerator = constructor.GetILGenerator();
-					con_ilGenerator.Emit(OpCodes.Ldarg_0);
-					con_ilGenerator.Emit(OpCodes.Call, type.GetConstructor(new Type[0]));
-					con_ilGenerator.Emit(OpCodes.Nop);
-					con_ilGenerator.Emit(OpCodes.Nop);
-					con_ilGenerator.Emit(OpCodes.Ldarg_0);
-					con_ilGenerator.Emit(OpCodes.Ldarg_1);
-					con_ilGenerator.Emit(OpCodes.Stfld, proxyManagerField);
-					con_ilGenerator.Emit(OpCodes.Ldarg_0);
-					con_ilGenerator.Emit(OpCodes.Ldarg_2);
-					con_ilGenerator.Emit(OpCodes.Stfld, trackingFieldsField);
-					con_ilGenerator.Emit(OpCodes.Ret);
+				var constructor = typeBuilder.DefineConstructor(MethodAttributes.HideBySig | MethodAttributes.SpecialName | MethodAttributes.RTSpecialName, CallingConventions.Standard, new[] { typeof(IProxyManager), typeof(object[]) });
+				var con_ilGenerator = constructor.GetILGenerator();
+				con_ilGenerator.Emit(OpCodes.Ldarg_0);
+				con_ilGenerator.Emit(OpCodes.Call, type.GetConstructor(new Type[0]));
+				con_ilGenerator.Emit(OpCodes.Nop);
+				con_ilGenerator.Emit(OpCodes.Nop);
+				con_ilGenerator.Emit(OpCodes.Ldarg_0);
+				con_ilGenerator.Emit(OpCodes.Ldarg_1);
+				con_ilGenerator.Emit(OpCodes.Stfld, proxyManagerField);
+				con_ilGenerator.Emit(OpCodes.Ldarg_0);
+				con_ilGenerator.Emit(OpCodes.Ldarg_2);
+				con_ilGenerator.Emit(OpCodes.Stfld, trackingFieldsField);
+				con_ilGenerator.Emit(OpCodes.Ret);
 
-					var TrackingFieldsProperty = typeBuilder.DefineProperty($"{nameof(Database)}.{nameof(NET)}.{nameof(Relational)}.{nameof(IIProxy)}.TrackingFields", PropertyAttributes.HasDefault, typeof(object[]), null);
-					var TrackingFieldsGetter = typeBuilder.DefineMethod($"{nameof(Database)}.{nameof(NET)}.{nameof(Relational)}.{nameof(IIProxy)}.get_TrackingFields", MethodAttributes.Private | MethodAttributes.HideBySig | MethodAttributes.Virtual | MethodAttributes.NewSlot | MethodAttributes.SpecialName | MethodAttributes.Final, typeof(object[]), Type.EmptyTypes);
-					var get_TrackingFields_ilGenerator = TrackingFieldsGetter.GetILGenerator();
-					get_TrackingFields_ilGenerator.Emit(OpCodes.Ldarg_0);
-					get_TrackingFields_ilGenerator.Emit(OpCodes.Ldfld, trackingFieldsField);
-					get_TrackingFields_ilGenerator.Emit(OpCodes.Ret);
-					typeBuilder.DefineMethodOverride(TrackingFieldsGetter, typeof(IIProxy).GetMethod("get_TrackingFields"));
-					TrackingFieldsProperty.SetGetMethod(TrackingFieldsGetter);
+				var TrackingFieldsProperty = typeBuilder.DefineProperty($"{nameof(Database)}.{nameof(NET)}.{nameof(Relational)}.{nameof(IIProxy)}.TrackingFields", PropertyAttributes.HasDefault, typeof(object[]), null);
+				var TrackingFieldsGetter = typeBuilder.DefineMethod($"{nameof(Database)}.{nameof(NET)}.{nameof(Relational)}.{nameof(IIProxy)}.get_TrackingFields", MethodAttributes.Private | MethodAttributes.HideBySig | MethodAttributes.Virtual | MethodAttributes.NewSlot | MethodAttributes.SpecialName | MethodAttributes.Final, typeof(object[]), Type.EmptyTypes);
+				var get_TrackingFields_ilGenerator = TrackingFieldsGetter.GetILGenerator();
+				get_TrackingFields_ilGenerator.Emit(OpCodes.Ldarg_0);
+				get_TrackingFields_ilGenerator.Emit(OpCodes.Ldfld, trackingFieldsField);
+				get_TrackingFields_ilGenerator.Emit(OpCodes.Ret);
+				typeBuilder.DefineMethodOverride(TrackingFieldsGetter, typeof(IIProxy).GetMethod("get_TrackingFields"));
+				TrackingFieldsProperty.SetGetMethod(TrackingFieldsGetter);
 
-					CreateIIProxyProperties(typeBuilder, $"DbHash", typeof(Int32));
-					CreateIIProxyProperties(typeBuilder, $"IsNew", typeof(bool));
-					CreateIIProxyProperties(typeBuilder, $"IsDeleted", typeof(bool));
+				CreateIIProxyProperties(typeBuilder, $"DbHash", typeof(Int32));
+				CreateIIProxyProperties(typeBuilder, $"IsNew", typeof(bool));
+				CreateIIProxyProperties(typeBuilder, $"IsDeleted", typeof(bool));
 
-					foreach (var property in type.GetProperties()) {
-						if (property.CanRead && property.GetGetMethod().IsVirtual && property.PropertyType.IsClass && !typeof(IEnumerable).IsAssignableFrom(property.PropertyType) &&
-							!FieldTypes.Contains(property.PropertyType) &&
-							property.GetCustomAttribute<RelationshipAttribute>() != null) {
-							var backingField = typeBuilder.DefineField("_" + property.Name, property.PropertyType, FieldAttributes.Private);
-							var propertyBuilder = typeBuilder.DefineProperty(property.Name, PropertyAttributes.HasDefault, property.PropertyType, null);
+				foreach (var property in type.GetProperties()) {
+					if (property.CanRead && property.GetGetMethod().IsVirtual && property.PropertyType.IsClass && !typeof(IEnumerable).IsAssignableFrom(property.PropertyType) &&
+						!FieldTypes.Contains(property.PropertyType) &&
+						property.GetCustomAttribute<RelationshipAttribute>() != null) {
+						var backingField = typeBuilder.DefineField("_" + property.Name, property.PropertyType, FieldAttributes.Private);
+						var propertyBuilder = typeBuilder.DefineProperty(property.Name, PropertyAttributes.HasDefault, property.PropertyType, null);
 
-							GenerationNavigationPropertyGet(
+						GenerationNavigationPropertyGet(
+							property, typeBuilder, proxyManagerField, propertyBuilder, backingField);
+
+						if (property.CanWrite) {
+							GenerationNavigationPropertySet(
 								property, typeBuilder, proxyManagerField, propertyBuilder, backingField);
+						}
+					} else if (property.CanRead && property.GetGetMethod().IsVirtual && property.GetCustomAttribute<NavigationCollectionAttribute>() != null &&
+						property.PropertyType.GetGenericTypeDefinition() == typeof(NavigationCollection<>)) {
+						var backingField = typeBuilder.DefineField("_" + property.Name, property.PropertyType, FieldAttributes.Private);
+						var propertyBuilder = typeBuilder.DefineProperty(property.Name, PropertyAttributes.HasDefault, property.PropertyType, null);
 
-							if (property.CanWrite) {
-								GenerationNavigationPropertySet(
-									property, typeBuilder, proxyManagerField, propertyBuilder, backingField);
-							}
-						} else if (property.CanRead && property.GetGetMethod().IsVirtual && property.GetCustomAttribute<NavigationCollectionAttribute>() != null &&
-							property.PropertyType.GetGenericTypeDefinition() == typeof(NavigationCollection<>)) {
-							var backingField = typeBuilder.DefineField("_" + property.Name, property.PropertyType, FieldAttributes.Private);
-							var propertyBuilder = typeBuilder.DefineProperty(property.Name, PropertyAttributes.HasDefault, property.PropertyType, null);
+						GenerationNavigationCollectionPropertyGet(
+							property, typeBuilder, proxyManagerField, propertyBuilder, backingField);
 
-							GenerationNavigationCollectionPropertyGet(
-								property, typeBuilder, proxyManagerField, propertyBuilder, backingField);
-
-							if (property.CanWrite) {
-								GenerationNavigationCollectionPropertySet(property, typeBuilder, propertyBuilder);
-							}
+						if (property.CanWrite) {
+							GenerationNavigationCollectionPropertySet(property, typeBuilder, propertyBuilder);
 						}
 					}
-
-					var propertyCount = type.GetProperties().Where(t => FieldTypes.Contains(t.PropertyType) || t.PropertyType.IsEnum).Count();
-
-					proxyTypeInfo = new ProxyTypeInfo {
-						Type = typeBuilder.CreateTypeInfo(),
-						PropertyCount = propertyCount
-					};
-
-					_cachedProxyTypes.Add(type, proxyTypeInfo);
 				}
+
+				var propertyCount = type.GetProperties().Where(t => FieldTypes.Contains(t.PropertyType) || t.PropertyType.IsEnum).Count();
+
+				proxyTypeInfo = new ProxyTypeInfo {
+					Type = typeBuilder.CreateTypeInfo(),
+					PropertyCount = propertyCount
+				};
+
+				// two threads that built the same type both take the first one cached
+				proxyTypeInfo = _cachedProxyTypes.GetOrAdd(type, proxyTypeInfo);
 			}
 
 			return Activator.CreateInstance(proxyTypeInfo.Type, BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { proxyManager, new object[proxyTypeInfo.PropertyCount] }, null) as T;
