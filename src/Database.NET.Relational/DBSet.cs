@@ -69,7 +69,7 @@ public class DbSet<T> : IIDbSet<T>, IEnumerable<T> where T : class, new()
             }
             else if (property.CanRead && property.GetGetMethod()!.IsVirtual 
                 && property.PropertyType.IsClass
-                && !property.PropertyType.IsAssignableFrom(typeof(IEnumerable))
+                && !typeof(IEnumerable).IsAssignableFrom(property.PropertyType)
                 && property.PropertyType.IsClass
                 && property.GetCustomAttribute<RelationshipAttribute>() != null)
                 {
@@ -449,7 +449,9 @@ public class DbSet<T> : IIDbSet<T>, IEnumerable<T> where T : class, new()
             {
                 _objectCache.TryRemove(updatingObject.ProxyObject.DbHash, out _);
                 updatingObject.ProxyObject.DbHash = updatingObject.Row.TableKey.GetHashCode();
-                _objectCache.TryAdd(updatingObject.ProxyObject.DbHash, updatingObject.ProxyObject);
+                // as CreateProxy(row) looks it up: past the hashes other objects hold
+                while (!_objectCache.TryAdd(updatingObject.ProxyObject.DbHash, updatingObject.ProxyObject))
+                    updatingObject.ProxyObject.DbHash++;
                 updatingObject.ProxyObject.IsNew = false;
             }
         }
@@ -500,7 +502,12 @@ public class DbSet<T> : IIDbSet<T>, IEnumerable<T> where T : class, new()
     {
         int hash = row.TableKey.GetHashCode();
 
-        if (!_objectCache.TryGetValue(hash, out var obj))
+        // another row's object (or an added object's number) can hold the same hash: the next one free or this row's is taken
+        object obj;
+        while (_objectCache.TryGetValue(hash, out obj) && !IsObjectOf(obj, row))
+            hash++;
+
+        if (obj == null)
         {
             T iObj = ProxyGenerator.EntityProxy<T>(_dbContext!);
             ((IIProxy)iObj).DbHash = hash;
@@ -523,6 +530,25 @@ public class DbSet<T> : IIDbSet<T>, IEnumerable<T> where T : class, new()
         }
 
         return (T)obj;
+    }
+
+    private bool IsObjectOf(object obj, Row row)
+    {
+        if (((IIProxy)obj).IsNew)
+            return false;
+
+        // the tracked key is the row's key as loaded or last saved
+        for (int i = 0; i < _properties.Length; i++)
+        {
+            if (!_keyColumns.Any(c => c.Name == _properties[i].Name) || !row.TryGet(_properties[i].Name, out var value))
+                continue;
+            if (_properties[i].PropertyType.IsEnum)
+                value = Enum.ToObject(_properties[i].PropertyType, value);
+            if (!StructuralComparisons.StructuralEqualityComparer.Equals(((IIProxy)obj).TrackingFields[i], value))
+                return false;
+        }
+
+        return true;
     }
 
     public DbSetQuery<T> Where(Expression<Func<T, bool>> predicate)
@@ -616,13 +642,19 @@ public class DbSet<T> : IIDbSet<T>, IEnumerable<T> where T : class, new()
             _readWriterLockSlim.EnterReadLock();
         try
         {
-            var records = _table.GetRows(filters.ToArray(), resultLimit);
-            if (records.Count() == 0)
+            // the limit applies after the predicate; added objects are joined as the other Where does,
+            // but not on a default value (the key of an unsaved parent or of an unsaved related object)
+            var records = _table.GetRows(filters.ToArray(), null);
+            if (records.Count() == 0 && (_objectCache.Count == 0 || filters.Any(f => f.Value == null || f.Value.Equals(DbContext.GetDefaultValue(f.Value.GetType())))))
                 return Array.Empty<T>();
 
             var predicate = ExpressionDismantler.CreatePredicate<T>(filters);
+            var objects = GetObjects(predicate, records);
 
-            return GetObjects(predicate, records);
+            if (resultLimit is not null)
+                return objects.Take(resultLimit.Value);
+
+            return objects;
         }
         finally
         {
@@ -636,12 +668,18 @@ public class DbSet<T> : IIDbSet<T>, IEnumerable<T> where T : class, new()
         _readWriterLockSlim.EnterReadLock();
         try
         {
-            var records = _table.AllEntries(resultLimit);
+            // the limit applies after removed rows are skipped and added objects are joined
+            var records = _table.AllEntries(null);
 
-            if (records.Count() == 0)
+            if (_objectCache.Count == 0 && records.Count() == 0)
                 return Array.Empty<T>();
 
-            return GetObjects(null, records);
+            var objects = GetObjects(null, records);
+
+            if (resultLimit is not null)
+                return objects.Take(resultLimit.Value);
+
+            return objects;
         }
         finally
         {

@@ -134,6 +134,14 @@ namespace Database.NET.Tests.Navigation
                 db.SaveChanges();
                 Assert.Equal(new[] { 1m, 2m, 4m }, Totals(ada));
 
+                // a child added to its DbSet alone is listed under its saved parent, which has no saved children
+                var cid = NewCustomer(db, "Cid");
+                db.SaveChanges();
+                var sixth = NewOrder(db, 6m);
+                sixth.CustomerId = cid.Id;
+                db.Orders.Add(sixth);
+                Assert.Equal(new[] { 6m }, Totals(cid));
+
                 // removing a child whose Customer was read keeps it removed
                 var first = ada.Orders.First(o => o.Total == 1m);
                 Assert.Same(ada, first.Customer);
@@ -154,6 +162,8 @@ namespace Database.NET.Tests.Navigation
                 Assert.Equal(new[] { 2m, 4m }, Totals(ada));
                 Assert.All(ada.Orders, o => Assert.Same(ada, o.Customer));
                 Assert.Same(alan, Assert.Single(alan.Orders).Customer);
+                // a predicate on the related entity's key is not read as the order's own key
+                Assert.Same(alan, db.Orders.Where(o => o.CustomerId != 0 && o.Customer.Id == 2).Single().Customer);
                 Assert.Equal(0, db.Orders.First(o => o.Total == 1m).CustomerId);
             }
         }

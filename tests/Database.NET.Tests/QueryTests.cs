@@ -90,6 +90,8 @@ namespace Database.NET.Tests.Queries
         public int Group { get; set; }
 
         public Rank Rank { get; set; }
+
+        public bool Active { get; set; }
     }
 
     public class MembersContext : DbContext
@@ -205,12 +207,13 @@ namespace Database.NET.Tests.Queries
             Check(db, p => 5 < p.Age);
             Assert.Equal(24, db.People.First(p => p.Age == 4 && p.Score > 20).Score);
             Check(db, p => p.Age == 1 || p.Email == "p2");
+            Check(db, p => !(p.Age == 3));
             // plain column
             Check(db, p => p.Score > Value(10) && p.Score <= 14);
             Check(db, p => p.Score == 99);
         }
 
-        /// <summary>Saves members m1..m8 in a new file; member i has Group i % 3 and Rank i % 2 (keys 1 to 8).</summary>
+        /// <summary>Saves members m1..m8 in a new file; member i has Group i % 3, Rank i % 2 and is Active from 5 on (keys 1 to 8).</summary>
         static void SaveMembers(string path)
         {
             using var db = new MembersContext(path);
@@ -220,6 +223,7 @@ namespace Database.NET.Tests.Queries
                 member.Name = "m" + i;
                 member.Group = i % 3;
                 member.Rank = (Rank)(i % 2);
+                member.Active = i > 4;
                 db.Members.Add(member);
             }
             db.SaveChanges();
@@ -244,6 +248,15 @@ namespace Database.NET.Tests.Queries
             Assert.Equal(new[] { 2, 5, 8 }, Sorted(db.Members.Where(m => seq.Contains(m.Group)), m => m.Id));
             Assert.Equal(new[] { 1, 8 }, Sorted(db.Members.Where(m => new[] { "m1", "m8" }.Contains(m.Name)), m => m.Id));
             Assert.Equal(new[] { 2, 4, 6, 8 }, Sorted(db.Members.Where(m => !new[] { Rank.High }.Contains(m.Rank)), m => m.Id));
+            // either side of || is a Contains or its negation
+            Assert.Equal(new[] { 1, 2, 3, 4, 5, 6, 8 }, Sorted(db.Members.Where(m => !seq.Contains(m.Id) || arr.Contains(m.Group)), m => m.Id));
+
+            // bool members, their negation and a captured bool
+            var all = true;
+            Assert.Equal(new[] { 5, 6, 7, 8 }, Sorted(db.Members.Where(m => m.Active), m => m.Id));
+            Assert.Equal(new[] { 1, 2, 4 }, Sorted(db.Members.Where(m => !m.Active && m.Id != 3), m => m.Id));
+            Assert.Equal(new[] { 5, 6, 7, 8 }, Sorted(db.Members.Where(m => !all || m.Active), m => m.Id));
+            Assert.Equal(new[] { 3, 4 }, Sorted(db.Members.Where(m => all && !m.Active && m.Id > 2), m => m.Id));
 
             var query = db.Members.Where(m => m.Group == 2);
             Assert.Equal(5, query.First(m => m.Id > 2).Id);
@@ -279,6 +292,16 @@ namespace Database.NET.Tests.Queries
 
             Assert.Null(db.People.FirstOrDefault());
             Assert.Throws<InvalidOperationException>(() => db.People.First());
+
+            // an added, unsaved person is the first; a removed one is skipped
+            var added = db.People.CreateProxy();
+            added.Email = "added";
+            db.People.Add(added);
+            Assert.Same(added, db.People.First());
+            db.SaveChanges();
+            AddPeople(db, 1, 1);
+            db.People.Remove(added);
+            Assert.Equal("p1", db.People.First().Email);
         }
 
         [Fact]

@@ -57,7 +57,8 @@ namespace Database.NET.Helpers
         {
             operation = new OperationInfo();
 
-            if (exp1 is MemberExpression me)
+            // only a member of the row itself names a field (e.Customer.Id is the related entity's, not e.Id)
+            if (exp1 is MemberExpression { Expression: ParameterExpression } me)
             {
                 operation.FieldName = me.Member.Name;
 
@@ -97,7 +98,7 @@ namespace Database.NET.Helpers
             return false;
         }
 
-        private static void CreateOrOperation(BinaryExpression expression, List<OperationInfo> operations)
+        private static void CreateOrOperation(Expression expression, List<OperationInfo> operations)
         {
             var subOperations = new List<OperationInfo>();
             var operation = new OperationInfo
@@ -152,13 +153,17 @@ namespace Database.NET.Helpers
 
                     case ExpressionType.Or:
                     case ExpressionType.OrElse:
-                        CreateOrOperation((BinaryExpression)be.Left, operations);
-                        CreateOrOperation((BinaryExpression)be.Right, operations);
+                        CreateOrOperation(be.Left, operations);
+                        CreateOrOperation(be.Right, operations);
                         break;
 
                     default:
                         throw new Exception("Unknown operator");
                 }
+            }
+            else if (expression is MemberExpression { Expression: not ParameterExpression })
+            {
+                // a captured bool or a related entity's bool is left to the predicate
             }
             else if (expression is MemberExpression memberExpression)
             {
@@ -182,7 +187,7 @@ namespace Database.NET.Helpers
                 }
                 else if (expression is UnaryExpression ue)
                 {
-                    if (expression.NodeType == ExpressionType.Not && ue.Operand is MemberExpression)
+                    if (expression.NodeType == ExpressionType.Not && ue.Operand is MemberExpression { Expression: ParameterExpression })
                     {
                         var memberInfo = ((MemberExpression)ue.Operand).Member;
                         operations.Add(new OperationInfo
@@ -194,7 +199,8 @@ namespace Database.NET.Helpers
                     }
                     else
                     {
-                        methodExpression = (MethodCallExpression)ue.Operand;
+                        // a negated comparison (!(e.Age == 3)) is left to the predicate
+                        methodExpression = ue.Operand as MethodCallExpression;
                         negate = true;
                     }
                 }
@@ -205,7 +211,9 @@ namespace Database.NET.Helpers
 
                 if (methodExpression != null)
                 {
-                    if (methodExpression.Method.Name == "Contains" || methodExpression.Method.Name == "Any")
+                    // a look-up only when a field of the row is sought in a collection (e.Name.Contains("x") tests the row's own value)
+                    if ((methodExpression.Method.Name == "Contains" || methodExpression.Method.Name == "Any")
+                        && methodExpression.Arguments.ElementAtOrDefault(methodExpression.Method.IsStatic ? 1 : 0) is MemberExpression { Expression: ParameterExpression })
                     {
                         object value;
                         // a static Contains (Enumerable, MemoryExtensions) takes the collection first, an instance one (List<T>) is called on it

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -46,7 +47,7 @@ namespace Database.NET.Relational
 			typeof(bool?)
 		};
 
-		static Dictionary<Type, ProxyTypeInfo> _cachedProxyTypes = new Dictionary<Type, ProxyTypeInfo>();
+		static ConcurrentDictionary<Type, ProxyTypeInfo> _cachedProxyTypes = new ConcurrentDictionary<Type, ProxyTypeInfo>();
 
 		public static T EntityProxy<T>(IProxyManager proxyManager) where T : class, new()
 		{
@@ -89,7 +90,7 @@ namespace Database.NET.Relational
 				CreateIIProxyProperties(typeBuilder, $"IsDeleted", typeof(bool));
 
 				foreach (var property in type.GetProperties()) {
-					if (property.CanRead && property.GetGetMethod().IsVirtual && property.PropertyType.IsClass && !property.PropertyType.IsAssignableFrom(typeof(IEnumerable)) &&
+					if (property.CanRead && property.GetGetMethod().IsVirtual && property.PropertyType.IsClass && !typeof(IEnumerable).IsAssignableFrom(property.PropertyType) &&
 						!FieldTypes.Contains(property.PropertyType) &&
 						property.GetCustomAttribute<RelationshipAttribute>() != null) {
 						var backingField = typeBuilder.DefineField("_" + property.Name, property.PropertyType, FieldAttributes.Private);
@@ -123,7 +124,8 @@ namespace Database.NET.Relational
 					PropertyCount = propertyCount
 				};
 
-				_cachedProxyTypes.Add(type, proxyTypeInfo);
+				// two threads that built the same type both take the first one cached
+				proxyTypeInfo = _cachedProxyTypes.GetOrAdd(type, proxyTypeInfo);
 			}
 
 			return Activator.CreateInstance(proxyTypeInfo.Type, BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { proxyManager, new object[proxyTypeInfo.PropertyCount] }, null) as T;
