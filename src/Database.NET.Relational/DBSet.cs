@@ -668,8 +668,8 @@ public class DbSet<T> : IIDbSet<T>, IEnumerable<T> where T : class, new()
         _readWriterLockSlim.EnterReadLock();
         try
         {
-            // the limit applies after removed rows are skipped and added objects are joined
-            var records = _table.AllEntries(null);
+            // removed rows are skipped, so as many more are read; added objects are joined before the limit
+            var records = _table.AllEntries(resultLimit + _objectCache.Values.Count(o => ((IIProxy)o).IsDeleted));
 
             if (_objectCache.Count == 0 && records.Count() == 0)
                 return Array.Empty<T>();
