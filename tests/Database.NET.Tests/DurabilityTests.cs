@@ -43,17 +43,23 @@ namespace Database.NET.Tests.Durability
     public class Wide3 : Wide { }
     public class Wide4 : Wide { }
 
-    /// <summary>The entries and five tables of 41 columns, more column details than one page holds.</summary>
-    public class WideEntryContext : DbContext
+    /// <summary>Five tables of 41 columns, more column details than one page holds.</summary>
+    public abstract class WideContext : DbContext
     {
-        public WideEntryContext(string path) : base(path) { }
+        protected WideContext(string path) : base(path) { }
 
-        public DbSet<Entry> Entries { get; set; }
         public DbSet<Wide> Wide { get; set; }
         public DbSet<Wide1> Wide1 { get; set; }
         public DbSet<Wide2> Wide2 { get; set; }
         public DbSet<Wide3> Wide3 { get; set; }
         public DbSet<Wide4> Wide4 { get; set; }
+    }
+
+    public class WideEntryContext : WideContext
+    {
+        public WideEntryContext(string path) : base(path) { }
+
+        public DbSet<Entry> Entries { get; set; }
     }
 
     /// <summary>A stream that stops the process (throws) at the first page write after the transaction log's flush

@@ -28,16 +28,11 @@ namespace Database.NET.Tests.Version1
     }
 
     /// <summary>The books and five tables of 41 columns, more column details than one page holds.</summary>
-    public class WideLibraryContext : DbContext
+    public class WideLibraryContext : WideContext
     {
         public WideLibraryContext(string path) : base(path) { }
 
         public DbSet<Book> Books { get; set; }
-        public DbSet<Wide> Wide { get; set; }
-        public DbSet<Wide1> Wide1 { get; set; }
-        public DbSet<Wide2> Wide2 { get; set; }
-        public DbSet<Wide3> Wide3 { get; set; }
-        public DbSet<Wide4> Wide4 { get; set; }
     }
 
     public class NovelContext : DbContext
