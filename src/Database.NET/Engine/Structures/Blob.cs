@@ -524,7 +524,7 @@ namespace Database.NET.Engine.Structures
                                     transaction);
 
                                 page.Write(
-                                    entryPosition + (occupied + (remainder * -1)) - 2,
+                                    entryPosition + (occupied + (remainder * -1)) - CHUNK_FOOTER_SIZE,
                                     remainder,
                                     transaction);
                             }
@@ -605,7 +605,7 @@ namespace Database.NET.Engine.Structures
 
                 header = Convert.ToInt16(header >> 1);
 
-                var chunkSize = header - entryHeaderSize - nextChunkPointerSize - 2;
+                var chunkSize = header - entryHeaderSize - nextChunkPointerSize - CHUNK_HEADER_SIZE;
 
                 removedSize += chunkSize;
 
@@ -810,7 +810,7 @@ namespace Database.NET.Engine.Structures
                         transaction);
 
                     page.Write(
-                        allignedEntryPosition + allignedFreeSize - 2,
+                        allignedEntryPosition + allignedFreeSize - CHUNK_FOOTER_SIZE,
                         alignedSize,
                         transaction);
 

@@ -114,7 +114,7 @@ namespace Database.NET.Engine.Structures
         {
             return _pageManager.AllocatePage(stream,transaction,(EntryPage e) => {
                 e.Write(HEAP_ENTRY_COUNT_POSITION,(short)0,transaction);
-                e.Write(2,parent == null ? -1 : parent.Position,transaction);
+                e.Write(HEAP_PREVIOUS_ENTRY_PAGE_POSITION,parent == null ? -1 : parent.Position,transaction);
                 e.Write(HEAP_NEXT_ENTRY_PAGE_POSITION,-1L,transaction);
                 var indexArray = new byte[_indexArraySize];
                 e.Write(_database.PageSize - indexArray.Length,indexArray,transaction);
