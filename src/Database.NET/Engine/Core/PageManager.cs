@@ -73,7 +73,7 @@ namespace Database.NET.Engine.Core
 
         public Page AllocatePage(Stream stream, IITransaction transaction, bool newPage = false)
         {
-            return AllocatePage<Page>(stream, transaction, (Action<Page>)null, newPage: newPage);
+            return AllocatePage<Page>(stream, transaction, null, newPage: newPage);
         }
 
         

@@ -41,7 +41,7 @@ namespace Database.NET.Engine.Structures
             if (PageEntryPointer != null)
             {
                 Page page = GetPage(stream, PageEntryPointer.PagePosition);
-                page.Write((int)PageEntryPointer.EntryPosition, GetBytes(transaction), transaction);
+                page.Write(PageEntryPointer.EntryPosition, GetBytes(transaction), transaction);
             }
             else
             {
@@ -66,7 +66,7 @@ namespace Database.NET.Engine.Structures
             if (PageEntryPointer != null)
             {
                 Page page = GetPage(stream, PageEntryPointer.PagePosition);
-                ReadBytes(page.Read((int)PageEntryPointer.EntryPosition, StorageSize));
+                ReadBytes(page.Read(PageEntryPointer.EntryPosition, StorageSize));
             }
             else
             {

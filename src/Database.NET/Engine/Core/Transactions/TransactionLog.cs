@@ -163,12 +163,12 @@ namespace Database.NET.Engine.Core.Transactions
             {
                 if (growthRequired > 0 || _growNextWrite)
                 {
-                    growthRequired = growthRequired + ((Convert.ToInt64(Convert.ToDecimal(spaceRequired) * ((Convert.ToDecimal(_percentGrowth) / 100m)))));
+                    growthRequired = growthRequired + Convert.ToInt64(spaceRequired * (_percentGrowth / 100m));
 
                     while (growthRequired > 0)
                     {
                         AllocatePage(stream);
-                        growthRequired -= _database.PageSize - PAGE_HEADER_SIZE;;
+                        growthRequired -= _database.PageSize - PAGE_HEADER_SIZE;
                     }
 
                     _growNextWrite = false;
