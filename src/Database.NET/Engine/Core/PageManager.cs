@@ -23,9 +23,9 @@ namespace Database.NET.Engine.Core
             _pageIo = pageIo;
         }
 
-        public void Initialize(IQueue availablePagesTable)
+        public void Initialize(IQueue availablePagesQueue)
         {
-            _availablePagesQueue = availablePagesTable;
+            _availablePagesQueue = availablePagesQueue;
         }
 
         public int PagesInMemory => _pageCache.Count;

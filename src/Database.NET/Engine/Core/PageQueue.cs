@@ -196,9 +196,9 @@ namespace Database.NET.Engine.Core
             public void Create(IITransaction transaction)
             {
                 _maxEntryPostion = ((((IIPage)this).Size - HEADER_SIZE) / ENTRY_SIZE) * ENTRY_SIZE + HEADER_SIZE;
-                byte[] nextNageData = new byte[HEADER_SIZE];
+                byte[] headerData = new byte[HEADER_SIZE];
                 
-                this.Write(NEXT_PAGE_POSITION, nextNageData, transaction);
+                this.Write(NEXT_PAGE_POSITION, headerData, transaction);
 
                 _readPosition = HEADER_SIZE;
                 _writePosition = HEADER_SIZE;

@@ -561,9 +561,9 @@ namespace Database.NET.Engine.Structures
             IITransaction transaction,
             OpenEntryKey pageEntryPointer)
         {
-            var dropped = _openEntries.Remove(stream, transaction, pageEntryPointer);
+            var result = _openEntries.Remove(stream, transaction, pageEntryPointer);
 
-            if (dropped != 0)
+            if (result != 0)
             {
                 throw new Exception("Entry was not found");
             }

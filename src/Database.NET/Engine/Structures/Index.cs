@@ -482,9 +482,9 @@ namespace Database.NET.Engine.Structures
 
             public override int Add(Stream stream, IITransaction transaction, Node node, KeyPointer keyPointer, TValue value)
             {
-                Node _;
+                Node finalNode;
 
-                return AddValue(stream, transaction, node, keyPointer, value, out _);
+                return AddValue(stream, transaction, node, keyPointer, value, out finalNode);
             }
 
             public override int Remove(Stream stream, IITransaction transaction, Node node, KeyPointer keyPointer)
@@ -1537,10 +1537,10 @@ namespace Database.NET.Engine.Structures
 
             public int Add(Stream stream, IITransaction transaction, KeyPointer keyPointer, Node node)
             {
-                Node _;
+                Node finalNode;
 
-                var returnValue = ((NonLeafNodeState)_nodeState).AddValue(stream, transaction, this, keyPointer, node.Position, out _); //Call the add value function but tell it not to traverse up the tree.
-                node.Parent = _;
+                var returnValue = ((NonLeafNodeState)_nodeState).AddValue(stream, transaction, this, keyPointer, node.Position, out finalNode); //Call the add value function but tell it not to traverse up the tree.
+                node.Parent = finalNode;
 
                 return returnValue;
             }
@@ -1724,7 +1724,7 @@ namespace Database.NET.Engine.Structures
             void GetTop(Stream stream, Node node, IndexEntry<TKey, TValue>[] entries, int count, bool initialNode, ref int entryIndex);
             void GetBottom(Stream stream, Node node, IndexEntry<TKey, TValue>[] entries, bool initialNode, ref int count);
             void Where(Stream stream, Node node, List<IndexEntry<TKey, TValue>> entries, bool initialNode, Func<IndexEntry<TKey, TValue>, bool> predicate, int? resultLimit);
-            bool GetEntriesWhileFromTop(Stream stream, Node node, List<IndexEntry<TKey, TValue>> entriess, bool initialNode, Func<IndexEntry<TKey, TValue>, bool> predicate);
+            bool GetEntriesWhileFromTop(Stream stream, Node node, List<IndexEntry<TKey, TValue>> entries, bool initialNode, Func<IndexEntry<TKey, TValue>, bool> predicate);
             bool WhileFromBottom(Stream stream, Node node, List<IndexEntry<TKey, TValue>> entries, bool initialNode, Func<IndexEntry<TKey, TValue>, bool> predicate);
             void BetweenInclusive(Stream stream, Node node, List<IndexEntry<TKey, TValue>> list, KeyPointer keyPointer1, KeyPointer keyPointer2, bool initialNode, int? resultLimit);
             void BetweenExclusive(Stream stream, Node node, List<IndexEntry<TKey, TValue>> list, KeyPointer keyPointer1, KeyPointer keyPointer2, bool initialNode, int? resultLimit);
@@ -1758,7 +1758,7 @@ namespace Database.NET.Engine.Structures
             public abstract void GetTop(Stream stream, Node node, IndexEntry<TKey, TValue>[] entries, int count, bool initialNode, ref int entryIndex);
             public abstract void GetBottom(Stream stream, Node node, IndexEntry<TKey, TValue>[] entries, bool initialNode, ref int count);
             public abstract void Where(Stream stream, Node node, List<IndexEntry<TKey, TValue>> entries, bool initialNode, Func<IndexEntry<TKey, TValue>, bool> predicate, int? resultLimit);
-            public abstract bool GetEntriesWhileFromTop(Stream stream, Node node, List<IndexEntry<TKey, TValue>> entriess, bool initialNode, Func<IndexEntry<TKey, TValue>, bool> predicate);
+            public abstract bool GetEntriesWhileFromTop(Stream stream, Node node, List<IndexEntry<TKey, TValue>> entries, bool initialNode, Func<IndexEntry<TKey, TValue>, bool> predicate);
             public abstract bool WhileFromBottom(Stream stream, Node node, List<IndexEntry<TKey, TValue>> entries, bool initialNode, Func<IndexEntry<TKey, TValue>, bool> predicate);
             public abstract void BetweenInclusive(Stream stream, Node node, List<IndexEntry<TKey, TValue>> list, KeyPointer keyPointer1, KeyPointer keyPointer2, bool initialNode, int? resultLimit);
             public abstract void BetweenExclusive(Stream stream, Node node, List<IndexEntry<TKey, TValue>> list, KeyPointer keyPointer1, KeyPointer keyPointer2, bool initialNode, int? resultLimit);
