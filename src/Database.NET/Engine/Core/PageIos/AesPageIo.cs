@@ -35,9 +35,9 @@ namespace Database.NET.Engine.Core.PageIos
         {
             var position = stream.Position;
             var data = stream.Read(size);
-            var cryptoData = DecryptData(data, position);
+            var decryptedData = DecryptData(data, position);
 
-            return cryptoData;
+            return decryptedData;
         }
 
         public void Write(Stream stream, byte[] data)
