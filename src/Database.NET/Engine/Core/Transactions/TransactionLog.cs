@@ -127,9 +127,9 @@ namespace Database.NET.Engine.Core.Transactions
         {
             _transactionLogStream.SetPosition(_currentTransactionBlockEntry.PagePosition, _currentTransactionBlockEntry.PageOffset);
 
-            _transactionLogEntries = _transactionLogStream.ReadTransactionLogEntries(stream, out long pagePosition, out long pageWritePosittion);
+            _transactionLogEntries = _transactionLogStream.ReadTransactionLogEntries(stream, out long pagePosition, out long pageOffset);
             _currentTransactionBlockEntry.PagePosition = pagePosition;
-            _currentTransactionBlockEntry.PageOffset = pageWritePosittion;
+            _currentTransactionBlockEntry.PageOffset = pageOffset;
             CommitChanges(stream);
         }
 

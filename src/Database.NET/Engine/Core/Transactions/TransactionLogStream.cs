@@ -15,14 +15,14 @@ namespace Database.NET.Engine.Core.Transactions
      * #################################################################################
      * # HEADER
      * #
-     * # LogCount?????????????????????????????????int (4 bytes)
+     * # LogCount.................................int (4 bytes)
      * #
      * #LOG#1FORMAT#
      * # 
-     * # PagePosition?????????????????????????????long (8 bytes)
-     * # ChangePosition???????????????????????????long(8 bytes)
-     * # Length???????????????????????????????????int (4 bytes)
-     * # Data?????????????????????????????????????byte[]
+     * # PagePosition.............................long (8 bytes)
+     * # ChangePosition...........................long(8 bytes)
+     * # Length...................................int (4 bytes)
+     * # Data.....................................byte[]
      * #LOG#2ENDS#...
      */
 
@@ -77,7 +77,7 @@ namespace Database.NET.Engine.Core.Transactions
             return data;
         }
 
-        public IList<TransactionLogEntry> ReadTransactionLogEntries(Stream stream, out long pagePosition, out long pageWritePosittion)
+        public IList<TransactionLogEntry> ReadTransactionLogEntries(Stream stream, out long pagePosition, out long pageOffset)
         {
             _currentPage = _pageManager.GetPage(stream, _pagePosition);
             var logs = new List<TransactionLogEntry>();
@@ -102,7 +102,7 @@ namespace Database.NET.Engine.Core.Transactions
             }
 
             pagePosition = _pagePosition;
-            pageWritePosittion = _pageWritePosition;
+            pageOffset = _pageWritePosition;
             return logs;
         }
 
