@@ -1,6 +1,6 @@
 namespace Database.NET.Helpers
 {
-        internal interface ICleanableCache
+    internal interface ICleanableCache
     {
         void CleanCache();
     }
