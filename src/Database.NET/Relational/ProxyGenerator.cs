@@ -85,9 +85,9 @@ namespace Database.NET.Relational
 				typeBuilder.DefineMethodOverride(TrackingFieldsGetter, typeof(IIProxy).GetMethod("get_TrackingFields"));
 				TrackingFieldsProperty.SetGetMethod(TrackingFieldsGetter);
 
-				CreateIIProxyProperties(typeBuilder, $"DbHash", typeof(Int32));
-				CreateIIProxyProperties(typeBuilder, $"IsNew", typeof(bool));
-				CreateIIProxyProperties(typeBuilder, $"IsDeleted", typeof(bool));
+				CreateIIProxyProperties(typeBuilder, "DbHash", typeof(Int32));
+				CreateIIProxyProperties(typeBuilder, "IsNew", typeof(bool));
+				CreateIIProxyProperties(typeBuilder, "IsDeleted", typeof(bool));
 
 				foreach (var property in type.GetProperties()) {
 					if (property.CanRead && property.GetGetMethod().IsVirtual && property.PropertyType.IsClass && !typeof(IEnumerable).IsAssignableFrom(property.PropertyType) &&
@@ -136,28 +136,28 @@ namespace Database.NET.Relational
 			var backingField = typeBuilder.DefineField($"_proxy{name}", type, FieldAttributes.Private);
 			var proxyProperty = typeBuilder.DefineProperty($"{nameof(Database)}.{nameof(NET)}.{nameof(Relational)}.{nameof(IIProxy)}.{name}", PropertyAttributes.HasDefault, type, null);
 			var getter = typeBuilder.DefineMethod($"{nameof(Database)}.{nameof(NET)}.{nameof(Relational)}.{nameof(IIProxy)}.get_{name}", MethodAttributes.Private | MethodAttributes.HideBySig | MethodAttributes.Virtual | MethodAttributes.NewSlot | MethodAttributes.SpecialName | MethodAttributes.Final, type, Type.EmptyTypes);
-			var gen = getter.GetILGenerator();
-			gen.Emit(OpCodes.Ldarg_0);
-			gen.Emit(OpCodes.Ldfld, backingField);
-			gen.Emit(OpCodes.Ret);
+			var getterIl = getter.GetILGenerator();
+			getterIl.Emit(OpCodes.Ldarg_0);
+			getterIl.Emit(OpCodes.Ldfld, backingField);
+			getterIl.Emit(OpCodes.Ret);
 			typeBuilder.DefineMethodOverride(getter, typeof(IIProxy).GetMethod($"get_{name}"));
 			proxyProperty.SetGetMethod(getter);
 
 			var setter = typeBuilder.DefineMethod($"{nameof(Database)}.{nameof(NET)}.{nameof(Relational)}.{nameof(IIProxy)}.set_{name}", MethodAttributes.Private | MethodAttributes.HideBySig | MethodAttributes.Virtual | MethodAttributes.NewSlot | MethodAttributes.SpecialName | MethodAttributes.Final, null, new[] { type });
-			var gen2 = setter.GetILGenerator();
-			gen2.Emit(OpCodes.Ldarg_0);
-			gen2.Emit(OpCodes.Ldarg_1);
-			gen2.Emit(OpCodes.Stfld, backingField);
-			gen2.Emit(OpCodes.Ret);
+			var setterIl = setter.GetILGenerator();
+			setterIl.Emit(OpCodes.Ldarg_0);
+			setterIl.Emit(OpCodes.Ldarg_1);
+			setterIl.Emit(OpCodes.Stfld, backingField);
+			setterIl.Emit(OpCodes.Ret);
 			typeBuilder.DefineMethodOverride(setter, typeof(IIProxy).GetMethod($"set_{name}"));
 			proxyProperty.SetSetMethod(setter);
 		}
 
 		private static void GenerationNavigationPropertySet(PropertyInfo propertyInfo, TypeBuilder typeBuilder, FieldBuilder proxyManagerField, PropertyBuilder propertyBuilder, FieldBuilder backingField)
 		{
-			var nameMethod = typeBuilder.DefineMethod("set_" + propertyInfo.Name, MethodAttributes.Public | MethodAttributes.SpecialName | MethodAttributes.HideBySig | MethodAttributes.Virtual, (Type)null, new Type[] { propertyInfo.PropertyType });
+			var setMethod = typeBuilder.DefineMethod("set_" + propertyInfo.Name, MethodAttributes.Public | MethodAttributes.SpecialName | MethodAttributes.HideBySig | MethodAttributes.Virtual, null, new Type[] { propertyInfo.PropertyType });
 
-			var generator = nameMethod.GetILGenerator();
+			var generator = setMethod.GetILGenerator();
 			generator.Emit(OpCodes.Nop);
 			generator.Emit(OpCodes.Ldarg_0);
 			generator.Emit(OpCodes.Ldfld, proxyManagerField);
@@ -172,19 +172,19 @@ namespace Database.NET.Relational
 			generator.Emit(OpCodes.Stfld, backingField);
 			generator.Emit(OpCodes.Ret);
 
-			propertyBuilder.SetSetMethod(nameMethod);
+			propertyBuilder.SetSetMethod(setMethod);
 		}
 
 		private static void GenerationNavigationPropertyGet(PropertyInfo propertyInfo, TypeBuilder typeBuilder, FieldBuilder proxyManagerField, PropertyBuilder propertyBuilder, FieldBuilder backingField)
 		{
-			var nameMethod = typeBuilder.DefineMethod("get_" + propertyInfo.Name, MethodAttributes.Public | MethodAttributes.SpecialName | MethodAttributes.HideBySig | MethodAttributes.Virtual, propertyInfo.PropertyType, Type.EmptyTypes);
+			var getMethod = typeBuilder.DefineMethod("get_" + propertyInfo.Name, MethodAttributes.Public | MethodAttributes.SpecialName | MethodAttributes.HideBySig | MethodAttributes.Virtual, propertyInfo.PropertyType, Type.EmptyTypes);
 
-			var generator = nameMethod.GetILGenerator();
+			var generator = getMethod.GetILGenerator();
 			generator.DeclareLocal(typeof(bool));
 			generator.DeclareLocal(propertyInfo.PropertyType);
 
-			var label1 = generator.DefineLabel();
-			var label2 = generator.DefineLabel();
+			var fieldLoadedLabel = generator.DefineLabel();
+			var returnLabel = generator.DefineLabel();
 
 			generator.Emit(OpCodes.Nop);
 			generator.Emit(OpCodes.Ldarg_0);
@@ -193,7 +193,7 @@ namespace Database.NET.Relational
 			generator.Emit(OpCodes.Ceq);
 			generator.Emit(OpCodes.Stloc_0);
 			generator.Emit(OpCodes.Ldloc_0);
-			generator.Emit(OpCodes.Brfalse_S, label1);
+			generator.Emit(OpCodes.Brfalse_S, fieldLoadedLabel);
 
 			generator.Emit(OpCodes.Nop);
 			generator.Emit(OpCodes.Ldarg_0);
@@ -206,29 +206,29 @@ namespace Database.NET.Relational
 			generator.Emit(OpCodes.Stfld, backingField);
 			generator.Emit(OpCodes.Nop);
 
-			generator.MarkLabel(label1);
+			generator.MarkLabel(fieldLoadedLabel);
 			generator.Emit(OpCodes.Ldarg_0);
 			generator.Emit(OpCodes.Ldfld, backingField);
 			generator.Emit(OpCodes.Stloc_1);
-			generator.Emit(OpCodes.Br_S, label2);
+			generator.Emit(OpCodes.Br_S, returnLabel);
 
-			generator.MarkLabel(label2);
+			generator.MarkLabel(returnLabel);
 			generator.Emit(OpCodes.Ldloc_1);
 			generator.Emit(OpCodes.Ret);
 
-			propertyBuilder.SetGetMethod(nameMethod);
+			propertyBuilder.SetGetMethod(getMethod);
 		}
 
 		private static void GenerationNavigationCollectionPropertyGet(PropertyInfo propertyInfo, TypeBuilder typeBuilder, FieldBuilder proxyManagerField, PropertyBuilder propertyBuilder, FieldBuilder backingField)
 		{
-			var nameMethod = typeBuilder.DefineMethod("get_" + propertyInfo.Name, MethodAttributes.Public | MethodAttributes.SpecialName | MethodAttributes.HideBySig | MethodAttributes.Virtual, propertyInfo.PropertyType, Type.EmptyTypes);
+			var getMethod = typeBuilder.DefineMethod("get_" + propertyInfo.Name, MethodAttributes.Public | MethodAttributes.SpecialName | MethodAttributes.HideBySig | MethodAttributes.Virtual, propertyInfo.PropertyType, Type.EmptyTypes);
 
-			var generator = nameMethod.GetILGenerator();
+			var generator = getMethod.GetILGenerator();
 			generator.DeclareLocal(typeof(bool));
 			generator.DeclareLocal(propertyInfo.PropertyType);
 
-			var label1 = generator.DefineLabel();
-			var label2 = generator.DefineLabel();
+			var fieldLoadedLabel = generator.DefineLabel();
+			var returnLabel = generator.DefineLabel();
 
 			generator.Emit(OpCodes.Nop);
 			generator.Emit(OpCodes.Ldarg_0);
@@ -237,7 +237,7 @@ namespace Database.NET.Relational
 			generator.Emit(OpCodes.Ceq);
 			generator.Emit(OpCodes.Stloc_0);
 			generator.Emit(OpCodes.Ldloc_0);
-			generator.Emit(OpCodes.Brfalse_S, label1);
+			generator.Emit(OpCodes.Brfalse_S, fieldLoadedLabel);
 
 			generator.Emit(OpCodes.Nop);
 			generator.Emit(OpCodes.Ldarg_0);
@@ -250,31 +250,31 @@ namespace Database.NET.Relational
 			generator.Emit(OpCodes.Stfld, backingField);
 			generator.Emit(OpCodes.Nop);
 
-			generator.MarkLabel(label1);
+			generator.MarkLabel(fieldLoadedLabel);
 			generator.Emit(OpCodes.Ldarg_0);
 			generator.Emit(OpCodes.Ldfld, backingField);
 			generator.Emit(OpCodes.Stloc_1);
-			generator.Emit(OpCodes.Br_S, label2);
+			generator.Emit(OpCodes.Br_S, returnLabel);
 
-			generator.MarkLabel(label2);
+			generator.MarkLabel(returnLabel);
 			generator.Emit(OpCodes.Ldloc_1);
 			generator.Emit(OpCodes.Ret);
 
-			propertyBuilder.SetGetMethod(nameMethod);
+			propertyBuilder.SetGetMethod(getMethod);
 		}
 
 		private static void GenerationNavigationCollectionPropertySet(PropertyInfo propertyInfo, TypeBuilder typeBuilder, PropertyBuilder propertyBuilder)
 		{
 			var exceptionConstructor = typeof(Exception).GetConstructor(new Type[] { typeof(string) });
-			var nameMethod = typeBuilder.DefineMethod("set_" + propertyInfo.Name, MethodAttributes.Public | MethodAttributes.SpecialName | MethodAttributes.HideBySig | MethodAttributes.Virtual, (Type)null, new Type[] { propertyInfo.PropertyType });
+			var setMethod = typeBuilder.DefineMethod("set_" + propertyInfo.Name, MethodAttributes.Public | MethodAttributes.SpecialName | MethodAttributes.HideBySig | MethodAttributes.Virtual, null, new Type[] { propertyInfo.PropertyType });
 
-			var generator = nameMethod.GetILGenerator();
+			var generator = setMethod.GetILGenerator();
 			generator.Emit(OpCodes.Nop);
 			generator.Emit(OpCodes.Ldstr, "NavigationCollection Properties cannot be set");
 			generator.Emit(OpCodes.Newobj, exceptionConstructor);
 			generator.Emit(OpCodes.Throw);
 
-			propertyBuilder.SetSetMethod(nameMethod);
+			propertyBuilder.SetSetMethod(setMethod);
 		}
 
 		private class ProxyTypeInfo
