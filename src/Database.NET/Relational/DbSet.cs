@@ -70,7 +70,6 @@ public class DbSet<T> : IIDbSet<T>, IEnumerable<T> where T : class, new()
             else if (property.CanRead && property.GetGetMethod()!.IsVirtual 
                 && property.PropertyType.IsClass
                 && !typeof(IEnumerable).IsAssignableFrom(property.PropertyType)
-                && property.PropertyType.IsClass
                 && property.GetCustomAttribute<RelationshipAttribute>() != null)
                 {
                     var fieldInfo = proxyType.GetField($"_{property.Name}", BindingFlags.NonPublic | BindingFlags.Instance);
@@ -253,12 +252,12 @@ public class DbSet<T> : IIDbSet<T>, IEnumerable<T> where T : class, new()
             }
         }
 
-        foreach (var items in _fieldInfos)
+        foreach (var fieldInfo in _fieldInfos)
         {
-            var field = items.GetValue(obj);
+            var field = fieldInfo.GetValue(obj);
             if (field != null && ((IIProxy)field).IsNew)
             {
-                var dbSet = _dbContext!.GetDbSet(items.FieldType.Name);
+                var dbSet = _dbContext!.GetDbSet(fieldInfo.FieldType.Name);
                 if (!dbSet.ObjectCache.ContainsKey((((IIProxy)field).DbHash)))
                 {
                     dbSet.ObjectCache.TryAdd((((IIProxy)field).DbHash), field);
@@ -368,14 +367,14 @@ public class DbSet<T> : IIDbSet<T>, IEnumerable<T> where T : class, new()
 
         for (int i = 0; i < _properties.Length; ++i)
         {
-            object v1 = _getters[i](item);
-            object v2 = values[i];
+            object currentValue = _getters[i](item);
+            object trackedValue = values[i];
 
-            if (!StructuralComparisons.StructuralEqualityComparer.Equals(v1, v2))
+            if (!StructuralComparisons.StructuralEqualityComparer.Equals(currentValue, trackedValue))
             {
                 hasChanged = true;
                 changed[i] = true;
-                changedValues[i] = v1;
+                changedValues[i] = currentValue;
             }
         }
 
@@ -422,7 +421,7 @@ public class DbSet<T> : IIDbSet<T>, IEnumerable<T> where T : class, new()
                     // This sets ProxyObject property value as the id from the object in the NavigationObject
                     externalObjectProperty!.SetValue(updatingObject.ProxyObject, value);
 
-                    // 2- This updates the tracking fields as otherwise  the system will assume the object has changed
+                    // This updates the tracking fields as otherwise  the system will assume the object has changed
                     // and it would try to update it, even if there are no changes on it
                     updatingObject.ProxyObject.TrackingFields[externalObjectIndex] = value!;
 
@@ -479,8 +478,7 @@ public class DbSet<T> : IIDbSet<T>, IEnumerable<T> where T : class, new()
                 continue;
             }
 
-            object v = _properties[i].GetValue(obj)!;
-            row[_properties[i].Name] = v;
+            row[_properties[i].Name] = _properties[i].GetValue(obj)!;
         }
 
         row.TableKey.CommitValues();
@@ -689,8 +687,8 @@ public class DbSet<T> : IIDbSet<T>, IEnumerable<T> where T : class, new()
 
     internal IEnumerable<T> Where(Expression<Func<T, bool>> predicate, OperationInfo[]? filters, int? resultLimit)
     {
-        bool rlLock = _readWriterLockSlim.IsReadLockHeld;
-        if (!rlLock)
+        bool readLockHeld = _readWriterLockSlim.IsReadLockHeld;
+        if (!readLockHeld)
             _readWriterLockSlim.EnterReadLock();
         try
         {
@@ -725,7 +723,7 @@ public class DbSet<T> : IIDbSet<T>, IEnumerable<T> where T : class, new()
         }
         finally
         {
-            if (!rlLock)
+            if (!readLockHeld)
                 _readWriterLockSlim.ExitReadLock();
         }
     }
@@ -739,10 +737,10 @@ public class DbSet<T> : IIDbSet<T>, IEnumerable<T> where T : class, new()
 
 internal class UpdatingObject
 {
-    public UpdatingObject(IIProxy key, Row value)
+    public UpdatingObject(IIProxy proxyObject, Row row)
     {
-        ProxyObject = key;
-        Row = value;
+        ProxyObject = proxyObject;
+        Row = row;
     }
 
     public IIProxy ProxyObject { get; private set; }
