@@ -36,8 +36,8 @@ namespace Database.NET.Relational
 
 		public void AlterTable<T>(string tableName, Action<Row, T> rowUpdate, MigrationTransaction transaction) where T : class, new()
 		{
-			Table olddata = _relationalDatabase[tableName];
-			if (olddata == null)
+			Table oldTable = _relationalDatabase[tableName];
+			if (oldTable == null)
 				throw new Exception("Table " + tableName + " not found");
 
 			string tempName = "~" + tableName;
@@ -50,10 +50,10 @@ namespace Database.NET.Relational
 			IEnumerable<PropertyInfo> properties = typeof(T).GetProperties()
 					.Where(p => p.CanRead && p.CanWrite && (ProxyGenerator.FieldTypes.Contains(p.PropertyType) || p.PropertyType.IsEnum) && p.GetCustomAttribute<NotMappedAttribute>() == null);
 
-			foreach (Row oldrow in olddata.GetRows(new Helpers.OperationInfo[] { }, null))
+			foreach (Row oldrow in oldTable.GetRows(new Helpers.OperationInfo[] { }, null))
 			{
 				T t = new T();
-				foreach (TableColumnDetail column in olddata.TableColumnDetails)
+				foreach (TableColumnDetail column in oldTable.TableColumnDetails)
 				{
 					PropertyInfo propertyInfo = properties.FirstOrDefault(p => p.Name == column.Name);
 					if (propertyInfo != null)
@@ -67,9 +67,9 @@ namespace Database.NET.Relational
 				foreach (PropertyInfo info in properties)
 					row[info.Name] = info.GetValue(t);
 
-				Transaction transaction2 = _relationalDatabase.CreateTransaction();
-				newTable.Insert(transaction2, row);
-				transaction2.Commit();
+				Transaction insertTransaction = _relationalDatabase.CreateTransaction();
+				newTable.Insert(insertTransaction, row);
+				insertTransaction.Commit();
 			}
 
 			DropTable(tableName, transaction);

@@ -67,10 +67,10 @@ namespace Database.NET.Helpers
                     operation.Value = ce.Value;  
                     return true;
                 }
-                else if (exp2 is MethodCallExpression ce2)
+                else if (exp2 is MethodCallExpression methodCall)
                 {
                     // validate that the argument doesn't refer the the arugment of our where expression (i.e.: {e => e.Id== e.Id} we don't want this)
-                    foreach (var item in ce2.Arguments)
+                    foreach (var item in methodCall.Arguments)
                     {
                         if (item.NodeType == ExpressionType.Parameter && ((ParameterExpression)item).Name == ((ParameterExpression)((MemberExpression)exp1).Expression).Name)
                             return false;
@@ -78,7 +78,7 @@ namespace Database.NET.Helpers
 
                     try
                     {
-                        var getterLambda = Expression.Lambda(ce2);
+                        var getterLambda = Expression.Lambda(methodCall);
 
                         var getter = getterLambda.Compile();
 
