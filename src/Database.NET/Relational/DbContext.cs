@@ -296,9 +296,9 @@ namespace Database.NET.Relational
                     var cnn = _openConnections [stream];
 
                     _dbSets = new Dictionary<string, IIDbSet<object>> ();
-                    foreach (var dbSets in cnn.Context._dbSets)
+                    foreach (var dbSet in cnn.Context._dbSets)
                     {
-                        _dbSets.Add (dbSets.Key, dbSets.Value.CopyDataSet (this));
+                        _dbSets.Add (dbSet.Key, dbSet.Value.CopyDataSet (this));
                     }
 
                     RelationalDatabase = cnn.Context.RelationalDatabase;
@@ -609,12 +609,10 @@ namespace Database.NET.Relational
                         if (_path != null)
                         {
                             _stream.Dispose ();
-                            Stream tStream;
-                            _openFileConnections.TryRemove (_path, out tStream);
+                            _openFileConnections.TryRemove (_path, out _);
                         }
 
-                        Connection conn;
-                        _openConnections.TryRemove (_stream, out conn);
+                        _openConnections.TryRemove (_stream, out _);
                         _stream = null;
                     }
                 }
