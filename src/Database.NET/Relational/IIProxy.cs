@@ -1,6 +1,3 @@
-using System.Collections.Concurrent;
-using Database.NET.Helpers;
-
 namespace Database.NET.Relational
 {
     public interface IIProxy
