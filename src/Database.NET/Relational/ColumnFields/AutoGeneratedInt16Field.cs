@@ -40,16 +40,16 @@ namespace Database.NET.Relational.ColumnFields
 
         byte[] IIField.GetBytes(IIDatabase database, IITransaction transaction, object value)
         {
-            Int16 int32Value = (Int16)value;
+            Int16 int16Value = (Int16)value;
 
-            if (_currenValue < int32Value)
+            if (_currenValue < int16Value)
             {
-                _currenValue = int32Value;
+                _currenValue = int16Value;
                 _currenValue++;
                 _metaDataStored = false;
             }
 
-            return BitConverter.GetBytes(int32Value);
+            return BitConverter.GetBytes(int16Value);
         }
 
         object IIField.GetValue(IIDatabase database, byte[] data)

@@ -40,16 +40,16 @@ namespace Database.NET.Relational.ColumnFields
 
         byte[] IIField.GetBytes(IIDatabase database, IITransaction transaction, object value)
         {
-            Int64 int32Value = (Int64)value;
+            Int64 int64Value = (Int64)value;
 
-            if (_currenValue < int32Value)
+            if (_currenValue < int64Value)
             {
-                _currenValue = int32Value;
+                _currenValue = int64Value;
                 _currenValue++;
                 _metaDataStored = false;
             }
 
-            return BitConverter.GetBytes(int32Value);
+            return BitConverter.GetBytes(int64Value);
         }
 
         object IIField.GetValue(IIDatabase database, byte[] data)

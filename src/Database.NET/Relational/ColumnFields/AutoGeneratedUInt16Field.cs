@@ -40,16 +40,16 @@ namespace Database.NET.Relational.ColumnFields
 
         byte[] IIField.GetBytes(IIDatabase database, IITransaction transaction, object value)
         {
-            UInt16 int32Value = (UInt16)value;
+            UInt16 uint16Value = (UInt16)value;
 
-            if (_currenValue < int32Value)
+            if (_currenValue < uint16Value)
             {
-                _currenValue = int32Value;
+                _currenValue = uint16Value;
                 _currenValue++;
                 _metaDataStored = false;
             }
 
-            return BitConverter.GetBytes(int32Value);
+            return BitConverter.GetBytes(uint16Value);
         }
 
         object IIField.GetValue(IIDatabase database, byte[] data)

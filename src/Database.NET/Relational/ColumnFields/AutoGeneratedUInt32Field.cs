@@ -40,16 +40,16 @@ namespace Database.NET.Relational.ColumnFields
 
         byte[] IIField.GetBytes(IIDatabase database, IITransaction transaction, object value)
         {
-            UInt32 int32Value = (UInt32)value;
+            UInt32 uint32Value = (UInt32)value;
 
-            if (_currenValue < int32Value)
+            if (_currenValue < uint32Value)
             {
-                _currenValue = int32Value;
+                _currenValue = uint32Value;
                 _currenValue++;
                 _metaDataStored = false;
             }
 
-            return BitConverter.GetBytes(int32Value);
+            return BitConverter.GetBytes(uint32Value);
         }
 
         object IIField.GetValue(IIDatabase database, byte[] data)

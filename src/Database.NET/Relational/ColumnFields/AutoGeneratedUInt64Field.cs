@@ -40,16 +40,16 @@ namespace Database.NET.Relational.ColumnFields
 
         byte[] IIField.GetBytes(IIDatabase database, IITransaction transaction, object value)
         {
-            UInt64 int32Value = (UInt64)value;
+            UInt64 uint64Value = (UInt64)value;
 
-            if (_currenValue < int32Value)
+            if (_currenValue < uint64Value)
             {
-                _currenValue = int32Value;
+                _currenValue = uint64Value;
                 _currenValue++;
                 _metaDataStored = false;
             }
 
-            return BitConverter.GetBytes(int32Value);
+            return BitConverter.GetBytes(uint64Value);
         }
 
         object IIField.GetValue(IIDatabase database, byte[] data)
