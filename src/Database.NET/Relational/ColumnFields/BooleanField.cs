@@ -21,9 +21,7 @@ namespace Database.NET.Relational.ColumnFields
 
         byte[] IIField.GetBytes(IIDatabase database, Engine.Core.Transactions.IITransaction transaction, object value)
         {
-            var data = BitConverter.GetBytes((bool)value);
-
-            return data;
+            return BitConverter.GetBytes((bool)value);
         }
 
         object IIField.GetValue(IIDatabase database, byte[] data)

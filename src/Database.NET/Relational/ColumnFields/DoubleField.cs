@@ -21,9 +21,7 @@ namespace Database.NET.Relational.ColumnFields
 
         byte[] IIField.GetBytes(IIDatabase database, Engine.Core.Transactions.IITransaction transaction, object value)
         {
-           var bytes =  BitConverter.GetBytes((double)value);
-
-            return bytes;
+            return BitConverter.GetBytes((double)value);
         }
 
         object IIField.GetValue(IIDatabase database, byte[] data)

@@ -27,9 +27,9 @@ namespace Database.NET.Relational.ColumnFields
 
         void IIField.Clear(IIDatabase database, byte[] data, IITransaction transaction)
         {
-            var dynamicData = BitConverter.ToInt16(data, 0);
+            var dataLength = BitConverter.ToInt16(data, 0);
 
-            if ((dynamicData & 1) == 1)
+            if ((dataLength & 1) == 1)
             {
                 var dataBytes = new byte[10];
 
@@ -66,7 +66,7 @@ namespace Database.NET.Relational.ColumnFields
             if(makeBlob)
                 size = size | 1;
 
-            Buffer.BlockCopy(BitConverter.GetBytes(Convert.ToInt32(size)), 0, data, 0, 4);
+            Buffer.BlockCopy(BitConverter.GetBytes(size), 0, data, 0, 4);
 
             Buffer.BlockCopy((byte[])value, 0, data, 4, ((byte[])value).Length);
 
@@ -79,9 +79,9 @@ namespace Database.NET.Relational.ColumnFields
         {
             byte[] returnData;
 
-            var intVal = BitConverter.ToInt32(data, 0);
+            var dataLength = BitConverter.ToInt32(data, 0);
 
-            if((intVal & 1) == 1)
+            if((dataLength & 1) == 1)
             {
                 returnData = new byte[10];
 
@@ -95,7 +95,7 @@ namespace Database.NET.Relational.ColumnFields
             }
             else
             {
-                returnData = new byte[intVal >> 1];
+                returnData = new byte[dataLength >> 1];
 
                 Buffer.BlockCopy(data, 4, returnData, 0, returnData.Length);
             }

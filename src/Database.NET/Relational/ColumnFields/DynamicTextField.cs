@@ -65,7 +65,7 @@ namespace Database.NET.Relational.ColumnFields
                 dataSize = dataSize | 1;
             }
 
-            Buffer.BlockCopy(BitConverter.GetBytes(Convert.ToInt32(dataSize)), 0, memoryBytes, 0, 4);
+            Buffer.BlockCopy(BitConverter.GetBytes(dataSize), 0, memoryBytes, 0, 4);
             Buffer.BlockCopy(dataBytes, 0, memoryBytes, 4, dataBytes.Length);
             return memoryBytes;
         }
