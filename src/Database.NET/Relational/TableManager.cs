@@ -279,12 +279,12 @@ namespace Database.NET.Relational
             TableKey indexKey = new TableKey(indexInfo.Columns, indexLookup.Values, indexLookup.MatchedValues);
             indexKey.SetTableInfo((TableInfo)indexInfo);
 
-            var test = call(stream, indexKey, resultLimit);
+            var entries = call(stream, indexKey, resultLimit);
 
-            Row[] rows = new Row[test.Count()];
+            Row[] rows = new Row[entries.Count()];
 
             int i = 0;
-            foreach (var value in test)
+            foreach (var value in entries)
             {
                 rows[i] = new Row(value.Key, value.Value, false);
                 i++;
@@ -302,12 +302,12 @@ namespace Database.NET.Relational
         {
             var keys = GetBetweenKeys(indexInfo, indexLookup);
 
-            var test = call(stream, keys.Item1, keys.Item2, resultLimit);
+            var entries = call(stream, keys.Item1, keys.Item2, resultLimit);
 
-            Row[] rows = new Row[test.Count()];
+            Row[] rows = new Row[entries.Count()];
 
             int i = 0;
-            foreach (var value in test)
+            foreach (var value in entries)
             {
                 rows[i] = new Row(value.Key, value.Value, false);
                 i++;
@@ -372,16 +372,16 @@ namespace Database.NET.Relational
             }
 
             values[values.Length - 1] = finalKeyValues[0];
-            TableKey indexKey = new TableKey(indexInfo.Columns, values, indexLookup.MatchedValues);
-            indexKey.SetTableInfo((TableInfo)indexInfo);
-            indexKey.MatchValues = indexLookup.MatchedValues;
+            TableKey lessKey = new TableKey(indexInfo.Columns, values, indexLookup.MatchedValues);
+            lessKey.SetTableInfo((TableInfo)indexInfo);
+            lessKey.MatchValues = indexLookup.MatchedValues;
 
             values[values.Length - 1] = finalKeyValues[1];
-            TableKey indexKey2 = new TableKey(indexInfo.Columns, values, indexLookup.MatchedValues);
-            indexKey2.SetTableInfo((TableInfo)indexInfo);
-            indexKey2.MatchValues = indexLookup.MatchedValues;
+            TableKey greaterKey = new TableKey(indexInfo.Columns, values, indexLookup.MatchedValues);
+            greaterKey.SetTableInfo((TableInfo)indexInfo);
+            greaterKey.MatchValues = indexLookup.MatchedValues;
 
-            return (indexKey, indexKey2);
+            return (lessKey, greaterKey);
         }
 
         public IEnumerable<Row> BetweenInclusive(
