@@ -468,7 +468,7 @@ namespace Database.NET.Relational
 
                 if(!((IIField)columnInfo.Field).CanBeKeyValue)
                 {
-                    return "Index \"" + name + "\" cannot be created because column \"" + indexColumn.Name + "\" is a field type \"" + ((IIField)columnInfo.Field).Name + "\" which cannot be a key value";
+                    return "Index \"" + name + "\" cannot be created because column \"" + indexColumn.Name + "\" is a field type \"" + columnInfo.Field.Name + "\" which cannot be a key value";
                 }
 
                 indexColumn.Field = ((IIField)columnInfo.Field).BaseField;

@@ -190,7 +190,7 @@ namespace Database.NET.Relational
                 _changedValues = null;
             }
             var bytes = new byte[StorageSize];
-            _tableManager.WriteKeyValues(page, position, _values, (ITransaction)transaction, ref bytes);
+            _tableManager.WriteKeyValues(page, position, _values, transaction, ref bytes);
             SetHashCode(bytes);
         }
 

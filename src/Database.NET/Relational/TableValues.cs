@@ -176,7 +176,7 @@ namespace Database.NET.Relational
         {
             _page = page;
             _position = position;
-            _tableManager.WriteValues(page, position, _values, _columnChanged, _releaseRequired, (ITransaction)transaction);
+            _tableManager.WriteValues(page, position, _values, _columnChanged, _releaseRequired, transaction);
             for (int i = 0; i < _releaseRequired.Length; i++)
             {
                 _releaseRequired[i] = false;

@@ -531,7 +531,7 @@ namespace Database.NET.Relational.Compatability.Version1
 
                 if (!(columnInfo.Field as IIField).CanBeKeyValue)
                 {
-                    return $"Index \"{name}\" cannot be created because column \"{indexColumnInfo.Name}\" is a field type \"{(columnInfo.Field as IIField).Name}\" which cannot be a key value";
+                    return $"Index \"{name}\" cannot be created because column \"{indexColumnInfo.Name}\" is a field type \"{columnInfo.Field.Name}\" which cannot be a key value";
                 }
 
                 indexColumnInfo.Field = (columnInfo.Field as IIField).BaseField;
