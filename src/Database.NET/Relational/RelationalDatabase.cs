@@ -326,13 +326,13 @@ namespace Database.NET.Relational
             }
 
 
-            Index<TableKey, TableValues> index1 =  new Index<TableKey, TableValues>(this, o=>((ITableValues)o).SetTableInfo(tableInfo));
+            Index<TableKey, TableValues> tableIndex =  new Index<TableKey, TableValues>(this, o=>((ITableValues)o).SetTableInfo(tableInfo));
 
-            index1.Create(_stream, _pageManager, transaction, tableDetail);
+            tableIndex.Create(_stream, _pageManager, transaction, tableDetail);
 
             _tableDetails.Update(_stream, transaction, tableDetailsPagePointer.PagePosition, tableDetailsPagePointer.EntryPosition, tableDetail);
 
-            Table table = new Table(_stream, tableInfo, index1, tableColumnDetails);
+            Table table = new Table(_stream, tableInfo, tableIndex, tableColumnDetails);
 
             _tables.Add(tableInfo.Name.ToUpper(), table);
             CacheCleaner.RegisterCleanableCached(table);
