@@ -272,7 +272,7 @@ namespace Database.NET.Relational.Compatability.Version1
         {
             if (newDatabase)
             {
-                if (defaultTextEncoding == 0)
+                if (defaultTextEncoding == TextEncodingType.NotUsed)
                 {
                     _defaultTextEncoding = TextEncodingType.ASCII;
                 }
@@ -789,7 +789,7 @@ namespace Database.NET.Relational.Compatability.Version1
                 var columnDetails = columnDetailDetails.Where(d => d.Entry.TableDetailId == tableDetailEntry.Entry.TableDetailId);
 
                 tableInfo.ColumnList = new ColumnInfo[columnDetails.Count()];
-                var columnHelperDetails = new TableColumnDetail[columnDetails.Count()];
+                var tableColumnDetails = new TableColumnDetail[columnDetails.Count()];
 
                 int counter = 0;
 
@@ -810,7 +810,7 @@ namespace Database.NET.Relational.Compatability.Version1
                     {
                         _nextSchemaId = columnDetailEntry.Entry.TableColumnDetailId;
                     }
-                    columnHelperDetails[counter] = columnDetailEntry.Entry;
+                    tableColumnDetails[counter] = columnDetailEntry.Entry;
 
                     counter++;
                 }
@@ -825,9 +825,9 @@ namespace Database.NET.Relational.Compatability.Version1
                         _nextSchemaId = indexDetailEntry.Entry.TableIndexDetailId;
                     }
 
-                    var type = GetTableIndexManager(indexDetailEntry.Entry.Type);
+                    var indexManager = GetTableIndexManager(indexDetailEntry.Entry.Type);
 
-                    var indexInfo = type.CreateIndexInfo();
+                    var indexInfo = indexManager.CreateIndexInfo();
 
                     indexInfo.Name = indexDetailEntry.Entry.Name;
                     indexInfo.Type = indexDetailEntry.Entry.Type;
@@ -861,7 +861,7 @@ namespace Database.NET.Relational.Compatability.Version1
                         columnCounter++;
                     }
 
-                    type.CreateAndAssignIndex(this, tableInfo, indexInfo, n => n.Initialize(_stream, _pageManager, indexDetailEntry.Entry));
+                    indexManager.CreateAndAssignIndex(this, tableInfo, indexInfo, n => n.Initialize(_stream, _pageManager, indexDetailEntry.Entry));
                 }
 
                 _tableSchemas.Add(tableInfo);
@@ -869,7 +869,7 @@ namespace Database.NET.Relational.Compatability.Version1
                 var index = new Index<TableKey, TableValues>(this, o => (o as ITableValues).SetTableInfo(tableInfo));
                 index.Initialize(_stream, _pageManager, tableDetailEntry.Entry);
 
-                var table = new Table(_stream, tableInfo, index, columnHelperDetails);
+                var table = new Table(_stream, tableInfo, index, tableColumnDetails);
 
                 _tables.Add(tableInfo.Name.ToUpper(), table);
 
