@@ -274,9 +274,9 @@ namespace Database.NET.Relational
 					{
 						GetInitialRecordSet(operations, ref rows, ref usedOperation, resultLimit);
 					}
-					else foreach (OperationInfo oit in operations)
+					else foreach (OperationInfo operation in operations)
 						{
-							GetInitialRecordSet(oit.SubOperations, ref rows, ref usedOperation, resultLimit);
+							GetInitialRecordSet(operation.SubOperations, ref rows, ref usedOperation, resultLimit);
 							if (usedOperation)
 								break;
 						}
@@ -371,9 +371,9 @@ namespace Database.NET.Relational
 								else
 									_rowCache.Remove(key);
 							}
-							Row r2 = new Row(key, _tableIndex.Get(_stream, key), false);
-							_rowCache.Add(key, new WeakReference<Row>(r2));
-							rows.Add(r2);
+							Row row = new Row(key, _tableIndex.Get(_stream, key), false);
+							_rowCache.Add(key, new WeakReference<Row>(row));
+							rows.Add(row);
 						}
 						usedOperation = true;
 						return;
