@@ -172,9 +172,9 @@ namespace Database.NET.Relational
                                 indexInfos.Add(indexAttribute.Name, tableIndex);
                             }
 
-                            var setting = columnInfos.First(t => t.Name == property.Name);
-                            var oridinal = columnInfos.IndexOf(setting);
-                            if(setting.KeyAttribute == null)
+                            var tableColumn = columnInfos.First(t => t.Name == property.Name);
+                            var oridinal = columnInfos.IndexOf(tableColumn);
+                            if(tableColumn.KeyAttribute == null)
                             {
                                 oridinal++;
                             }
@@ -185,7 +185,7 @@ namespace Database.NET.Relational
                                 Oridinal = oridinal,
                                 Sort = indexAttribute.Sorting,
                                 Unique = indexAttribute.Unique,
-                                Field = GetFieldType(setting, database),
+                                Field = GetFieldType(tableColumn, database),
                                 Order = indexAttribute.Order
                             });
                         }
