@@ -30,14 +30,14 @@ namespace Database.NET.Relational
         {
             IndexColumnInfos = indexColumnInfos;
             Values = new object[indexColumnInfos.Length];
-            for (int columnInfo = 0; columnInfo < indexColumnInfos.Length; columnInfo++)
+            for (int column = 0; column < indexColumnInfos.Length; column++)
             {
-                Values[columnInfo] = row.GetOriginalValue(indexColumnInfos[columnInfo].Oridinal);
-                if (Values[columnInfo] == null)
+                Values[column] = row.GetOriginalValue(indexColumnInfos[column].Oridinal);
+                if (Values[column] == null)
                 {
-                    throw new Exception("Index value " + indexColumnInfos[columnInfo].Name + " cannot be null");
+                    throw new Exception("Index value " + indexColumnInfos[column].Name + " cannot be null");
                 }
-                this.StorageSize += indexColumnInfos[columnInfo].Field.StorageSize;
+                this.StorageSize += indexColumnInfos[column].Field.StorageSize;
             }
         }
 

@@ -24,24 +24,24 @@ namespace Database.NET.Relational
             {
                 max = this.MatchValues != -1 ? this.MatchValues : other.MatchValues;
             }
-            int index = 0;
+            int result = 0;
             for (int column = 0; column < max; column++)
             {
-                index = ((IComparable)Values[column]).CompareTo((IComparable)other.Values[column]);
+                result = ((IComparable)Values[column]).CompareTo((IComparable)other.Values[column]);
                 if (IndexColumnInfos[column].Sort == Sorting.Descending)
                 {
-                    index *= -1;
+                    result *= -1;
                 }
-                if (index != 0)
+                if (result != 0)
                 {
-                    return index;
+                    return result;
                 }
             }
             if (this.MatchValues == -1 && other.MatchValues == -1)
             {
-                index = _uniqueIndentifier.CompareTo(other._uniqueIndentifier);
+                result = _uniqueIndentifier.CompareTo(other._uniqueIndentifier);
             }
-            return index;
+            return result;
 
         }
         public NonClusteredIndexKey(IndexColumnInfo[] indexColumnInfos, Row row) : base(indexColumnInfos, row)
@@ -60,23 +60,23 @@ namespace Database.NET.Relational
         }
         public override void Retrieve(Page page, int position)
         {
-            for (int columnInfo = 0; columnInfo < IndexColumnInfos.Length; columnInfo++)
+            for (int column = 0; column < IndexColumnInfos.Length; column++)
             {
-                ColumnFields.IIField field = IndexColumnInfos[columnInfo].Field;
+                ColumnFields.IIField field = IndexColumnInfos[column].Field;
                 byte[] value = page.Read(position, field.StorageSize);
-                Values[columnInfo] = field.GetValue(null, value);
+                Values[column] = field.GetValue(null, value);
                 position += field.StorageSize;
             }
             _uniqueIndentifier = (Guid)_uniqueId.GetValue(null, page.Read(position, _uniqueId.StorageSize));
         }
         public override void Store(Page page, int position, IITransaction transaction)
         {
-            for (int columnInfo = 0; columnInfo < Values.Length; columnInfo++)
+            for (int column = 0; column < Values.Length; column++)
             {
-                ColumnFields.IIField field = IndexColumnInfos[columnInfo].Field;
-                if (Values[columnInfo] != null)
+                ColumnFields.IIField field = IndexColumnInfos[column].Field;
+                if (Values[column] != null)
                 {
-                    byte[] value = field.GetBytes(null, transaction, Values[columnInfo]);
+                    byte[] value = field.GetBytes(null, transaction, Values[column]);
                     page.Write(position, value, transaction);
 
                 }
