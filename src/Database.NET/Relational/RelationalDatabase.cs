@@ -326,13 +326,13 @@ namespace Database.NET.Relational
             }
 
 
-            Index<TableKey, TableValues> index1 =  new Index<TableKey, TableValues>(this, o=>((ITableValues)o).SetTableInfo(tableInfo));
+            Index<TableKey, TableValues> tableIndex =  new Index<TableKey, TableValues>(this, o=>((ITableValues)o).SetTableInfo(tableInfo));
 
-            index1.Create(_stream, _pageManager, transaction, tableDetail);
+            tableIndex.Create(_stream, _pageManager, transaction, tableDetail);
 
             _tableDetails.Update(_stream, transaction, tableDetailsPagePointer.PagePosition, tableDetailsPagePointer.EntryPosition, tableDetail);
 
-            Table table = new Table(_stream, tableInfo, index1, tableColumnDetails);
+            Table table = new Table(_stream, tableInfo, tableIndex, tableColumnDetails);
 
             _tables.Add(tableInfo.Name.ToUpper(), table);
             CacheCleaner.RegisterCleanableCached(table);
@@ -468,7 +468,7 @@ namespace Database.NET.Relational
 
                 if(!((IIField)columnInfo.Field).CanBeKeyValue)
                 {
-                    return "Index \"" + name + "\" cannot be created because column \"" + indexColumn.Name + "\" is a field type \"" + ((IIField)columnInfo.Field).Name + "\" which cannot be a key value";
+                    return "Index \"" + name + "\" cannot be created because column \"" + indexColumn.Name + "\" is a field type \"" + columnInfo.Field.Name + "\" which cannot be a key value";
                 }
 
                 indexColumn.Field = ((IIField)columnInfo.Field).BaseField;
