@@ -31,7 +31,7 @@ namespace Database.NET.Relational.ColumnFields
 
             if ((dataLength & 1) == 1)
             {
-                var dataBytes = new byte[10];
+                var dataBytes = new byte[Engine.Structures.Blob.PAGE_ENTRY_POINTER_SIZE];
 
                 Buffer.BlockCopy(data, 4, dataBytes, 0, dataBytes.Length);
 
@@ -83,7 +83,7 @@ namespace Database.NET.Relational.ColumnFields
 
             if((dataLength & 1) == 1)
             {
-                returnData = new byte[10];
+                returnData = new byte[Engine.Structures.Blob.PAGE_ENTRY_POINTER_SIZE];
 
                 Buffer.BlockCopy(data, 4, returnData, 0, returnData.Length);
 

@@ -27,7 +27,7 @@ namespace Database.NET.Relational.ColumnFields
         {
             if ((BitConverter.ToInt32(data, 0) & 1) == 1)
             {
-                var blobDataRef = new byte[10];
+                var blobDataRef = new byte[Engine.Structures.Blob.PAGE_ENTRY_POINTER_SIZE];
                 Buffer.BlockCopy(data, 4, blobDataRef, 0, blobDataRef.Length);
 
                 var blobPointer = new PageEntryPointer();
@@ -78,7 +78,7 @@ namespace Database.NET.Relational.ColumnFields
             if ((dataLength & 1) == 1)
             {
                 //We are reading data from a blob.
-                var blobDataRef = new byte[10];
+                var blobDataRef = new byte[Engine.Structures.Blob.PAGE_ENTRY_POINTER_SIZE];
                 Buffer.BlockCopy(data, 4, blobDataRef, 0, blobDataRef.Length);
 
                 var blobPointer = new PageEntryPointer();
